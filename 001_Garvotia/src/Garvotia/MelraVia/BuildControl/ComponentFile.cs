@@ -14,7 +14,6 @@ using Microsoft.TeamFoundation.VersionControl.Client;
 
 using Garvotia.MelraVia.BuildControl.Installer;
 using Garvotia.MelraVia.BuildControl.Solution;
-using Garvotia.MelraVia.BuildControl.Tfs;
 using System.Resources;
 using System.Diagnostics;
 using System.Management;
@@ -26,7 +25,7 @@ namespace Garvotia.MelraVia.BuildControl
     /// Note - once a component is read, the Id is consider unique
     /// </summary>
     [DebuggerDisplay("Component [{LocalPath}]")]
-    public sealed class ComponentFile : BuildControlUnit, IDependencyGraphNode
+    public class ComponentFile : BuildControlUnit, IDependencyGraphNode
     {
         readonly string m_subSystemName;
         readonly string m_moduleName;
@@ -101,7 +100,7 @@ namespace Garvotia.MelraVia.BuildControl
                 if (!LoadedCorrectly)
                     return new ComponentFile[0];
 
-                var projs = Projects;
+                IEnumerable<ProjectFile> projs = Projects;
                 if (PrebuildProject != null && InstallProject != null)
                     projs = Projects.Union(new[] { InstallProject, PrebuildProject });
                 else if (InstallProject != null)
@@ -843,7 +842,7 @@ namespace Garvotia.MelraVia.BuildControl
             return result;
         }
 
-        internal IList<String> GenerateKitFragment(BuildControlArguments args, IBuildControlReporter reporter, KitContent kitContent)
+        internal virtual IList<String> GenerateKitFragment(BuildControlArguments args, IBuildControlReporter reporter, KitContent kitContent)
         {
             // File associations are not turned into installer content. A warning is issued when
             // there are any.

@@ -50,9 +50,19 @@ namespace Garvotia.MelraVia.BuildControl
             Log.LogError("Unable to read file {0}", fileName);
         }
 
+        void IBuildControlReporter.FailedToLoadFile(string fileName, string reason)
+        {
+            Log.LogError("Unable to read file {0}: {1}", fileName, reason);
+        }
+
         void IBuildControlReporter.Report(string format, params object[] args)
         {
             Log.LogMessage(format, args);
+        }
+
+        void IBuildControlReporter.ReportWarning(string format, params object[] args)
+        {
+            Log.LogWarning(format, args);
         }
 
         void IBuildControlReporter.ReportError(string format, params object[] args)

@@ -100,7 +100,7 @@ namespace Garvotia.MelraVia.BuildControl
 			}
 
 			// Documents is optional, so null here signals a read error, not a missing entry.
-			this.Documents = reader.ReadMultilineEntry("Documents", out error, required: false);
+			this.Documents = reader.ReadMultilineEntry("Documents", out error, isMandatory: false);
 			if (this.Documents == null)
 			{
 				this.ErrorReason = "Couldn't read Documents entry because " + error;

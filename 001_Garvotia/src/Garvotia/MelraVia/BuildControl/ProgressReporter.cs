@@ -24,7 +24,9 @@ namespace Garvotia.MelraVia.BuildControl
         UpdateVersion = 0x80,
         RestoreVersion = 0x100,
 
-        RunUnitTests = 0x200
+        RunUnitTests = 0x200,
+
+        BuildAndInstall = Build | Install
     }
 
     public interface IProgressReporter

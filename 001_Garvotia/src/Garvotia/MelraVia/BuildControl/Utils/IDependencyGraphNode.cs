@@ -6,6 +6,10 @@ namespace Garvotia.MelraVia.BuildControl.Utils
     /// A node in the project dependency graph that holds the longest dependency path lengths in
     /// both directions.
     /// </summary>
+    /// <summary>
+    /// A node in the project dependency graph that holds the longest dependency path lengths in
+    /// both directions.
+    /// </summary>
     public interface IDependencyGraphNode
     {
         IEnumerable<IDependencyGraphNode> ThisDependsOn { get; }
