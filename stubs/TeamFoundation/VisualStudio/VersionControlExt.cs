@@ -1,0 +1,34 @@
+// Stand-in for Visual Studio's Team Foundation integration: VersionControlExt and VersionControlExplorerExt
+// (Microsoft.VisualStudio.TeamFoundation.VersionControl), which Visual Studio hands out through DTE.GetObject.
+namespace Microsoft.VisualStudio.TeamFoundation.VersionControl
+{
+    /// <summary>
+    /// Visual Studio's version control, reached through DTE.
+    /// </summary>
+    public class VersionControlExt
+    {
+        /// <summary>
+        /// Source Control Explorer.
+        /// </summary>
+        public VersionControlExplorerExt Explorer { get; } = new VersionControlExplorerExt();
+    }
+
+    /// <summary>
+    /// Source Control Explorer: shows one server item at a time.
+    /// </summary>
+    public class VersionControlExplorerExt
+    {
+        /// <summary>
+        /// The server item shown.
+        /// </summary>
+        public string CurrentServerItem { get; private set; }
+
+        /// <summary>
+        /// Shows the server item.
+        /// </summary>
+        public void Navigate(string serverItem)
+        {
+            CurrentServerItem = serverItem;
+        }
+    }
+}
