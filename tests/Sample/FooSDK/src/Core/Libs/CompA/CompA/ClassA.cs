@@ -1,0 +1,7 @@
+namespace CompA
+{
+    public class ClassA
+    {
+        public static string Hello() { return "A"; }
+    }
+}
