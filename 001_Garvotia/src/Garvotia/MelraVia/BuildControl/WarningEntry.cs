@@ -7,8 +7,13 @@ using System.Text.RegularExpressions;
 
 namespace Garvotia.MelraVia.BuildControl
 {
-    public class WarningEntry
+    public class ErrorEntry
     {
+        /// <summary>
+        /// The step that raised the entry, one of <see cref="ErrorEntryStage"/>.
+        /// </summary>
+        public string Stage{ get; set; }
+
         public string Kind{ get; set; }
 
         public string Component{ get; set; }
@@ -30,7 +35,7 @@ namespace Garvotia.MelraVia.BuildControl
         public string Message{ get; set; }
     }
 
-    public class WarningStats
+    public class ErrorStats
     {
         private static Regex s_warnCodeRegex;
 
@@ -38,26 +43,31 @@ namespace Garvotia.MelraVia.BuildControl
         private string m_module = "<unknown>";
         private string m_component = "<unknown>";
 
-        private readonly List<WarningEntry> m_entries = new List<WarningEntry>();
+        private readonly List<ErrorEntry> m_entries = new List<ErrorEntry>();
 
-        private WarningStats()
+        private ErrorStats()
         {
             
         }
 
-        public WarningStats(string subSystem, string module, string component)
+        public ErrorStats(string subSystem, string module, string component)
         {
             m_subSystem = subSystem;
             m_module = module;
             m_component = component;
         }
 
-        public void AddWarning(string project, string file, int line, int column, string warningCode, string message)
+        public void AddWarning(string stage, string project, string file, int line, int column, string warningCode, string message)
         {
-            AddEntry("Warning", project, file, line, column, warningCode, message);
+            AddEntry(stage, "Warning", project, file, line, column, warningCode, message);
         }
 
-        public IList<WarningEntry> Warnings => m_entries;
+        public IList<ErrorEntry> Warnings => m_entries;
+
+        /// <summary>
+        /// All entries, errors as well as warnings, in the order they were added.
+        /// </summary>
+        public IEnumerable<ErrorEntry> GetWarnings() => m_entries;
 
         public int Count => m_entries.Count;
 
@@ -86,12 +96,28 @@ namespace Garvotia.MelraVia.BuildControl
             }
         }
 
-        public void AddError(string project, string file, int line, int column, string warningCode, string message)
+        public void AddError(string stage, string project, string file, int line, int column, string warningCode, string message)
         {
-            AddEntry("Error", project, file, line, column, warningCode, message);
+            AddEntry(stage, "Error", project, file, line, column, warningCode, message);
         }
 
-        private void AddEntry(string kind, string project, string file, int line, int column, string warningCode, string message)
+        /// <summary>
+        /// Adds an entry as it is, without the message and code clean-up of AddWarning and AddError.
+        /// </summary>
+        public void AddEntry(ErrorEntry entry)
+        {
+            m_entries.Add(entry);
+        }
+
+        /// <summary>
+        /// Removes every entry of the given stage, so that stage can be recorded again.
+        /// </summary>
+        public void RemoveEntriesFromStage(string stage)
+        {
+            m_entries.RemoveAll(e => e.Stage == stage);
+        }
+
+        private void AddEntry(string stage, string kind, string project, string file, int line, int column, string warningCode, string message)
         {
             // Quote stripping needs at least two characters. A message of one character skips this
             // block.
@@ -125,8 +151,9 @@ namespace Garvotia.MelraVia.BuildControl
                     warningCode = "unknown";
             }
 
-            var entry = new WarningEntry
+            var entry = new ErrorEntry
             {
+                Stage = stage,
                 Kind = kind,
                 Component = m_component,
                 Subsystem = m_subSystem,
@@ -170,6 +197,8 @@ namespace Garvotia.MelraVia.BuildControl
 
             using (var stream = new StreamWriter(filename))
             {
+                // LoadFromFile's reader ends rows at '\r' only.
+                stream.NewLine = "\r\n";
                 ExportEntries(stream, true);
             }
         }
@@ -197,14 +226,14 @@ namespace Garvotia.MelraVia.BuildControl
         {
             if (includeHeaders)
             {
-                writer.WriteLine("Type;Subsystem;Module;Component;Project;File;Line;Column;Code;Message");
+                writer.WriteLine("Type;Stage;Subsystem;Module;Component;Project;File;Line;Column;Code;Message");
             }
 
             foreach (var entry in m_entries)
             {
                 writer.WriteLine(
-                    "{0};{1};{2};{3};{4};{5};{6};{7};{8};\"{9}\"",
-                     entry.Kind, entry.Subsystem, entry.Module, entry.Component, entry.Project, entry.Filename, entry.Line, entry.Column, entry.Code, Escape(entry.Message));
+                    "{0};{1};{2};{3};{4};{5};{6};{7};{8};{9};\"{10}\"",
+                     entry.Kind, entry.Stage, entry.Subsystem, entry.Module, entry.Component, entry.Project, entry.Filename, entry.Line, entry.Column, entry.Code, Escape(entry.Message));
             }
         }
 
@@ -229,32 +258,34 @@ namespace Garvotia.MelraVia.BuildControl
             return sb.ToString();
         }
 
-        public static WarningStats LoadFromFile(FileInfo logFile)
+        public static ErrorStats LoadFromFile(FileInfo logFile)
         {
             // Starts from the private constructor, so subsystem, module and component stay
             // "<unknown>" until a row sets them. Each row overwrites them, and every entry added
             // afterwards takes the latest values.
-            var stats = new WarningStats();
+            var stats = new ErrorStats();
             using (var reader = new StreamReader(logFile.FullName))
             {
+                var csv = new SuperSimpleCsvReader(reader);
                 // The first line is always discarded, so files must be written with headers as
                 // SaveToDisk does.
-                string line = reader.ReadLine(); // skip header
-                while ((line = reader.ReadLine()) != null)
+                var items = csv.ReadLine(); // skip header
+                while ((items = csv.ReadLine()) != null)
                 {
-                    var items = line.Split(';');
                     // Lines with fewer than 8 fields are skipped silently. An 8-field row has no
                     // message field, so items[i] would be out of range for it.
-                    if (items.Length < 8)
+                    if (items.Count < 8)
                         continue;
                     int i = 0;
                     var kind = items[i++];
-                    // Rows with 8 fields carry only a component, while 10-field rows carry
-                    // subsystem, module and component. Rows of 9 or more than 10 fields read
+                    // Only 11-field rows carry the stage; older rows read as Unknown.
+                    var stage = items.Count == 11 ? items[i++] : ErrorEntryStage.Unknown;
+                    // Rows with 8 fields carry only a component, while 10- and 11-field rows carry
+                    // subsystem, module and component. Rows of 9 or more than 11 fields read
                     // project from the second field onward, so the later fields shift.
-                    if (items.Length == 8)
+                    if (items.Count == 8)
                         stats.m_component = items[i++];
-                    else if (items.Length == 10)
+                    else if (items.Count == 10 || items.Count == 11)
                     {
                         stats.m_subSystem = items[i++];
                         stats.m_module = items[i++];
@@ -268,11 +299,10 @@ namespace Garvotia.MelraVia.BuildControl
                     var lineNum = Convert.ToInt32(items[i++]);
                     var column = Convert.ToInt32(items[i++]);
                     var code = items[i++];
-                    // A message containing semicolons splits into extra fields, and only the first
-                    // piece is kept. The surrounding quotes written by ExportEntries are stripped
-                    // again in AddEntry.
+                    // The reader drops the surrounding quotes written by ExportEntries and turns
+                    // doubled quotes back into single ones.
                     var message = items[i];
-                    stats.AddEntry(kind, project, file, lineNum, column, code, message);
+                    stats.AddEntry(stage, kind, project, file, lineNum, column, code, message);
                 }
             }
 
@@ -284,7 +314,7 @@ namespace Garvotia.MelraVia.BuildControl
         /// kind 200000, then a per-code offset. Example: Warning CA1822 gives 100000 + 60000 + 1822
         /// = 161822.
         /// </summary>
-        public static int BySeverity(WarningEntry entry)
+        public static int BySeverity(ErrorEntry entry)
         {
             int recordClass = 0;
             switch (entry.Kind)
