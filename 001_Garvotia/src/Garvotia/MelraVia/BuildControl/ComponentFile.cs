@@ -2085,12 +2085,12 @@ namespace Garvotia.MelraVia.BuildControl
         public void RemoveSingleSolution(TfsWorkspace tfs, IBuildControlReporter reporter)
         {
             // Remove temp project file
-            tfs.Delete(InstallProject.FileName, reporter);
+            if (tfs != null) tfs.Delete(InstallProject.FileName, reporter); else File.Delete(InstallProject.FileName);
             InstallProject.RemoveCache(tfs, reporter);
 
             if (PrebuildProject != null)
             {
-                tfs.Delete(PrebuildProject.FileName, reporter);
+                if (tfs != null) tfs.Delete(PrebuildProject.FileName, reporter); else File.Delete(PrebuildProject.FileName);
                 PrebuildProject.RemoveCache(tfs, reporter);
             }
 

@@ -217,8 +217,8 @@ namespace Garvotia.MelraVia.BuildControl
 		/// </summary>
 		public void RemoveSingleSolution(TfsWorkspace tfs, IBuildControlReporter reporter)
 		{
-			tfs.Delete(Path.Combine(this.BasePath, this.LocalPath, this.Name + ".sln"), reporter);
-			tfs.Delete(Path.Combine(this.BasePath, this.LocalPath, this.Name + "_buildable.sln"), reporter);
+			if (tfs != null) tfs.Delete(SolutionFile, reporter); else File.Delete(SolutionFile);
+			if (tfs != null) tfs.Delete(BuildableSolutionFile, reporter); else File.Delete(BuildableSolutionFile);
 
 			foreach (ComponentFile componentFile in this.Components)
 			{

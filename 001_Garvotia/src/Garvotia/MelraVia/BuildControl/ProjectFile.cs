@@ -839,7 +839,7 @@ namespace Garvotia.MelraVia.BuildControl
                         .ToList();
                     // Add VisualStudio paths 
                     if (paths.Count == 0)
-                        paths = Environment.GetEnvironmentVariable("path").Split(new[] {';'}, StringSplitOptions.RemoveEmptyEntries)
+                        paths = Environment.GetEnvironmentVariable("PATH").Split(new[] {Path.PathSeparator}, StringSplitOptions.RemoveEmptyEntries)
                             .ToList();
 
                     // For all paths
@@ -1060,7 +1060,7 @@ namespace Garvotia.MelraVia.BuildControl
 
         public void RemoveCache(TfsWorkspace tfs, IBuildControlReporter reporter)
         {
-            tfs.Delete(GetCacheFileName(), reporter);
+            if (tfs != null) tfs.Delete(GetCacheFileName(), reporter); else File.Delete(GetCacheFileName());
         }
 
         //! Writes the cache file
@@ -1083,7 +1083,7 @@ namespace Garvotia.MelraVia.BuildControl
             if (cacheExisted)
             {
                 // check out solution
-                if (args.WriteSolutionInTFS)
+                if (args.WriteSolutionInTFS && tfs != null)
                 {
                     if (!tfs.CheckOut(cacheFilename,reporter))
                     {
@@ -1107,7 +1107,7 @@ namespace Garvotia.MelraVia.BuildControl
             if (!cacheExisted)
             {
                 // Add to tfs workspace
-                if (args.WriteSolutionInTFS)
+                if (args.WriteSolutionInTFS && tfs != null)
                 {
                     if (!tfs.Add(cacheFilename, reporter))
                     {
@@ -1194,7 +1194,7 @@ namespace Garvotia.MelraVia.BuildControl
                 // A new file is saved empty first so that it exists on disk before being added to
                 // the workspace.
                 m_msproject.Save(FileName);
-                if (args.WriteSolutionInTFS)
+                if (args.WriteSolutionInTFS && tfs != null)
                     if (!tfs.Add(FileName, reporter))
                         return false;
             }
@@ -1264,7 +1264,7 @@ namespace Garvotia.MelraVia.BuildControl
                 // Create new project
                 m_msproject = new Project();
                 m_msproject.Save(FileName);
-                if (args.WriteSolutionInTFS)
+                if (args.WriteSolutionInTFS && tfs != null)
                     if (!tfs.Add(FileName, reporter))
                         return false;
             }

@@ -122,6 +122,9 @@ namespace Garvotia.MelraVia.BuildControl
                 // and ordering depend on them.
                 bool cs = ReadAndAnalyzeDepenencies(tfs, args, reporter, null);
                 if(!cs) return false;
+
+                //now dependencies can be written, and the generated projects exist before they are listed
+                bool success = components.AsParallel().Select(c => c.WriteProjectChanges(tfs, args, reporter)).All(s => s);
             }
 
             var projects = GetSolutionProjects(null, args).ToList(); 
@@ -131,9 +134,6 @@ namespace Garvotia.MelraVia.BuildControl
 
             if(args.GenerateBuildableSolutions)
             {
-                //now dependencies can be written
-                bool success = components.AsParallel().Select(c => c.WriteProjectChanges(tfs, args, reporter)).All(s => s);
-
                 // Resolves dependency GUIDs to project objects; GUIDs with no matching project in
                 // this solution are ignored silently.
                 Dictionary<Guid, SolutionProject> map = new Dictionary<Guid, SolutionProject>();

@@ -185,9 +185,9 @@ namespace Garvotia.MelraVia.BuildControl
 
 		public void RemoveSingleSolution(TfsWorkspace tfs, IBuildControlReporter reporter)
 		{
-			// Removes both the main and the _buildable solution, then recurses into the modules.
-			tfs.Delete(Path.Combine(BasePath, LocalPath, Name + ".sln"), reporter);
-			tfs.Delete(Path.Combine(BasePath, LocalPath, Name + "_buildable.sln"), reporter);
+			// Removes both the main and the .buildable solution, then recurses into the modules.
+			if (tfs != null) tfs.Delete(SolutionFile, reporter); else File.Delete(SolutionFile);
+			if (tfs != null) tfs.Delete(BuildableSolutionFile, reporter); else File.Delete(BuildableSolutionFile);
 			foreach (var m in Modules)
 				m.RemoveSingleSolution(tfs, reporter);
 		}
