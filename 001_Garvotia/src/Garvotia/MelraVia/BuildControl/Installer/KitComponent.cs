@@ -27,6 +27,29 @@ namespace Garvotia.MelraVia.BuildControl.Installer
 
         public KitFeature Feature { get; }
 
+        /// <summary>
+        /// The build target whose feature this component belongs to; None for any other feature.
+        /// </summary>
+        public BuildTarget Target
+        {
+            get
+            {
+                switch (Feature.Id)
+                {
+                    case WixConstants.FeatureMain:
+                        return BuildTarget.Product;
+                    case WixConstants.FeatureSDK:
+                        return BuildTarget.SDK;
+                    case WixConstants.FeatureTest:
+                        return BuildTarget.Test;
+                    case WixConstants.FeatureDebug:
+                        return BuildTarget.PDB;
+                    default:
+                        return BuildTarget.None;
+                }
+            }
+        }
+
         public string Id { get; }
 
         public string DirectoryId { get; }

@@ -250,6 +250,11 @@ namespace Garvotia.MelraVia.BuildControl.Installer
             component.SystemVariables.Add(new KitSystemVariable(name, value, isSystem, isPrefixed, isAppended));
             return component;
         }
+        public KitComponent AddAutoBuildCompliantComponent()
+        {
+            // The marker is a registry value under the company key, named after the kit definition.
+            return AddRegistryKey("HKEY_LOCAL_MACHINE", $@"Software\{WixConstants.CompanyName}\{Path.GetFileNameWithoutExtension(m_config.WsxPath)}", "AutoBuildCompliant", "1", "integer");
+        }
         public void AddServiceRegistration(string filename)
         {
             KitFile file = GetFile(filename);

@@ -68,6 +68,14 @@ namespace Garvotia.MelraVia.BuildControl.Installer
                 get => GetPathToWixCommand( "candle.exe" );
             }
 
+            /// <summary>
+            /// The main WiX tool, the compiler candle, whose presence means WiX is installed.
+            /// </summary>
+            public static string Wix
+            {
+                get => Candle;
+            }
+
             public static string Heat
             {
                 get => GetPathToWixCommand( "heat.exe" );
@@ -84,7 +92,7 @@ namespace Garvotia.MelraVia.BuildControl.Installer
                 // PATH entries are tried first, in order, so a toolset on PATH wins over any
                 // installed under the program folders.
                 string path = Environment.GetEnvironmentVariable( "PATH" ) ?? "";
-                string[] dirs = path.Split( ';' );
+                string[] dirs = path.Split( Path.PathSeparator );
 
                 foreach(string dir in dirs)
                 {

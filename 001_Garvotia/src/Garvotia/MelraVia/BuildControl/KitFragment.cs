@@ -11,13 +11,13 @@ namespace Garvotia.MelraVia.BuildControl
     /// Collects one component's installable parts and setup commands, then writes them as a single
     /// WiX fragment file and reports which component groups it wrote.
     /// </summary>
-    class KitDefinition
+    class KitFragment
     {
         private readonly ComponentFile m_comp;
         private readonly List<KitComponent> m_components = new List<KitComponent>();
         private readonly List<KitSetupCommand> m_commands = new List<KitSetupCommand>();
 
-        public KitDefinition(ComponentFile comp)
+        public KitFragment(ComponentFile comp)
         {
             m_comp = comp;
         }
