@@ -83,8 +83,9 @@ namespace Garvotia.MelraVia.BuildControl.Installer
         }
         private string ConvertDirRefToWixId(string path)
         {
-            // Insert a separator after ] when it is not already followed by one.
-            path = Regex.Replace(path, @"\]([^\\])", @"]\$1");
+            // Insert a separator after ] when it is not already followed by one; the backslashes
+            // then become this system's separator.
+            path = Regex.Replace(path, @"\]([^\\])", @"]\$1").Replace('\\', Path.DirectorySeparatorChar);
 
             // Splitting destination for shortcuts [ProgramMenuFolder]\ABB\Application Logger.lnk
             string[] parts = path.Split(new char[] { Path.DirectorySeparatorChar }, 2);
