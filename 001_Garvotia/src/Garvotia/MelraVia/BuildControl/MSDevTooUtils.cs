@@ -370,8 +370,8 @@ namespace Garvotia.MelraVia.BuildControl
         private static string GetVisualStudioPath(BuildControlArguments args)
         {
             // The instance hosting this process wins; only without one are installed instances
-            // matched by version.
-            return GetCurrentVisualStudioPath() ?? GetVisualStudioPathForToolVersion(args);
+            // matched by version, and without any the developer prompt's VSINSTALLDIR is taken.
+            return GetCurrentVisualStudioPath() ?? GetVisualStudioPathForToolVersion(args) ?? Environment.GetEnvironmentVariable("VSINSTALLDIR");
         }
         
         /// <summary>
