@@ -359,7 +359,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
 			ThreadHelper.ThrowIfNotOnUIThread(nameof(ShowOutputWindow));
 			DTE? dte = GetDTE();
             if (dte == null) return;
-            Window window = dte.Windows.Item(Constants.vsWindowKindOutput);
+            Window window = dte.Windows.Item(EnvDTE.Constants.vsWindowKindOutput);
             window.Activate();
 
             // Only the pane GUID must match the one used in InitializeOutputWindow; the name

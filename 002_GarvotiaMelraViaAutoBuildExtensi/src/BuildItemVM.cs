@@ -18,7 +18,6 @@ using System.Linq.Expressions;
 using EnvDTE80;
 using Task = System.Threading.Tasks.Task;
 using System.Text.RegularExpressions;
-using NameSpaces.Extensions;
 
 namespace Garvotia.MelraVia.AutoBuildExtension {
     abstract class BuildItemVM : ViewModelBase {
@@ -499,7 +498,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension {
         private void OpenInExplorer() {
             try {
                 string folder = Path.GetDirectoryName(BuildAbcFile);
-                Process.Start(folder);
+                System.Diagnostics.Process.Start(folder);
             }
             catch (Exception e) {
                 MessageBox.Show(
