@@ -131,9 +131,9 @@ Without a root file the tree is found from the current folder (a folder below ..
             {
                 var unitName = unitPath.Replace('\\', '/').Trim('/');
                 Func<BuildControlUnit, bool> isUnit = u => u.LocalPath.Replace('\\', '/').Trim('/') == unitName;
-                var subsystem = root.Subsystems.FirstOrDefault(isUnit);
-                var module = root.Subsystems.SelectMany(s => s.Modules).FirstOrDefault(isUnit);
-                var component = root.GetComponents().FirstOrDefault(isUnit);
+                var subsystem = root.Subsystems.FirstOrDefault<SubsystemFile>(isUnit);
+                var module = root.Subsystems.SelectMany(s => s.Modules).FirstOrDefault<ModuleFile>(isUnit);
+                var component = root.GetComponents().FirstOrDefault<ComponentFile>(isUnit);
                 if (subsystem != null)
                     success = subsystem.ProcessUnit(commands, root.ProductPath, args.Target, args, reporter, null);
                 else if (module != null)

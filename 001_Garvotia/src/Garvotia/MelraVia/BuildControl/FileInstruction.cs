@@ -175,7 +175,7 @@ namespace Garvotia.MelraVia.BuildControl
 			// Takes the last path segment ending in SDK, e.g. 'C:\src\FooSDK\comp' gives 'FooSDK',
 			// then 'Foo', with outputs '..\Foo', '..\FooSDK' or '..\FooTest'.
 			string basePath =
-				cf.BasePath.Split('\\').Reverse().FirstOrDefault(x => x.EndsWith("SDK", StringComparison.InvariantCultureIgnoreCase));
+				cf.BasePath.Split('\\', '/').Reverse().FirstOrDefault(x => x.EndsWith("SDK", StringComparison.InvariantCultureIgnoreCase));
 
 			if (basePath == null)
 			{

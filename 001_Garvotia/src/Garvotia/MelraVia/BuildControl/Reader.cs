@@ -14,9 +14,9 @@ namespace Garvotia.MelraVia.BuildControl
        #region Public Methods
 
        /// <summary>
-       /// The file is rebuilt line by line with AppendLine, so every line ends in
-       /// Environment.NewLine. On .NET Framework that is "\r\n", which is why the parser treats
-       /// '\r' as valid only when '\n' follows it. Returns null on success, or the exception
+       /// The file is rebuilt line by line, every line ending in "\r\n" whatever the platform,
+       /// which is why the parser treats '\r' as valid only when '\n' follows it. Returns null on
+       /// success, or the exception
        /// message on failure.
        /// </summary>
        internal string Read(string fileName)
@@ -26,7 +26,7 @@ namespace Garvotia.MelraVia.BuildControl
               StringBuilder sb = new StringBuilder();
               foreach (string line in File.ReadLines(fileName))
               {
-                  sb.AppendLine(line);
+                  sb.Append(line).Append("\r\n");
               }
 
               m_data = sb.ToString();
