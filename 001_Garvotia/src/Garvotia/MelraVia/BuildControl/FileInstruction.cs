@@ -443,10 +443,10 @@ namespace Garvotia.MelraVia.BuildControl
 
 				if (IgnoreTarget)
 				{
-					// Both the '$TARGET\' and '\$TARGET' forms are removed so that no empty
-					// segment remains.
-					fileTarget = fileTarget.Replace(@"$TARGET\", "");
-					fileTarget = fileTarget.Replace(@"\$TARGET", "");
+					// Both the '$TARGET\' and '\$TARGET' forms (with either separator) are removed so
+					// that no empty segment remains.
+					fileTarget = fileTarget.Replace(@"$TARGET\", "").Replace("$TARGET/", "");
+					fileTarget = fileTarget.Replace(@"\$TARGET", "").Replace("/$TARGET", "");
 				}
 			}
 

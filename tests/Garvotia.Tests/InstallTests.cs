@@ -1,0 +1,85 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Garvotia.MelraVia.BuildControl;
+using Xunit;
+
+namespace Garvotia.Tests
+{
+    public class InstallTests
+    {
+        const string CompAHeader = "FileType: Component\r\nOwner: me\r\nState: Active\r\nGUID: {3F2A6C1E-8B4D-4E2A-9C11-5A7D0E6B1A01}\r\nWorkspace: CompA.sln\r\n";
+
+        static string Kit(SampleTree tree, string path) => Path.Combine(tree.Kits, path);
+
+        [Fact]
+        public void FileInstructionsInstallByTheirFlags()
+        {
+            using (var tree = new SampleTree())
+            {
+                tree.Write("Core/Libs/CompA/Build.abc", CompAHeader + "Files:\r\n" +
+                    "CompA/bin/$TARGET/CompA.dll An bin\r\n" +
+                    "CompA/bin/$TARGET/CompA.pdb Ano bin\r\n" +
+                    "CompA/bin/$TARGET/CompA.xml St doc\r\n" +
+                    "notes.txt T> docs/renamed.txt\r\n" +
+                    "inventory.lst A@ extra\r\n");
+                tree.Write("Core/Libs/CompA/CompA/bin/Release/CompA.dll", "dll");
+                tree.Write("Core/Libs/CompA/CompA/bin/Release/CompA.xml", "xml");
+                tree.Write("Core/Libs/CompA/notes.txt", "notes");
+                tree.Write("Core/Libs/CompA/inventory.lst", "Files:\r\nnotes.txt A\r\nCompA/bin/$TARGET/CompA.xml A docs/a.xml\r\n");
+                var root = tree.Read();
+                var compA = root.GetComponents().First();
+
+                Assert.True(compA.ProcessUnit(ProcessCommands.Install, root.ProductPath, "Release", new BuildControlArguments(), tree.Reporter),
+                    string.Join("\n", tree.Reporter.Errors));
+
+                Assert.Equal("dll", File.ReadAllText(Kit(tree, "Foo/bin/CompA.dll")));
+                Assert.False(File.Exists(Kit(tree, "Foo/bin/CompA.pdb")));
+                Assert.Contains(tree.Reporter.Warnings, w => w.StartsWith("Missing optional file") && w.EndsWith("CompA.pdb"));
+                Assert.True(File.Exists(Kit(tree, "FooSDK/doc/CompA/bin/CompA.xml")));
+                Assert.Equal("notes", File.ReadAllText(Kit(tree, "FooTest/docs/renamed.txt")));
+                Assert.True(File.Exists(Kit(tree, "Foo/extra/notes.txt")));
+                Assert.True(File.Exists(Kit(tree, "Foo/extra/docs/a.xml")));
+            }
+        }
+
+        [Fact]
+        public void UnknownOrMissingFlagsAreRefused()
+        {
+            using (var tree = new SampleTree())
+            {
+                tree.Write("Core/Libs/CompA/Build.abc", CompAHeader + "Files:\r\nCompA.dll AQ bin\r\nCompB.dll n bin\r\n");
+                var root = tree.Read();
+
+                Assert.Contains(tree.Reporter.Errors, e => e.Contains("unknown instruction(s) 'Q'"));
+                Assert.Contains(tree.Reporter.Errors, e => e.Contains("no target selected for file 'CompB.dll'"));
+                Assert.All(root.GetComponents().First().FileInstructions, f => Assert.False(f.IsValid));
+            }
+        }
+
+        [Fact]
+        public void MissingFileFailsTheInstall()
+        {
+            using (var tree = new SampleTree())
+            {
+                var root = tree.Read();
+                Assert.False(root.GetComponents().First().ProcessUnit(ProcessCommands.Install, root.ProductPath, "Release", new BuildControlArguments(), tree.Reporter));
+                Assert.Contains(tree.Reporter.Errors, e => e.Contains("CompA.dll"));
+            }
+        }
+
+        [Fact]
+        public void RunProgramStopsAtItsTimeOut()
+        {
+            var quick = CommandLineProgramProcess.RunProgram("/bin/sh", ".", "-c \"echo out; echo err >&2\"", TimeSpan.FromSeconds(30));
+            Assert.Equal(0, quick.ExitCode);
+            Assert.Equal("out", quick.StandardOutput);
+            Assert.Equal("err", quick.StandardError);
+
+            var slow = CommandLineProgramProcess.RunProgram("/bin/sh", ".", "-c \"exec sleep 30\"", TimeSpan.FromSeconds(1));
+            Assert.True(slow.HasTimedOut);
+            Assert.True(slow.ExecutionTime < 20);
+        }
+    }
+}
