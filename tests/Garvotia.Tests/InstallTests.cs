@@ -70,6 +70,34 @@ namespace Garvotia.Tests
         }
 
         [Fact]
+        public void MarkdownIsTurnedIntoFlareContent()
+        {
+            using (var tree = new SampleTree())
+            {
+                tree.Write("Core/Libs/CompA/Build.abc", CompAHeader + "Files:\r\nhelp AO doc\r\n");
+                tree.Write("Core/Libs/CompA/help/page.md", "$NM$: FlarePath=\"page.htm\"\n# Title\nSome text.\n");
+                var flare = Path.GetDirectoryName(tree.Write("documentation/OnlineHelp/keep.txt", ""));
+                var root = tree.Read();
+                var compA = root.GetComponents().First();
+                var args = new BuildControlArguments { UpdateFlareInputFiles = true, FlareContentPath = root.FlareContentPath, IsVerbose = true };
+
+                Assert.True(compA.ProcessUnit(ProcessCommands.Install, root.ProductPath, "Release", args, tree.Reporter), string.Join("\n", tree.Reporter.Errors));
+                var page = File.ReadAllText(Path.Combine(flare, "page.htm-test"));
+                Assert.StartsWith("<html>", page);
+                Assert.Contains("Some text.", page);
+                Assert.Contains("GarvotiaMdChecksumStart", page);
+                Assert.True(File.Exists(Kit(tree, "Foo/doc/en-US/baseline/page.md")));
+
+                Assert.True(compA.ProcessUnit(ProcessCommands.Install, root.ProductPath, "Release", args, tree.Reporter));
+                Assert.Contains(tree.Reporter.Messages, m => m.Contains("Flare content already up-to-date"));
+
+                File.WriteAllText(Path.Combine(flare, "page.htm-test"), page.Replace("Some text.", "Edited."));
+                Assert.True(compA.ProcessUnit(ProcessCommands.Install, root.ProductPath, "Release", args, tree.Reporter));
+                Assert.Contains(tree.Reporter.Warnings, w => w.Contains("checksum doesn't match"));
+            }
+        }
+
+        [Fact]
         public void RunProgramStopsAtItsTimeOut()
         {
             var quick = CommandLineProgramProcess.RunProgram("/bin/sh", ".", "-c \"echo out; echo err >&2\"", TimeSpan.FromSeconds(30));
