@@ -212,8 +212,8 @@ namespace Garvotia.MelraVia.BuildControl
 		}
 
 		/// <summary>
-		/// Deletes both solution files of this module from version control, then each component's
-		/// own.
+		/// Deletes both solution files of this module (through version control when there is a
+		/// workspace), then each component's own.
 		/// </summary>
 		public void RemoveSingleSolution(TfsWorkspace tfs, IBuildControlReporter reporter)
 		{
