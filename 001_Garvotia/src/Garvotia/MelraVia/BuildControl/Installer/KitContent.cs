@@ -83,8 +83,9 @@ namespace Garvotia.MelraVia.BuildControl.Installer
         }
         private string ConvertDirRefToWixId(string path)
         {
-            // Insert a separator after ] when it is not already followed by one.
-            path = Regex.Replace(path, @"\]([^\\])", @"]\$1");
+            // Insert a separator after ] when it is not already followed by one; the backslashes
+            // then become this system's separator.
+            path = Regex.Replace(path, @"\]([^\\])", @"]\$1").Replace('\\', Path.DirectorySeparatorChar);
 
             // Splitting destination for shortcuts [ProgramMenuFolder]\ABB\Application Logger.lnk
             string[] parts = path.Split(new char[] { Path.DirectorySeparatorChar }, 2);
@@ -249,6 +250,11 @@ namespace Garvotia.MelraVia.BuildControl.Installer
 
             component.SystemVariables.Add(new KitSystemVariable(name, value, isSystem, isPrefixed, isAppended));
             return component;
+        }
+        public KitComponent AddAutoBuildCompliantComponent()
+        {
+            // The marker is a registry value under the company key, named after the kit definition.
+            return AddRegistryKey("HKEY_LOCAL_MACHINE", $@"Software\{WixConstants.CompanyName}\{Path.GetFileNameWithoutExtension(m_config.WsxPath)}", "AutoBuildCompliant", "1", "integer");
         }
         public void AddServiceRegistration(string filename)
         {
