@@ -110,10 +110,12 @@ namespace Garvotia.MelraVia.BuildControl.Installer
                     Environment.GetFolderPath( Environment.SpecialFolder.CommonProgramFilesX86 )
                 };
 
-                // Directory.GetDirectories throws if a base folder does not exist, for example an
-                // empty folder path on a 32-bit system.
+                // A base folder that does not exist (an empty path where the system has no such
+                // folder) is skipped.
                 foreach(string basePath in basePaths)
                 {
+                    if(!Directory.Exists( basePath ))
+                        continue;
                     string[] toolsets = Directory.GetDirectories( basePath, "WiX Toolset*" );
                     foreach(string toolset in toolsets)
                     {
