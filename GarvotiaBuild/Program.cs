@@ -18,6 +18,7 @@ Commands: AnalyseDependencies, WriteSingleSolution, Clean, Build, Install, Build
           UpdateVersion, RestoreVersion, RunUnitTests (any ProcessCommands name, any case)
   -unit <path>        process only this subsystem, module or component (path below src)
   -target <config>    build configuration (default Release)
+  -toolsversion <n>   major version of the Visual Studio (MSBuild) tools (default 17)
   -parallel           build components in parallel, critical path first
   -stoponerror        stop at the first failing component
   -v, -vv             verbose, very verbose output
@@ -34,7 +35,7 @@ Without a root file the tree is found from the current folder (a folder below ..
 
         public static int Main(string[] argv)
         {
-            var args = new BuildControlArguments { Target = "Release" };
+            var args = new BuildControlArguments { Target = "Release", ToolsVersion = 17 };
             var commands = ProcessCommands.None;
             string rootFileName = null, unitPath = null, kitFile = null;
             bool buildInfo = false, removeSolution = false;
@@ -46,6 +47,7 @@ Without a root file the tree is found from the current folder (a folder below ..
                 {
                     case "-unit": unitPath = argv[++i]; break;
                     case "-target": args.Target = argv[++i]; break;
+                    case "-toolsversion": args.ToolsVersion = int.Parse(argv[++i]); break;
                     case "-parallel": args.ParallelProcessing = true; break;
                     case "-stoponerror": args.AbortOnError = true; break;
                     case "-v": args.IsVerbose = true; break;

@@ -11,6 +11,7 @@ namespace Garvotia.MelraVia.BuildControl
     public abstract class BuildControlUnit
     {
         string m_name;
+        bool m_isNameSet;
 
         /// <summary>
         /// The source folder of the product (the folder of the root file).
@@ -32,8 +33,8 @@ namespace Garvotia.MelraVia.BuildControl
         /// </summary>
         public string Name
         {
-            get { return m_name ?? Path.GetFileName((LocalPath ?? "").TrimEnd('\\', '/').Replace('\\', Path.DirectorySeparatorChar)); }
-            set { m_name = value; }
+            get { return m_isNameSet ? m_name : Path.GetFileName((LocalPath ?? "").TrimEnd('\\', '/').Replace('\\', Path.DirectorySeparatorChar)); }
+            set { m_name = value; m_isNameSet = true; }
         }
 
         public string ErrorReason { get; set; }

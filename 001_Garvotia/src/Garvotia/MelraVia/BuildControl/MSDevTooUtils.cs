@@ -503,7 +503,7 @@ namespace Garvotia.MelraVia.BuildControl
                     string oldPath = Environment.GetEnvironmentVariable("PATH");
                     // New folders go after the existing entries, so tools already on the path take
                     // precedence.
-                    string newEnvPath = oldPath + ";" + vcToolsPath + ";" + toolsDir + ";" + ideDir + ";" + publicDeps + ";";
+                    string newEnvPath = string.Join(Path.PathSeparator.ToString(), oldPath, vcToolsPath, toolsDir, ideDir, publicDeps) + Path.PathSeparator;
                     // Process scope affects only this process and the processes it starts.
                     Environment.SetEnvironmentVariable("PATH", newEnvPath, EnvironmentVariableTarget.Process);
                 }
