@@ -98,6 +98,53 @@ namespace Garvotia.Tests
         }
 
         [Fact]
+        public void InstallTaskInstallsTheComponentOfItsFolder()
+        {
+            using (var tree = new SampleTree())
+            {
+                tree.Write("Core/Libs/CompA/CompA/bin/Release/CompA.dll", "dll");
+                var task = new InstallComponentTask { Configuration = "Release", BuildEngine = new BuildEngine() };
+                var current = Environment.CurrentDirectory;
+                try
+                {
+                    Environment.CurrentDirectory = Path.Combine(tree.Src, "Core", "Libs", "CompA");
+                    Assert.True(task.Execute());
+                }
+                finally
+                {
+                    Environment.CurrentDirectory = current;
+                }
+                Assert.Equal("dll", File.ReadAllText(Kit(tree, "Foo/bin/CompA.dll")));
+            }
+        }
+
+        [Fact]
+        public void BuildInfoIsWrittenIntoTheProductFolder()
+        {
+            using (var tree = new SampleTree())
+            {
+                var root = tree.Read();
+                Assert.True(root.WriteBuildInfo(new BuildControlArguments { ToolsVersion = 17 }, tree.Reporter));
+                var info = File.ReadAllText(Kit(tree, "Foo/BrineRex-BuildInfo.txt"));
+                Assert.Contains("Product: Foo", info);
+                Assert.Contains("Tools version: 17", info);
+            }
+        }
+
+        class BuildEngine : Microsoft.Build.Framework.IBuildEngine
+        {
+            public bool ContinueOnError => false;
+            public int LineNumberOfTaskNode => 0;
+            public int ColumnNumberOfTaskNode => 0;
+            public string ProjectFileOfTaskNode => "";
+            public bool BuildProjectFile(string projectFileName, string[] targetNames, System.Collections.IDictionary globalProperties, System.Collections.IDictionary targetOutputs) => false;
+            public void LogCustomEvent(Microsoft.Build.Framework.CustomBuildEventArgs e) { }
+            public void LogErrorEvent(Microsoft.Build.Framework.BuildErrorEventArgs e) => Assert.Fail(e.Message);
+            public void LogMessageEvent(Microsoft.Build.Framework.BuildMessageEventArgs e) { }
+            public void LogWarningEvent(Microsoft.Build.Framework.BuildWarningEventArgs e) { }
+        }
+
+        [Fact]
         public void RunProgramStopsAtItsTimeOut()
         {
             var quick = CommandLineProgramProcess.RunProgram("/bin/sh", ".", "-c \"echo out; echo err >&2\"", TimeSpan.FromSeconds(30));

@@ -19,6 +19,13 @@ namespace Garvotia.Tests
 
         public Reporter Reporter { get; } = new Reporter();
 
+        static SampleTree()
+        {
+            // MSBuild is taken from the stand-in Visual Studio folder, as from a developer prompt.
+            if (Environment.GetEnvironmentVariable("VSINSTALLDIR") == null)
+                Environment.SetEnvironmentVariable("VSINSTALLDIR", Path.GetFullPath(Path.Combine(SourceFolder, "..", "..", "stubs", "VisualStudio")));
+        }
+
         public SampleTree()
         {
             Copy(SourceFolder, Kits);
