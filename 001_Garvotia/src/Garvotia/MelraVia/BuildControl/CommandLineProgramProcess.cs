@@ -195,6 +195,9 @@ namespace Garvotia.MelraVia.BuildControl
             }
             catch (Exception)
             {
+                // Without WMI (as on Mono) the children cannot be listed: the process itself is
+                // still killed.
+                try { proc.Kill(); } catch (Exception) { }
             }
         }
 
