@@ -16,8 +16,8 @@ namespace Garvotia.MelraVia.VisualStudioStandIn
     {
         public static int Main(string[] argv)
         {
-            // <prefix>/lib/mono/4.5/ beside <prefix>/lib/mono/4.8-api/
-            var frameworkPath = Path.Combine(Path.GetDirectoryName(RuntimeEnvironment.GetRuntimeDirectory().TrimEnd('/', '\\')), "4.8-api");
+            // <prefix>/lib/mono/4.5/ beside <prefix>/lib/mono/4.8-api/ (the trailing '/' lets MSBuild find its Facades/)
+            var frameworkPath = Path.Combine(Path.GetDirectoryName(RuntimeEnvironment.GetRuntimeDirectory().TrimEnd('/', '\\')), "4.8-api/");
             var arguments = new[] { "msbuild", "-nodeReuse:false", "-p:FrameworkPathOverride=" + frameworkPath }.Concat(argv);
 
             var startInfo = new ProcessStartInfo("dotnet", string.Join(" ", arguments.Select(Quote))) { UseShellExecute = false };
