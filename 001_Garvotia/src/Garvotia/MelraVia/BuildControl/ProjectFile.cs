@@ -624,7 +624,7 @@ namespace Garvotia.MelraVia.BuildControl
                 if (tfs != null)
                 {
                     bool isInVc;
-                    if (tfs.TryCheckIsVersionControlled(filePath, out isInVc))
+                    if (tfs.TryCheckIsVersionControlled(filePath, out isInVc) && isInVc)
                     {
                         return false;
                     }
