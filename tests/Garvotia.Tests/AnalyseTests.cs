@@ -18,6 +18,7 @@ namespace Garvotia.Tests
                 var commands = ProcessCommands.AnalyseDependencies | ProcessCommands.WriteSingleSolution;
                 Assert.True(root.ProcessUnit(commands, root.ProductPath, "Release", args, tree.Reporter, null));
                 Assert.Empty(tree.Reporter.Errors);
+                Assert.Contains(tree.Reporter.Warnings, w => w.StartsWith("Unable to find TFS configuration from base folder"));
 
                 var compA = root.GetComponents().First();
                 var compB = root.GetComponents().Last();
