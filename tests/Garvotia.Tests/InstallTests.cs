@@ -119,6 +119,27 @@ namespace Garvotia.Tests
         }
 
         [Fact]
+        public void StartInAGeneratedProjectFolderInstallsItsComponent()
+        {
+            using (var tree = new SampleTree())
+            {
+                tree.Write("Core/Libs/CompA/CompA/bin/Release/CompA.dll", "dll");
+                var current = Environment.CurrentDirectory;
+                try
+                {
+                    Environment.CurrentDirectory = Path.Combine(tree.Src, "Core", "Libs", "CompA");
+                    Assert.Equal(2, Program.Main(new[] { "Bogus" }));
+                    Assert.Equal(0, Program.Main(new[] { "-restoreversion", "-i", "-target", "Release" }));
+                }
+                finally
+                {
+                    Environment.CurrentDirectory = current;
+                }
+                Assert.Equal("dll", File.ReadAllText(Kit(tree, "Foo/bin/CompA.dll")));
+            }
+        }
+
+        [Fact]
         public void BuildInfoIsWrittenIntoTheProductFolder()
         {
             using (var tree = new SampleTree())
