@@ -69,8 +69,12 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
         {
             if (Pend(path, ChangeType.Delete, true) == 0)
                 return 0;
-            File.SetAttributes(path, FileAttributes.Normal);
-            File.Delete(path);
+            // The local file is already gone when an undone delete is pended again.
+            if (File.Exists(path))
+            {
+                File.SetAttributes(path, FileAttributes.Normal);
+                File.Delete(path);
+            }
             return 1;
         }
 

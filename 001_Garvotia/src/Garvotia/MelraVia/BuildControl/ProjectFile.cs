@@ -606,7 +606,7 @@ namespace Garvotia.MelraVia.BuildControl
         private bool ShouldAddDependency(string filePath, TfsWorkspace tfs)
         {
             // if it's in the product path, add it as a dependency
-            if (filePath.StartsWith(ProductPath, StringComparison.OrdinalIgnoreCase))
+            if (filePath.StartsWith(ProductPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }
