@@ -1798,8 +1798,9 @@ namespace Garvotia.MelraVia.BuildControl
                 proc.BeginErrorReadLine();
                 proc.WaitForExit();
             }
-            catch
+            catch (Exception e)
             {
+                reporter.ReportError("[{0}] Failed to run {1}: {2}", LocalPath, processPath, e.Message);
                 return false;
             }
 
