@@ -2,12 +2,14 @@
 // run in this process. Under Mono, WiX takes any argument that starts with '/' for a switch, so each absolute path
 // (those in an @response file too) is handed on written with backslashes, which MONO_IOMAP=all maps back (run it with
 // MONO_IOMAP=all). light is given -xo, WiX's own linked-output format, since writing an .msi needs Windows Installer
-// (msi.dll); the output goes to the -out path asked for.
+// (msi.dll); the output goes to the -out path asked for. As -xo skips binding, the stand-in first looks for every
+// file the objects name (relative to the -b paths), as light's binder does, and fails with LGHT0103 for a missing one.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Xml.Linq;
 
 static class Program
 {
@@ -26,7 +28,20 @@ static class Program
                 handedOn.Add(arg);
         }
         if (tool == "light.exe")
+        {
+            var bindPaths = handedOn.Where((a, i) => i > 0 && handedOn[i - 1] == "-b").ToList();
+            // The source of a WixFile row is its seventh field.
+            var missing = handedOn.Where(a => a.EndsWith(".wixobj", StringComparison.OrdinalIgnoreCase))
+                .SelectMany(o => XDocument.Load(o).Descendants().Where(t => t.Name.LocalName == "table" && (string)t.Attribute("name") == "WixFile"))
+                .SelectMany(t => t.Elements()).Select(r => (string)r.Elements().ElementAt(6))
+                .FirstOrDefault(f => !File.Exists(f) && !bindPaths.Any(b => File.Exists(Path.Combine(b, f))));
+            if (missing != null)
+            {
+                Console.Error.WriteLine("light.exe : error LGHT0103 : The system cannot find the file '{0}'.", missing);
+                return 103;
+            }
             handedOn.Insert(0, "-xo");
+        }
 
         var setup = new AppDomainSetup { ApplicationBase = tools, ConfigurationFile = Path.Combine(tools, tool + ".config") };
         return AppDomain.CreateDomain(tool, null, setup).ExecuteAssembly(Path.Combine(tools, tool),

@@ -55,6 +55,10 @@ namespace Garvotia.Tests
                 var fragment = Fragment(tree, "CompA");
                 Assert.Equal("CompA Tool", fragment.Descendants(Wix + "Shortcut").Single().Attribute("Name").Value);
                 Assert.Contains(fragment.Descendants(Wix + "RegistryValue"), r => r.Attribute("Key").Value == @"Software\DRAVEVIO\Foo" && r.Attribute("Name").Value == "Installed");
+
+                File.Delete(Path.Combine(tree.Kits, "Foo", "bin", "CompB.dll"));
+                Assert.False(root.BuildInstallationKit(new BuildControlArguments(), tree.Reporter, Wsx(tree)));
+                Assert.Contains(tree.Reporter.Errors, e => e.Contains("LGHT0103") && e.Contains("Foo/bin/CompB.dll"));
             }
         }
 
