@@ -2086,12 +2086,12 @@ namespace Garvotia.MelraVia.BuildControl
         public void RemoveSingleSolution(TfsWorkspace tfs, IBuildControlReporter reporter)
         {
             // Remove temp project file
-            if (tfs != null) tfs.Delete(InstallProject.FileName, reporter); else File.Delete(InstallProject.FileName);
+            TfsWorkspace.Delete(tfs, InstallProject.FileName, reporter);
             InstallProject.RemoveCache(tfs, reporter);
 
             if (PrebuildProject != null)
             {
-                if (tfs != null) tfs.Delete(PrebuildProject.FileName, reporter); else File.Delete(PrebuildProject.FileName);
+                TfsWorkspace.Delete(tfs, PrebuildProject.FileName, reporter);
                 PrebuildProject.RemoveCache(tfs, reporter);
             }
 

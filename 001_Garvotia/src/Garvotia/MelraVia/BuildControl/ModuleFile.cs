@@ -217,8 +217,8 @@ namespace Garvotia.MelraVia.BuildControl
 		/// </summary>
 		public void RemoveSingleSolution(TfsWorkspace tfs, IBuildControlReporter reporter)
 		{
-			if (tfs != null) tfs.Delete(SolutionFile, reporter); else File.Delete(SolutionFile);
-			if (tfs != null) tfs.Delete(BuildableSolutionFile, reporter); else File.Delete(BuildableSolutionFile);
+			TfsWorkspace.Delete(tfs, SolutionFile, reporter);
+			TfsWorkspace.Delete(tfs, BuildableSolutionFile, reporter);
 
 			foreach (ComponentFile componentFile in this.Components)
 			{

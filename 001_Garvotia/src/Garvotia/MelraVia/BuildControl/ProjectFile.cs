@@ -1060,7 +1060,7 @@ namespace Garvotia.MelraVia.BuildControl
 
         public void RemoveCache(TfsWorkspace tfs, IBuildControlReporter reporter)
         {
-            if (tfs != null) tfs.Delete(GetCacheFileName(), reporter); else File.Delete(GetCacheFileName());
+            TfsWorkspace.Delete(tfs, GetCacheFileName(), reporter);
         }
 
         //! Writes the cache file

@@ -385,8 +385,8 @@ namespace Garvotia.MelraVia.BuildControl
             foreach (var ssf in Subsystems)
             {
                 ssf.RemoveSingleSolution(tfs, reporter);
-                if (tfs != null) tfs.Delete(SolutionFile, reporter); else File.Delete(SolutionFile);
-                if (tfs != null) tfs.Delete(BuildableSolutionFile, reporter); else File.Delete(BuildableSolutionFile);
+                TfsWorkspace.Delete(tfs, SolutionFile, reporter);
+                TfsWorkspace.Delete(tfs, BuildableSolutionFile, reporter);
             }
             return true;
         }

@@ -186,8 +186,8 @@ namespace Garvotia.MelraVia.BuildControl
 		public void RemoveSingleSolution(TfsWorkspace tfs, IBuildControlReporter reporter)
 		{
 			// Removes both the main and the .buildable solution, then recurses into the modules.
-			if (tfs != null) tfs.Delete(SolutionFile, reporter); else File.Delete(SolutionFile);
-			if (tfs != null) tfs.Delete(BuildableSolutionFile, reporter); else File.Delete(BuildableSolutionFile);
+			TfsWorkspace.Delete(tfs, SolutionFile, reporter);
+			TfsWorkspace.Delete(tfs, BuildableSolutionFile, reporter);
 			foreach (var m in Modules)
 				m.RemoveSingleSolution(tfs, reporter);
 		}

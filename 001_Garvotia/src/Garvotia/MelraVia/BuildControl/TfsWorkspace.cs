@@ -94,6 +94,17 @@ namespace Garvotia.MelraVia.BuildControl
             }
         }
 
+        /// <summary>
+        /// Deletes the file through the workspace, or directly when there is no workspace.
+        /// </summary>
+        public static void Delete(TfsWorkspace tfs, string fileName, IBuildControlReporter reporter)
+        {
+            if (tfs != null)
+                tfs.Delete(fileName, reporter);
+            else
+                File.Delete(fileName);
+        }
+
         public bool Delete(string fileName, IBuildControlReporter reporter)
         {
             // Undo pending changes first so the delete can be pended.
