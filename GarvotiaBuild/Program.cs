@@ -23,6 +23,7 @@ Commands: AnalyseDependencies, WriteSingleSolution, Clean, Build, Install, Build
   -stoponerror        stop at the first failing component
   -v, -vv             verbose, very verbose output
   -forcerebuild       rebuild kits and outputs even when up to date
+  -flare              update the online help's flare files (O file instructions)
   -warnings           collect the build warning statistics (AutoBuildWarningLog.csv)
   -buildable          write buildable solutions (with the generated install/prebuild projects)
   -tfs                add the generated files to the TFS workspace
@@ -43,40 +44,50 @@ Without a root file the tree is found from the current folder (a folder below ..
             for (int i = 0; i < argv.Length; i++)
             {
                 var arg = argv[i];
-                switch (arg.ToLowerInvariant())
+                try
                 {
-                    case "-unit": unitPath = argv[++i]; break;
-                    case "-target": args.Target = argv[++i]; break;
-                    case "-toolsversion": args.ToolsVersion = int.Parse(argv[++i]); break;
-                    case "-parallel": args.ParallelProcessing = true; break;
-                    case "-stoponerror": args.AbortOnError = true; break;
-                    case "-v": args.IsVerbose = true; break;
-                    case "-vv": args.IsVerbose = args.IsVeryVerbose = true; break;
-                    case "-forcerebuild": args.ForceRebuild = true; break;
-                    case "-warnings": args.CollectWarningStats = true; break;
-                    case "-buildable": args.GenerateBuildableSolutions = true; break;
-                    case "-tfs": args.WriteSolutionInTFS = true; break;
-                    case "-allowoutoforder": args.AllowOutOfOrderBuildDependencies = true; break;
-                    case "-buildinfo": buildInfo = true; break;
-                    case "-removesolution": removeSolution = true; break;
-                    case "-kit": kitFile = argv[++i]; break;
-                    case "-updateversion": commands |= ProcessCommands.UpdateVersion; break;
-                    case "-restoreversion": commands |= ProcessCommands.RestoreVersion; break;
-                    case "-i": commands |= ProcessCommands.Install; break;
-                    case "-?": case "-h": case "-help": Console.WriteLine(Usage); return 0;
-                    default:
-                        ProcessCommands command;
-                        if (!arg.StartsWith("-") && Enum.TryParse(arg, true, out command))
-                            commands |= command;
-                        else if (!arg.StartsWith("-") && rootFileName == null && File.Exists(arg))
-                            rootFileName = Path.GetFullPath(arg);
-                        else
-                        {
-                            Console.Error.WriteLine("Unknown command or option '{0}'.", arg);
-                            Console.Error.WriteLine(Usage);
-                            return 2;
-                        }
-                        break;
+                    switch (arg.ToLowerInvariant())
+                    {
+                        case "-unit": unitPath = argv[++i]; break;
+                        case "-target": args.Target = argv[++i]; break;
+                        case "-toolsversion": args.ToolsVersion = int.Parse(argv[++i]); break;
+                        case "-parallel": args.ParallelProcessing = true; break;
+                        case "-stoponerror": args.AbortOnError = true; break;
+                        case "-v": args.IsVerbose = true; break;
+                        case "-vv": args.IsVerbose = args.IsVeryVerbose = true; break;
+                        case "-forcerebuild": args.ForceRebuild = true; break;
+                        case "-flare": args.UpdateFlareInputFiles = true; break;
+                        case "-warnings": args.CollectWarningStats = true; break;
+                        case "-buildable": args.GenerateBuildableSolutions = true; break;
+                        case "-tfs": args.WriteSolutionInTFS = true; break;
+                        case "-allowoutoforder": args.AllowOutOfOrderBuildDependencies = true; break;
+                        case "-buildinfo": buildInfo = true; break;
+                        case "-removesolution": removeSolution = true; break;
+                        case "-kit": kitFile = argv[++i]; break;
+                        case "-updateversion": commands |= ProcessCommands.UpdateVersion; break;
+                        case "-restoreversion": commands |= ProcessCommands.RestoreVersion; break;
+                        case "-i": commands |= ProcessCommands.Install; break;
+                        case "-?": case "-h": case "-help": Console.WriteLine(Usage); return 0;
+                        default:
+                            ProcessCommands command;
+                            if (!arg.StartsWith("-") && Enum.TryParse(arg, true, out command))
+                                commands |= command;
+                            else if (!arg.StartsWith("-") && rootFileName == null && File.Exists(arg))
+                                rootFileName = Path.GetFullPath(arg);
+                            else
+                            {
+                                Console.Error.WriteLine("Unknown command or option '{0}'.", arg);
+                                Console.Error.WriteLine(Usage);
+                                return 2;
+                            }
+                            break;
+                    }
+                }
+                catch (Exception e) when (e is IndexOutOfRangeException || e is FormatException || e is OverflowException)
+                {
+                    Console.Error.WriteLine("Missing or wrong value for option '{0}'.", arg);
+                    Console.Error.WriteLine(Usage);
+                    return 2;
                 }
             }
 
