@@ -103,17 +103,13 @@ namespace Garvotia.Tests
             using (var tree = new SampleTree())
             {
                 tree.Write("Core/Libs/CompA/CompA/bin/Release/CompA.dll", "dll");
-                var task = new InstallComponentTask { Configuration = "Release", BuildEngine = new BuildEngine() };
-                var current = Environment.CurrentDirectory;
-                try
-                {
-                    Environment.CurrentDirectory = Path.Combine(tree.Src, "Core", "Libs", "CompA");
-                    Assert.True(task.Execute());
-                }
-                finally
-                {
-                    Environment.CurrentDirectory = current;
-                }
+                var project = tree.Write("Core/Libs/CompA/install.proj", "<Project><UsingTask TaskName=\"" + typeof(InstallComponentTask).FullName +
+                    "\" AssemblyFile=\"" + typeof(InstallComponentTask).Assembly.Location + "\" />" +
+                    "<Target Name=\"Build\"><InstallComponentTask Configuration=\"Release\" /></Target></Project>");
+                // Run by MSBuild's own process, as a project file calls the task.
+                var msbuild = Path.Combine(Environment.GetEnvironmentVariable("VSINSTALLDIR"), "MSBuild", "Current", "bin", "MSBuild.exe");
+                var run = CommandLineProgramProcess.RunProgram(msbuild, Path.GetDirectoryName(project), "install.proj", TimeSpan.FromMinutes(2));
+                Assert.True(run.ExitCode == 0, run.StandardOutput + run.StandardError);
                 Assert.Equal("dll", File.ReadAllText(Kit(tree, "Foo/bin/CompA.dll")));
             }
         }
@@ -150,19 +146,6 @@ namespace Garvotia.Tests
                 Assert.Contains("Product: Foo", info);
                 Assert.Contains("Tools version: 17", info);
             }
-        }
-
-        class BuildEngine : Microsoft.Build.Framework.IBuildEngine
-        {
-            public bool ContinueOnError => false;
-            public int LineNumberOfTaskNode => 0;
-            public int ColumnNumberOfTaskNode => 0;
-            public string ProjectFileOfTaskNode => "";
-            public bool BuildProjectFile(string projectFileName, string[] targetNames, System.Collections.IDictionary globalProperties, System.Collections.IDictionary targetOutputs) => false;
-            public void LogCustomEvent(Microsoft.Build.Framework.CustomBuildEventArgs e) { }
-            public void LogErrorEvent(Microsoft.Build.Framework.BuildErrorEventArgs e) => Assert.Fail(e.Message);
-            public void LogMessageEvent(Microsoft.Build.Framework.BuildMessageEventArgs e) { }
-            public void LogWarningEvent(Microsoft.Build.Framework.BuildWarningEventArgs e) { }
         }
 
         [Fact]

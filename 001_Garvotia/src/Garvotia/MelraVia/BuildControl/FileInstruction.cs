@@ -194,28 +194,28 @@ namespace Garvotia.MelraVia.BuildControl
 			if (GetChar('A', ref s))
 			{
 				BuildTarget = BuildTarget.Product;
-				componentOutputDir = @"..\" + basePath;
+				componentOutputDir = Path.Combine("..", basePath);
 			}
 			else if (GetChar('a', ref s) || GetChar('P', ref s))
 			{
 				reporter.ReportWarning("[{0}] Flag 'a' or 'P' are deprecated and should not be used. Use 'A' to specify the product target.", cf.LocalPath);
 				BuildTarget = BuildTarget.Product;
-				componentOutputDir = @"..\" + basePath;
+				componentOutputDir = Path.Combine("..", basePath);
 			}
 			else if (GetChar('S', ref s))
 			{
 				BuildTarget = BuildTarget.SDK;
-				componentOutputDir = @"..\" + basePath + "SDK";
+				componentOutputDir = Path.Combine("..", basePath + "SDK");
 			}
 			else if (GetChar('T', ref s))
 			{
 				BuildTarget = BuildTarget.Test;
-				componentOutputDir = @"..\" + basePath + "Test";
+				componentOutputDir = Path.Combine("..", basePath + "Test");
 			}
 			else if (GetChar('I', ref s))
 			{
 				BuildTarget = BuildTarget.SDK;
-				componentOutputDir = @"..\" + basePath + "SDK";
+				componentOutputDir = Path.Combine("..", basePath + "SDK");
 				IsIdl = true;
 			}
 			else

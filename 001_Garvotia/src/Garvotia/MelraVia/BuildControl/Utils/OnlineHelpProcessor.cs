@@ -42,7 +42,7 @@ namespace Garvotia.MelraVia.BuildControl.Utils
                 var path = file.Substring(source.Length).TrimStart('/', '\\');
 
                 // Make the relative path
-                var target = Path.Combine(fileInstruction.Target, "en-US\\baseline", path);
+                var target = Path.Combine(fileInstruction.Target, "en-US", "baseline", path);
 
                 // Add the copy instruction
                 fileInstruction.AddCopyInstruction(dest, target);
