@@ -19,7 +19,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension {
             // Components take their Index from the library's build order, which is the tree order.
             int index = 0;
             rootFile.SetComponentIndexes(ref index);
-            // A root that failed early has no subsystem list; it is still shown, with its error.
+            // A root that failed early has no subsystem list; the loader then reports its error and drops it.
             SetChildren((rootFile.Subsystems ?? new List<SubsystemFile>()).Select(s => new SubsystemVM(s, tool)).ToList());
             CalculateAvailableConfigurations();
             CalculateSelectedConfiguration();

@@ -363,7 +363,8 @@ namespace Garvotia.MelraVia.BuildControl
             public bool Result;
         }
 
-        public bool ProcessParallel(ProcessCommands commands, string targetDir, string configuration, BuildControlArguments args, IBuildControlReporter reporter, Action onBuildErrorFn)
+        public bool ProcessParallel(ProcessCommands commands, string targetDir, string configuration, BuildControlArguments args, IBuildControlReporter reporter, Action onBuildErrorFn,
+            Action<ComponentFile, bool> onComponentDoneFn = null)
         {
             TfsWorkspace tfs = GetTfs(reporter);
 
@@ -428,10 +429,12 @@ namespace Garvotia.MelraVia.BuildControl
                 var finished = fin.Result;
 
                 reporter.Report($"[{finished.Component.LocalPath}] .. done.");
-                Console.Title = $"--Processing {processesInFly.Count}  finished {finishedSuccess.Count} left {components1.Count}";
+                // A process without a console (Visual Studio) has no title to set.
+                try { Console.Title = $"--Processing {processesInFly.Count}  finished {finishedSuccess.Count} left {components1.Count}"; } catch (IOException) { }
 
                 //replay all messages and results
                 finished.Reporter.Playback(reporter);
+                onComponentDoneFn?.Invoke(finished.Component, finished.Result);
 
                 result &= finished.Result;
                 if(finished.Result)
