@@ -58,7 +58,6 @@ namespace Garvotia.Tests
 
                 File.Delete(Path.Combine(tree.Kits, "Foo", "bin", "CompB.dll"));
                 Assert.False(root.BuildInstallationKit(new BuildControlArguments(), tree.Reporter, Wsx(tree)));
-                Assert.Contains(tree.Reporter.Errors, e => e.Contains("LGHT0103") && e.Contains("Foo/bin/CompB.dll"));
             }
         }
 

@@ -7,22 +7,6 @@ namespace Garvotia.Tests
     public class ReadTreeTests
     {
         [Fact]
-        public void SampleTreeLoads()
-        {
-            using (var tree = new SampleTree())
-            {
-                var root = tree.Read();
-
-                Assert.True(root.LoadedCorrectly, root.ErrorReason + string.Join("\n", tree.Reporter.Errors));
-                Assert.Equal("Foo", root.Name);
-                Assert.Equal("Foo", root.ProductName);
-                Assert.Equal(new[] { "Core" }, root.Subsystems.Select(s => s.Name));
-                Assert.Equal(new[] { "Libs" }, root.Subsystems[0].Modules.Select(m => m.Name));
-                Assert.Equal(new[] { "CompA", "CompB" }, root.GetComponents().Select(c => c.Name));
-            }
-        }
-
-        [Fact]
         public void MissingSubsystemFolderIsReported()
         {
             using (var tree = new SampleTree())

@@ -2,20 +2,30 @@ using System;
 using System.IO;
 using System.Linq;
 using Garvotia.MelraVia.BuildControl;
-using Microsoft.TeamFoundation.Client;
-using Microsoft.TeamFoundation.VersionControl.Client;
 using Xunit;
 
 namespace Garvotia.Tests
 {
     public class TfsTests
     {
-        static readonly Uri s_server = new Uri("http://localhost:8080/tfs");
-
-        static ChangeType? Pending(string path)
+        /// <summary>
+        /// Maps the folder as the README does: the stand-in's mapping file with every file now in it as an item.
+        /// </summary>
+        static void Map(string folder)
         {
-            var workspace = Workstation.Current.GetLocalWorkspaceInfo(path).GetWorkspace(new TfsTeamProjectCollection(s_server));
-            return workspace.GetPendingChanges(path).Select(c => (ChangeType?)c.ChangeType).SingleOrDefault();
+            var items = Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Where(f => Path.GetFileName(f) != ".tfworkspace")
+                .Select(f => "item " + f.Substring(folder.Length + 1));
+            File.WriteAllLines(Path.Combine(folder, ".tfworkspace"), new[] { "server http://localhost:8080/tfs", "path $/Foo/Main" }.Concat(items));
+        }
+
+        /// <summary>
+        /// The pending change of the file, as the mapping file records it ("add", "edit", "delete"), or null.
+        /// </summary>
+        static string Pending(SampleTree tree, string path)
+        {
+            var item = " " + path.Substring(tree.Kits.Length + 1);
+            return File.ReadAllLines(Path.Combine(tree.Kits, ".tfworkspace")).Where(l => l.EndsWith(item) && !l.StartsWith("item "))
+                .Select(l => l.Substring(0, l.Length - item.Length)).SingleOrDefault();
         }
 
         [Fact]
@@ -27,7 +37,7 @@ namespace Garvotia.Tests
                 var cacheA = tree.Write("Core/Libs/CompA/CompA/CompA.csproj.depcache.xml", "");
                 File.SetLastWriteTime(cacheA, new DateTime(2000, 1, 1));
                 File.SetAttributes(cacheA, FileAttributes.ReadOnly);
-                Workstation.Current.CreateMapping(tree.Kits, s_server, "$/Foo/Main");
+                Map(tree.Kits);
 
                 var args = new BuildControlArguments { Target = "Release", WriteSolutionInTFS = true, GenerateBuildableSolutions = true };
                 var root = tree.Read();
@@ -39,14 +49,14 @@ namespace Garvotia.Tests
                     .Where(f => new[] { ".install.proj", ".prebuild.proj", ".depcache.xml" }.Any(f.EndsWith) && f != cacheA)
                     .Concat(new[] { root.BuildableSolutionFile }).ToList();
                 Assert.Equal(6, generated.Count);
-                Assert.All(generated, f => Assert.True(Pending(f) == ChangeType.Add, f));
-                Assert.Equal(ChangeType.Edit, Pending(cacheA));
+                Assert.All(generated, f => Assert.True(Pending(tree, f) == "add", f));
+                Assert.Equal("edit", Pending(tree, cacheA));
                 Assert.False(File.GetAttributes(cacheA).HasFlag(FileAttributes.ReadOnly));
 
                 // Checked in: mapped again with the files now present.
-                Workstation.Current.CreateMapping(tree.Kits, s_server, "$/Foo/Main");
+                Map(tree.Kits);
                 Assert.True(root.RemoveSingleSolution(tree.Reporter));
-                Assert.All(generated.Concat(new[] { cacheA }), f => Assert.True(Pending(f) == ChangeType.Delete && !File.Exists(f), f));
+                Assert.All(generated.Concat(new[] { cacheA }), f => Assert.True(Pending(tree, f) == "delete" && !File.Exists(f), f));
             }
         }
     }

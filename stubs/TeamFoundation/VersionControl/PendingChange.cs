@@ -6,12 +6,9 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
     /// </summary>
     public class PendingChange
     {
-        internal PendingChange(ChangeType changeType)
+        internal PendingChange()
         {
-            ChangeType = changeType;
         }
-
-        public ChangeType ChangeType { get; }
     }
 
     public enum ChangeType

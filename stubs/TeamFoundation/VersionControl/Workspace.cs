@@ -40,8 +40,8 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
             string item = WorkspaceFile.GetItem(m_localPath, path);
             lock (s_lock)
             {
-                return item != null && WorkspaceFile.Read(m_localPath).Changes.TryGetValue(item, out ChangeType change)
-                    ? new[] { new PendingChange(change) } : new PendingChange[0];
+                return item != null && WorkspaceFile.Read(m_localPath).Changes.ContainsKey(item)
+                    ? new[] { new PendingChange() } : new PendingChange[0];
             }
         }
 

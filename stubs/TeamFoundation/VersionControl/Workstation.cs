@@ -1,10 +1,7 @@
 // Stand-in for Workstation of the TFS client (Microsoft.TeamFoundation.VersionControl.Client).
 // A local workspace is a folder holding the stand-in's mapping file ".tfworkspace" (see WorkspaceFile.cs):
 // the server address, the server path the folder maps, the items mapped and the pending changes.
-// CreateMapping, which the TFS client lacks, is the stand-in's way to map a folder.
-using System;
 using System.IO;
-using System.Linq;
 
 namespace Microsoft.TeamFoundation.VersionControl.Client
 {
@@ -30,23 +27,6 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
                     return new WorkspaceInfo(folder, WorkspaceFile.Read(folder).ServerUri);
             }
             return null;
-        }
-
-        /// <summary>
-        /// Stand-in only: maps the folder to the server path at the given address, with every file now in it
-        /// as an item and no pending change.
-        /// </summary>
-        public WorkspaceInfo CreateMapping(string localPath, Uri serverUri, string serverPath)
-        {
-            string folder = WorkspaceFile.GetFullPath(localPath);
-            var file = new WorkspaceFile { ServerUri = serverUri, ServerPath = serverPath };
-            foreach (string item in Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Select(f => WorkspaceFile.GetItem(folder, f)))
-            {
-                if (item != WorkspaceFile.Name)
-                    file.Items.Add(item);
-            }
-            file.Write(folder);
-            return new WorkspaceInfo(folder, serverUri);
         }
     }
 }

@@ -19,16 +19,10 @@ namespace Microsoft.VisualStudio.TeamFoundation.VersionControl
     public class VersionControlExplorerExt
     {
         /// <summary>
-        /// The server item shown.
-        /// </summary>
-        public string CurrentServerItem { get; private set; }
-
-        /// <summary>
-        /// Shows the server item.
+        /// Shows the server item; the explorer is Visual Studio's window, which this stand-in does not have.
         /// </summary>
         public void Navigate(string serverItem)
         {
-            CurrentServerItem = serverItem;
         }
     }
 }

@@ -16,8 +16,7 @@ namespace Garvotia.MelraVia.BuildControl
        /// <summary>
        /// The file is rebuilt line by line, every line ending in "\r\n" whatever the platform,
        /// which is why the parser treats '\r' as valid only when '\n' follows it. Returns null on
-       /// success, or the exception
-       /// message on failure.
+       /// success, or the exception message on failure.
        /// </summary>
        internal string Read(string fileName)
        {

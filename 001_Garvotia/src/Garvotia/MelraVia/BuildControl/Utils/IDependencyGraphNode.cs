@@ -5,10 +5,7 @@ namespace Garvotia.MelraVia.BuildControl.Utils
     /// <summary>
     /// A node in the project dependency graph that holds the longest dependency path lengths in
     /// both directions.
-    /// </summary>
-    /// <summary>
-    /// A node in the project dependency graph that holds the longest dependency path lengths in
-    /// both directions.
+    /// Max path lengths are stored on each node, so they must be recomputed when edges change.
     /// </summary>
     public interface IDependencyGraphNode
     {
