@@ -75,19 +75,13 @@ Without a root file the tree is found from the current folder (a folder below ..
                             else if (!arg.StartsWith("-") && rootFileName == null && File.Exists(arg))
                                 rootFileName = Path.GetFullPath(arg);
                             else
-                            {
-                                Console.Error.WriteLine("Unknown command or option '{0}'.", arg);
-                                Console.Error.WriteLine(Usage);
-                                return 2;
-                            }
+                                return WrongCommandLine("Unknown command or option '{0}'.", arg);
                             break;
                     }
                 }
                 catch (Exception e) when (e is IndexOutOfRangeException || e is FormatException || e is OverflowException)
                 {
-                    Console.Error.WriteLine("Missing or wrong value for option '{0}'.", arg);
-                    Console.Error.WriteLine(Usage);
-                    return 2;
+                    return WrongCommandLine("Missing or wrong value for option '{0}'.", arg);
                 }
             }
 
@@ -118,6 +112,16 @@ Without a root file the tree is found from the current folder (a folder below ..
                     return 1;
                 }
             }
+        }
+
+        /// <summary>
+        /// Tells what is wrong with the command line, with the usage; returns the exit code for it.
+        /// </summary>
+        static int WrongCommandLine(string format, string arg)
+        {
+            Console.Error.WriteLine(format, arg);
+            Console.Error.WriteLine(Usage);
+            return 2;
         }
 
         static bool Run(string rootFileName, string unitPath, ProcessCommands commands, string kitFile, bool buildInfo, bool removeSolution,
