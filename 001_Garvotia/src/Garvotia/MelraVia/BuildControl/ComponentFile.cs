@@ -221,14 +221,14 @@ namespace Garvotia.MelraVia.BuildControl
 
             Id = guid;
 
-            Workspace = reader.ReadEntry("Workspace", out err, false).Trim();
+            Workspace = reader.ReadEntry("Workspace", out err, false)?.Trim();
             if (Workspace == null)
             {
                 ErrorReason = "Field 'Workspace' was invalid because " + err;
                 return false;
             }
 
-            Command = reader.ReadEntry("Command", out err, false).Trim();
+            Command = reader.ReadEntry("Command", out err, false)?.Trim();
             if (Command == null)
             {
                 ErrorReason = "Field 'Command' was invalid because " + err;
@@ -1220,7 +1220,7 @@ namespace Garvotia.MelraVia.BuildControl
             manifestContents.AppendLine(@"    name=""" + Path.GetFileName(exeFilename) + @"""");
             manifestContents.AppendLine(@"    type=""win32""");
             manifestContents.AppendLine(@"  />");
-            manifestContents.AppendLine(@"  <description>" + description + @"</description>");
+            manifestContents.AppendLine(@"  <description>" + System.Security.SecurityElement.Escape(description) + @"</description>");
             manifestContents.AppendLine(@"  <trustInfo xmlns=""urn:schemas-microsoft-com:asm.v3"">");
             manifestContents.AppendLine(@"    <security>");
             manifestContents.AppendLine(@"      <requestedPrivileges>");

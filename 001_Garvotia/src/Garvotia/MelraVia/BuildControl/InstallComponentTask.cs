@@ -19,6 +19,11 @@ namespace Garvotia.MelraVia.BuildControl
         {
             string startDir = Environment.CurrentDirectory;
             string srcpath = BaseSrcPath(startDir);
+            if (srcpath == null)
+            {
+                Log.LogError("Error: Cannot locate the src folder of a product SDK folder");
+                return false;
+            }
             string targetdir = null;
             ComponentFile cf = new ComponentFile();
             BuildControlArguments args = new BuildControlArguments();

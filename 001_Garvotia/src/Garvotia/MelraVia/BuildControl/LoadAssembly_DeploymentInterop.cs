@@ -20,12 +20,26 @@ namespace Garvotia.MelraVia.BuildControl
             currentDomain.AssemblyResolve += new ResolveEventHandler(AssemblyResolve);
         }
 
+        [ThreadStatic]
+        private static bool s_resolving;
+
         public static Assembly AssemblyResolve(object sender, ResolveEventArgs args)
         {
             // Resolves dependencies by display name with a normal load, which can execute-load
-            // them into the current domain.
-            Assembly objAssembly = Assembly.Load(args.Name);
-            return objAssembly;
+            // them into the current domain. A load that fails raises the event again: that
+            // nested call finds nothing, so the failure ends as an ordinary load error.
+            if (s_resolving)
+                return null;
+            s_resolving = true;
+            try
+            {
+                Assembly objAssembly = Assembly.Load(args.Name);
+                return objAssembly;
+            }
+            finally
+            {
+                s_resolving = false;
+            }
         }
 
         /// <summary>

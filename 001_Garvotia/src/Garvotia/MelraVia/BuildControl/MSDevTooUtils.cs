@@ -55,9 +55,12 @@ namespace Garvotia.MelraVia.BuildControl
                     return s_vstestPath;
                
                 string visualStudioPath = GetVisualStudioPath(args);
-                string filePath = Path.Combine(visualStudioPath, "Common7", "IDE", "CommonExtensions", "Microsoft", "TestWindow", "Vstest.console.exe");
-                if (File.Exists(filePath))
-                    s_vstestPath = filePath;
+                if (visualStudioPath != null)
+                {
+                    string filePath = Path.Combine(visualStudioPath, "Common7", "IDE", "CommonExtensions", "Microsoft", "TestWindow", "Vstest.console.exe");
+                    if (File.Exists(filePath))
+                        s_vstestPath = filePath;
+                }
             }
 
             return s_vstestPath;

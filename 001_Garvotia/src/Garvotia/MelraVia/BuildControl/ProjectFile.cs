@@ -893,7 +893,7 @@ namespace Garvotia.MelraVia.BuildControl
         private string FindDllKey(RegistryKey key)
         {
             // Check this key
-            var dll = key.GetValue("(Defalut").ToString();
+            var dll = key.GetValue("") as string ?? string.Empty;
             if (dll.EndsWith(".dll", StringComparison.CurrentCultureIgnoreCase) && File.Exists(dll))
                 return dll;
 

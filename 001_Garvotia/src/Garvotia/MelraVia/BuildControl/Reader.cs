@@ -236,7 +236,8 @@ namespace Garvotia.MelraVia.BuildControl
 
        /// <summary>
        /// This only looks ahead and never moves m_pos. A line that starts with letters or digits
-       /// followed by ':' is treated as the next section header, which ends the current list.
+       /// followed by ':' is treated as the next section header, which ends the current list; a
+       /// ':' followed by a path separator starts a path with a drive letter instead.
        /// </summary>
        private bool IsNewEntry()
        {
@@ -245,7 +246,8 @@ namespace Garvotia.MelraVia.BuildControl
            while (pos < m_data.Length && char.IsLetterOrDigit(m_data[pos]))
                ++pos;
 
-           return (pos < m_data.Length) && (m_data[pos] == ':');
+           return (pos < m_data.Length) && (m_data[pos] == ':') &&
+               !(pos + 1 < m_data.Length && (m_data[pos + 1] == '\\' || m_data[pos + 1] == '/'));
        }
 
        /// <summary>
@@ -266,6 +268,10 @@ namespace Garvotia.MelraVia.BuildControl
             List<string> retVal = new List<string>();
             while (!AtEnd())
             {
+                SkipBlanks();
+                if (IsNewEntry())
+                    break;
+
                 string toAdd;
                // A bare entry ends at the first space or tab, and the rest of its line must then
                // be blank. Quote an entry to keep spaces in it.
@@ -434,7 +440,13 @@ namespace Garvotia.MelraVia.BuildControl
               while (!AtEnd())
               {
                   if (NextChar('\n', out errorReason))
-                      return false;
+                  {
+                      // A source alone on its line is a whole entry where no instruction is needed.
+                      if (!allowNoInstruction)
+                          return false;
+                      fileInstruction.Source = m_data.Substring(start, m_pos - start - 1).TrimEnd('\r');
+                      return true;
+                  }
 
                   if (NextChar(' ', out nextLine) || NextChar('\t', out nextLine))
                   {
@@ -904,16 +916,16 @@ namespace Garvotia.MelraVia.BuildControl
           return false;
         }
 
-        // pos must point inside the line. Running out of characters is how an optional trailing
-        // column is detected as absent.
+        while (pos < line.Length && Char.IsWhiteSpace(line[pos]))
+          ++pos;
+
+        // pos must point inside the line. Running out of characters, trailing blanks aside, is
+        // how an optional trailing column is detected as absent.
         if (!(pos < line.Length))
         {
           errorReason = string.Format("Line at position {0} is shorter ({1}) than expected ({2}).", m_pos, line.Length, pos);
           return false;
         }
-
-        while (Char.IsWhiteSpace(line[pos]))
-          ++pos;
 
         // Determine the types of quotes
         TokenQuoteType quoteType;

@@ -263,10 +263,10 @@ namespace Garvotia.MelraVia.BuildControl
                 success = WriteSingleSolution(args, reporter);
             }
 
-            // Subsystems are processed even when an earlier step failed, and their result replaces
-            // success, so an earlier failure can be lost when they succeed.
+            // Subsystems are processed even when an earlier step failed, and an earlier failure
+            // is kept when they succeed.
             if (args.ParallelProcessing)
-                success = ProcessParallel(commands, targetDir, configuration, args, reporter, onBuildErrorFn);
+                success &= ProcessParallel(commands, targetDir, configuration, args, reporter, onBuildErrorFn);
             else if (this.Subsystems != null)
             {
                 // Process each of its subsystem files

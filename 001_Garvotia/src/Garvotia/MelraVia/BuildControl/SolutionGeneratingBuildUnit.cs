@@ -125,6 +125,7 @@ namespace Garvotia.MelraVia.BuildControl
 
                 //now dependencies can be written, and the generated projects exist before they are listed
                 bool success = components.AsParallel().Select(c => c.WriteProjectChanges(tfs, args, reporter)).All(s => s);
+                if(!success) return false;
             }
 
             var projects = GetSolutionProjects(null, args).ToList(); 

@@ -214,7 +214,7 @@ namespace Garvotia.MelraVia.BuildControl
 
 						var namePrefix = String.Format("{0}.{1}|{2}", 
 							proj.Guid.ToString("B").ToUpper(), cp.Configuration, cp.Platform);
-						var value = String.Format("{0}|{1}", cp.Configuration, platform);
+						var value = String.Format("{0}|{1}", config, platform);
 
 						// ActiveCfg selects the project configuration, and Build.0 includes the
 						// project in the build.

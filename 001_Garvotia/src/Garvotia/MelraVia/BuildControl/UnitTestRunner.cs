@@ -75,7 +75,7 @@ namespace Garvotia.MelraVia.BuildControl
                     }
                 }
             }
-            catch (TaskCanceledException)
+            catch (OperationCanceledException)
             {
                 // Cancellation counts as success.
                 return true;
@@ -106,7 +106,8 @@ namespace Garvotia.MelraVia.BuildControl
                 {
                     successCount++;
                 }
-                else
+                // A skipped or ignored test is neither a success nor a failure.
+                else if (result.Outcome == TestOutcome.Failed)
                 {
                     var errorEntry = CreateErrorEntry(result, component);
                     if (errorEntry.Kind == @"Warning")

@@ -526,8 +526,8 @@ namespace Garvotia.MelraVia.BuildControl.Installer
             // Both the property setter and the deferred action carry the same condition so the
             // setter never runs without its action; a null Condition leaves both elements empty
             // and unconditional.
-            custom.Value = Condition;
-            schedule.Value = Condition;
+            custom.Value = Condition ?? string.Empty;
+            schedule.Value = Condition ?? string.Empty;
 
             sequence.Add(custom);
             sequence.Add(schedule);

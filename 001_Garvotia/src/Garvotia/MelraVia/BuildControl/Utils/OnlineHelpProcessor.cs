@@ -89,11 +89,6 @@ namespace Garvotia.MelraVia.BuildControl.Utils
                     // Generate the flare document
                     var markdown = File.ReadAllText(mdFile);
 
-                    // The generated file is written next to the header's target with a "-test"
-                    // suffix, so the checksum check and the write below both act on that suffixed
-                    // path.
-                    flareFile = flareFile + "-test";
-
                     // Stays 0 when no flare file exists, so the up-to-date test below also
                     // requires the file to exist.
                     uint existingChecksum = 0;
