@@ -107,15 +107,18 @@ namespace Garvotia.MelraVia.AutoBuildExtension
 			// Initialize the window just before the window is first shown.
 			try
 			{
-				// If the view model constructor throws, m_vm is still null and the logging in the
-				// catch block throws as well.
+				// If the view model constructor throws, m_vm is still null and there is no log pane:
+				// the catch block then writes to the activity log.
 				m_vm = new ToolWindowVM(this, AutoBuildSettings.Settings);
 				((ToolWindowView)Content).DataContext = m_vm;
 				m_vm.Initialize().Watch("Initialize");
 			}
 			catch (Exception ex)
 			{
-				m_vm.Log.AppendLine("ERROR: error initializing the autobuild tool window:\n{0}", ex);
+				if (m_vm != null)
+					m_vm.Log.AppendLine("ERROR: error initializing the autobuild tool window:\n{0}", ex);
+				else
+					Diagnostics.LogException("ERROR: error initializing the autobuild tool window:", ex);
 			}
 
 			// The base Initialize runs even after a failure, so the window still opens, only
@@ -281,7 +284,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
 						{
 							continue;
 						}
-						if (comp.SolutionFile == solution)
+						if (string.Equals(comp.SolutionFile, solution, StringComparison.CurrentCultureIgnoreCase))
 						{
 							projects.Add(comp);
 						}
@@ -398,9 +401,9 @@ namespace Garvotia.MelraVia.AutoBuildExtension
 					string dir = Path.GetDirectoryName(comp.BuildAbcFile);
 					if (dir != null)
 					{
-						// The prefix test has no separator check, so a directory such as C:\a also
-						// matches files under C:\ab.
-						if (file.StartsWith(dir, StringComparison.CurrentCultureIgnoreCase))
+						// The prefix ends with a separator, so a directory such as C:\a does not
+						// match files under C:\ab.
+						if (file.StartsWith(dir + Path.DirectorySeparatorChar, StringComparison.CurrentCultureIgnoreCase))
 						{
 							path1Match = comp;
 						}

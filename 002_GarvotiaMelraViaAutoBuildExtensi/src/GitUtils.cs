@@ -226,8 +226,9 @@ namespace Garvotia.MelraVia.AutoBuildExtension
 			var selectedBranch = branches?.FirstOrDefault(bi => string.Equals(bi.RefPath, headRef, StringComparison.OrdinalIgnoreCase));
 			if (selectedBranch == null)
 			{
+				// A config section names the local branch; its merge ref is the upstream's, which may differ.
 				branches = GetBranchesFromConfig(gitFolder);
-				selectedBranch = branches?.FirstOrDefault(bi => string.Equals(bi.RefPath, headRef, StringComparison.OrdinalIgnoreCase));
+				selectedBranch = branches?.FirstOrDefault(bi => string.Equals("refs/heads/" + bi.Name, headRef, StringComparison.OrdinalIgnoreCase));
 			}
 
 			return selectedBranch?.Name;

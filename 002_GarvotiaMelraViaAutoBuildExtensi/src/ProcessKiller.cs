@@ -11,13 +11,14 @@ namespace Garvotia.MelraVia.AutoBuildExtension
 
 		public static async Task TerminateDestinationProcesses(DirectoryInfo sdkDir, Log log)
 		{
+			Process[]? processes = null;
 			try
 			{
 				// Services are stopped before processes are killed by name.
 				await StopService("GarvotiaAppLogService", log);
 				await StopService("GarvotiaAccessServer", log);
 				log.AppendLine("Stopping GARVOTIA processes...");
-				var processes = Process.GetProcesses();
+				processes = Process.GetProcesses();
 				foreach (var proc in processes)
 				{
 					// Matches processes whose name starts with "Garvotia", case-sensitively.
@@ -32,7 +33,9 @@ namespace Garvotia.MelraVia.AutoBuildExtension
 			catch (System.Exception ex)
 			{
 				// Any failure, including a kill refused for one process, abandons the loop and
-				// falls back to the kill tool for the rest.
+				// falls back to the kill tool for the rest; the process objects are disposed all the same.
+				foreach (var proc in processes ?? System.Array.Empty<Process>())
+					proc.Dispose();
 				log.AppendLine(
 					"WARNING: Killing GARVOTIA processes failed, trying to stop them using GarvotiaKill instead... ({0})",
 					ex.Message);
@@ -43,15 +46,19 @@ namespace Garvotia.MelraVia.AutoBuildExtension
 
 		private static async Task StopService(string serviceName, Log log)
 		{
-			ServiceController? serviceController;
+			ServiceController? serviceController = null;
 			try
 			{
 				serviceController = new ServiceController(serviceName);
 				if (serviceController.Status == ServiceControllerStatus.Stopped)
+				{
+					serviceController.Dispose();
 					return;
+				}
 			}
 			catch (System.InvalidOperationException)
 			{
+				serviceController?.Dispose();
 				return;
 			}
 

@@ -74,23 +74,24 @@ namespace Garvotia.MelraVia.AutoBuildExtension
 
         async Task ProcessRootFileReloadRequest()
         {
+            int savedLastReloadRequest;
             lock (m_lock)
             {
                 if (m_isProcessingFileReloadRequest)
                     return;
 
                 m_isProcessingFileReloadRequest = true;
+                savedLastReloadRequest = m_lastRootFileReloadRequest;
             }
             try
             {
                 var wasLoaded = false;
 
-                int savedLastReloadRequest;
                 do
                 {
                     // Waits until no change has arrived for 500 ms and no Git operation is
-                    // running, so a burst of writes causes a single reload.
-                    while (Environment.TickCount - m_lastRootFileReloadRequest < 500 || GitUtils.IsOperationOngoing(Root.RootFile))
+                    // running (known once a root is loaded), so a burst of writes causes a single reload.
+                    while (Environment.TickCount - m_lastRootFileReloadRequest < 500 || (Root != null && GitUtils.IsOperationOngoing(Root.RootFile)))
                     {
                         Thread.Sleep(300);
                     }
@@ -113,8 +114,12 @@ namespace Garvotia.MelraVia.AutoBuildExtension
             }
             finally
             {
-                // Always cleared, even on exceptions, so later changes can start a new reload.
-                m_isProcessingFileReloadRequest = false;
+                // Always cleared, even on exceptions, so later changes can start a new reload; a
+                // change that came while the flag was still set starts one now.
+                lock (m_lock)
+                    m_isProcessingFileReloadRequest = false;
+                if (m_lastRootFileReloadRequest != savedLastReloadRequest)
+                    RequestRootFileReload();
             }
         }
 
@@ -163,13 +168,9 @@ namespace Garvotia.MelraVia.AutoBuildExtension
                 return false;
             }
 
-            // The previous tree is shut down only after the new file has been read, so a read
-            // error keeps the old root active.
-            m_root?.Shutdown();
-
             var rootVm = new RootVM(rootFile, m_tool);
             m_rootFileWatcher.EnableRaisingEvents = true;
-            // On failure m_root still points to the old, already shut-down root.
+            // On failure m_root still points to the old root, which stays active.
             if (!rootVm.LoadedCorrectly)
             {
                 m_log.ReportError("Root file could not be loaded. Reason: {0}", rootFile.ErrorReason);
@@ -179,6 +180,9 @@ namespace Garvotia.MelraVia.AutoBuildExtension
             m_log.Report("Root file successfully loaded.");
             m_log.Report("Subsystems: {0}, Modules: {1}, Components: {2}", SubsystemVM.Count, ModuleVM.Count,
                 ComponentVM.Count);
+            // The previous tree is shut down only when the new one has loaded, so a read or load
+            // error keeps the old root active.
+            m_root?.Shutdown();
             m_root = rootVm;
             return true;
         }

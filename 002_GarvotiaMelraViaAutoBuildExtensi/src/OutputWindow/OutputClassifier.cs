@@ -270,10 +270,10 @@ namespace Garvotia.MelraVia.AutoBuildExtension.OutputWindow
          {
             vsSettingsRoot = dte.RegistryRoot;
          }
-         //Read the ColorTheme property from the global application settings
+         //Read the ColorTheme property from the global application settings; a missing key gives null
          string themeValue = Microsoft.Win32.Registry.GetValue(
              @"HKEY_CURRENT_USER\" + vsSettingsRoot + @"\ApplicationPrivateSettings\Microsoft\VisualStudio",
-             "ColorTheme", "").ToString();
+             "ColorTheme", "")?.ToString() ?? "";
 
          // Stays Guid.Empty when no token parses, and that value matches none of the known themes.
          Guid themeId = Guid.Empty;
