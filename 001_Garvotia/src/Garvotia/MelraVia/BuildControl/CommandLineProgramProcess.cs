@@ -84,8 +84,8 @@ namespace Garvotia.MelraVia.BuildControl
                 RedirectStandardError = true
             };
             // All three streams are redirected; stdin is closed after the input is written so the
-            // child does not wait on it.
-            Process process = Process.Start(psi);
+            // child does not wait on it. The process is disposed when the method returns or throws.
+            using Process process = Process.Start(psi);
             Debug.Assert(process != null, "Process.Start failed");
 
             IDisposable cancellationTokenRegistration = null;
@@ -139,8 +139,9 @@ namespace Garvotia.MelraVia.BuildControl
                     hasTimedOut = true;
                     try
                     {
-                        // It is possible that the process stopped since the HasExited call
-                        process.Kill();
+                        // It is possible that the process stopped since the HasExited call.
+                        // As on cancellation, the whole process tree is killed.
+                        TryKillProcess(process);
                         outputBuffer.Stop();
                     }
                     catch
@@ -151,9 +152,9 @@ namespace Garvotia.MelraVia.BuildControl
             }
             catch (Exception)
             {
-                // Kill throws if the process already exited, and that exception replaces the
-                // original one.
-                process.Kill();
+                // TryKillProcess ignores a process that already exited, so the original
+                // exception is rethrown.
+                TryKillProcess(process);
                 outputBuffer.Stop();
                 throw;
             }

@@ -1731,7 +1731,8 @@ namespace Garvotia.MelraVia.BuildControl
             string processArgs = arguments;
 
             // Only a command whose path literally starts with "regasm" is launched through the
-            // shell. Regasm is normally passed as a full path, so this usually stays false.
+            // shell, which cannot redirect its streams, so its output is not captured. Regasm is
+            // normally passed as a full path, so this usually stays false.
             if (processPath.StartsWith("regasm", StringComparison.OrdinalIgnoreCase))
             {
                 regasm = true;
@@ -1750,15 +1751,15 @@ namespace Garvotia.MelraVia.BuildControl
                 }
             }
 
-            // Redirect the output stream of the child process.
+            // Redirect the output stream of the child process, unless it runs through the shell.
             ProcessStartInfo psi = new ProcessStartInfo(processPath, processArgs)
             {
                 CreateNoWindow = true,
                 WorkingDirectory = Path.Combine(BasePath, LocalPath),
                 UseShellExecute = regasm,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                RedirectStandardInput = true
+                RedirectStandardOutput = !regasm,
+                RedirectStandardError = !regasm,
+                RedirectStandardInput = !regasm
             };
             StringBuilder stdout = new StringBuilder();
             StringBuilder stderr = new StringBuilder();
@@ -1794,8 +1795,11 @@ namespace Garvotia.MelraVia.BuildControl
                 proc.OutputDataReceived += (s, e) => stdout.AppendLine(e.Data ?? "");
                 proc.ErrorDataReceived += (s, e) => stderr.AppendLine(e.Data ?? "");
 
-                proc.BeginOutputReadLine();
-                proc.BeginErrorReadLine();
+                if (!regasm)
+                {
+                    proc.BeginOutputReadLine();
+                    proc.BeginErrorReadLine();
+                }
                 proc.WaitForExit();
             }
             catch (Exception e)

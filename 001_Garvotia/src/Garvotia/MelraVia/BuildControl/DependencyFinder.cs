@@ -428,10 +428,9 @@ namespace Garvotia.MelraVia.BuildControl
 
 								// Error!
 								var msg = new StringBuilder();
-								// The path is used as a format string by AppendFormat and the
-								// description is escaped, so braces in the description, such as a
-								// braced GUID, are not read as placeholders.
-								msg.AppendFormat("Project \"{0}\" has ambiguous dependency \"{1}\". Matched:", project.LocalPath, dep.ValueDescription.Replace("{", "{{").Replace("}", "}}"));
+								// The path and the description are arguments, so braces in them,
+								// such as a braced GUID, are not read as placeholders.
+								msg.AppendFormat("Project \"{0}\" has ambiguous dependency \"{1}\". Matched:", project.LocalPath, dep.ValueDescription);
 
 								ok = false;
 

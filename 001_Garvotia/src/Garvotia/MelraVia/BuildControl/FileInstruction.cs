@@ -125,9 +125,9 @@ namespace Garvotia.MelraVia.BuildControl
 
 			public string GetTargetRelativePath(BuildControlArguments args)
 			{
-				// Any configuration but "Release", null included, gets the debug name, e.g.
-				// 'x.lib' to 'xD.lib'.
-				if (Path.GetExtension(TargetPath) == ".lib" && args.Target != "Release" && !FileInstruction.IsRename)
+				// Any configuration but "Release" gets the debug name, e.g. 'x.lib' to 'xD.lib'.
+				// A null target is Release, as in HandleTARGET.
+				if (Path.GetExtension(TargetPath) == ".lib" && (args.Target ?? "Release") != "Release" && !FileInstruction.IsRename)
 				{
 					return TargetPath.Substring(0, TargetPath.Length - 4) + "D.lib";
 				}

@@ -243,12 +243,12 @@ namespace Garvotia.MelraVia.BuildControl
                 {
                     using (RegistryKey newKey472 = newKey.OpenSubKey("4.7.2"))
                     {
-                        if (newKey472 != null)
+                        // The tools folder was already added to v472x32 above, so it is added
+                        // here only to an InstallationFolder read from the registry.
+                        if (newKey472?.GetValue("InstallationFolder") is string installationFolder472)
                         {
-                            v472x32 = newKey472.GetValue("InstallationFolder", v472x32) as string;
+                            v472x32 = Path.Combine(installationFolder472, @"bin\NETFX 4.7.2 Tools", lib);
                         }
-
-                        v472x32 = Path.Combine(v472x32, @"bin\NETFX 4.7.2 Tools", lib);
                     }
                     
                     using (RegistryKey newKey48 = newKey.OpenSubKey("4.8"))

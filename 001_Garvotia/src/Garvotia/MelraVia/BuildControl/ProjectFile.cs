@@ -937,7 +937,7 @@ namespace Garvotia.MelraVia.BuildControl
                         }
                         // Look up the hint path of the reference
                         var hintPath = item.DirectMetadata?.FirstOrDefault(md => md.Name == "HintPath")
-                            ?? item.Metadata?.FirstOrDefault(md => md.ItemType == "HintPath");
+                            ?? item.Metadata?.FirstOrDefault(md => md.Name == "HintPath");
                         AddDependency(cp, new Dependency(fileName, hintPath?.EvaluatedValue) { Type = DependencyType.Assembly });
                         break;
 

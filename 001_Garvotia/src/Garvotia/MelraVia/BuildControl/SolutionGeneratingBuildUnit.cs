@@ -161,8 +161,9 @@ namespace Garvotia.MelraVia.BuildControl
         }
         public bool WriteDiagrams()
         {
-            StreamWriter wr = new StreamWriter("components.dot", false);
-            StreamWriter wr2 = new StreamWriter("projects.dot", false);
+            // Both files are closed when the method returns or throws (a cycle makes First throw).
+            using StreamWriter wr = new StreamWriter("components.dot", false);
+            using StreamWriter wr2 = new StreamWriter("projects.dot", false);
 
             var components = GetComponents().ToList();
 

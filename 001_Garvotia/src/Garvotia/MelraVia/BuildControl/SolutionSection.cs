@@ -48,10 +48,11 @@ namespace Garvotia.MelraVia.BuildControl
             // Hack for old VS2012 solutions
             bool parsesubsection = (Type == @"Global" || Type == @"Project");
 
-            // If the input ends before the End line, lines.Current stops changing and this loop
-            // does not end.
+            // If the input ends before the End line, lines.Current is null: a format error.
             while (lines.Current != endText)
             {
+                if (lines.Current == null)
+                    throw new Exception("Invalid solution format");
                 if (parsesubsection)
                 {
                     // Add the next section
@@ -60,11 +61,13 @@ namespace Garvotia.MelraVia.BuildControl
                 }
                 else
                 {
-                    // A line that does not match gives an empty name; a duplicate name makes
-                    // Values.Add throw.
+                    // A line that does not match gives an empty name; a duplicate name is a
+                    // format error.
                     match = s_valuePattern.Match(lines.Current);
                     var name = match.Groups["name"].Value.TrimEnd();
                     var value = match.Groups["value"].Value.TrimEnd();
+                    if (Values.ContainsKey(name))
+                        throw new Exception("Invalid solution format");
                     Values.Add(name, value);
                     lines.MoveNext();
                 }

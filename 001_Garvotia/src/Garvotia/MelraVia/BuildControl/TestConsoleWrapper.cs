@@ -39,8 +39,8 @@ namespace Garvotia.MelraVia.BuildControl
             VsTestConsoleWrapper consoleWapper = new VsTestConsoleWrapper(m_exePath);
 
             // Abort the run and unblock the waiting caller when cancelled; the registration is
-            // never disposed.
-            cancellationToken.Register(() =>
+            // disposed when Run returns, so a later cancel does not reach a later run.
+            using var cancellationRegistration = cancellationToken.Register(() =>
             {
                 consoleWapper?.AbortTestRun();
                 m_taskCompletionSource?.TrySetCanceled();
@@ -71,6 +71,11 @@ namespace Garvotia.MelraVia.BuildControl
                     // SetException throws if the task was already completed by a callback or
                     // cancellation.
                     m_taskCompletionSource.SetException(ex);
+                }
+                finally
+                {
+                    // Ends the console session, so no test host is left behind.
+                    consoleWapper.EndSession();
                 }
             });
 

@@ -536,8 +536,8 @@ namespace Garvotia.MelraVia.BuildControl.Installer
         {
             string command = ci.Line.Replace("''", "").Trim();
             string[] parts = command.Split(' ');
-            // Drops the last two space-separated tokens of the line; with fewer than two tokens
-            // Take gets a negative count and the command becomes empty.
+            // Drops the last two space-separated tokens of the line; with fewer than three tokens
+            // the command becomes empty, and no rule below matches it.
             command = string.Join(" ", parts.Take(parts.Length - 2));
             // Strips everything up to and including the six characters starting one before "vbs",
             // so a "cscript path\x.vbs " prefix is removed and only the script's arguments stay;
@@ -548,7 +548,7 @@ namespace Garvotia.MelraVia.BuildControl.Installer
 
             // Quotes the first token so a path with spaces stays one argument, but Replace
             // rewrites every occurrence of that token in the line, not only the first.
-            if (!app.Contains('\"'))
+            if (app.Length > 0 && !app.Contains('\"'))
                 target = target.Replace(app, "\"" + app + "\"");
 
             sequence = null;
