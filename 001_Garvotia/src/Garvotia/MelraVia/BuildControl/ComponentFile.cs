@@ -1767,7 +1767,7 @@ namespace Garvotia.MelraVia.BuildControl
             MSDevTooUtils.CheckToolsPath(buildControlArguments);
 
             buildControlArguments.CancellationToken.ThrowIfCancellationRequested();
-            Process proc;
+            Process proc = null;
             try
             {
                 if (buildControlArguments.IsVeryVerbose)
@@ -1778,38 +1778,43 @@ namespace Garvotia.MelraVia.BuildControl
                 Debug.Assert(proc != null, "Failed to launch process");
                 // If cancellation is requested while the process runs, the child process is
                 // killed. The IsCancellationRequested check after WaitForExit then reports failure
-                // regardless of the exit code.
-                buildControlArguments.CancellationToken.Register(() => CommandLineProgramProcess.TryKillProcess(proc));
-
-                try
+                // regardless of the exit code. The registration ends with this run.
+                using (buildControlArguments.CancellationToken.Register(() => CommandLineProgramProcess.TryKillProcess(proc)))
                 {
-                    // Setting the priority can throw if the process has already exited. That is
-                    // ignored because the priority only affects scheduling.
-                    proc.PriorityClass = ProcessPriorityClass.BelowNormal;
-                }
-                catch(InvalidOperationException)
-                { }
+                    try
+                    {
+                        // Setting the priority can throw if the process has already exited. That
+                        // is ignored because the priority only affects scheduling.
+                        proc.PriorityClass = ProcessPriorityClass.BelowNormal;
+                    }
+                    catch(InvalidOperationException)
+                    { }
 
-                // e.Data is null at the end of the stream, and "" keeps that from adding a literal
-                // null.
-                proc.OutputDataReceived += (s, e) => stdout.AppendLine(e.Data ?? "");
-                proc.ErrorDataReceived += (s, e) => stderr.AppendLine(e.Data ?? "");
+                    // e.Data is null at the end of the stream, and "" keeps that from adding a
+                    // literal null.
+                    proc.OutputDataReceived += (s, e) => stdout.AppendLine(e.Data ?? "");
+                    proc.ErrorDataReceived += (s, e) => stderr.AppendLine(e.Data ?? "");
 
-                if (!regasm)
-                {
-                    proc.BeginOutputReadLine();
-                    proc.BeginErrorReadLine();
+                    if (!regasm)
+                    {
+                        proc.BeginOutputReadLine();
+                        proc.BeginErrorReadLine();
+                    }
+                    proc.WaitForExit();
                 }
-                proc.WaitForExit();
             }
             catch (Exception e)
             {
                 reporter.ReportError("[{0}] Failed to run {1}: {2}", LocalPath, processPath, e.Message);
+                proc?.Dispose();
                 return false;
             }
 
             if (buildControlArguments.CancellationToken.IsCancellationRequested)
+            {
+                proc.Dispose();
                 return false;
+            }
 
             bool success = proc.ExitCode == 0;
 

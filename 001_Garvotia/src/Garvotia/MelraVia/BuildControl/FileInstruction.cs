@@ -557,9 +557,12 @@ namespace Garvotia.MelraVia.BuildControl
 			else
 			{
 				// Delete comes first because File.Copy without overwrite throws when the target
-				// exists.
+				// exists. A missing source fails before the installed target is deleted.
 				try
 				{
+					if (!File.Exists(fileSource))
+						throw new FileNotFoundException($"Could not find file '{fileSource}'.", fileSource);
+
 					if (File.Exists(fileTarget))
 					{
 						TryDeleteTargetFile(cf, fileTarget, args, reporter);

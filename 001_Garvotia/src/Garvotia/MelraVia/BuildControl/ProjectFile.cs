@@ -848,7 +848,7 @@ namespace Garvotia.MelraVia.BuildControl
                         // Create file name
                         var file = PathUtils.Simplify(Path.Combine(path, program));
                         // Add extenstion into account
-                        if (!file.EndsWith(".exe")) file += ".exe";
+                        if (String.IsNullOrEmpty(ext) || !validExts.Contains(ext, StringComparer.OrdinalIgnoreCase)) file += ".exe";
                         // Find out if it matches
                         if (File.Exists(file))
                         {
@@ -1014,11 +1014,13 @@ namespace Garvotia.MelraVia.BuildControl
             }
 
             var serializer = new DataContractSerializer(typeof(ProjectFileCache));
-            FileStream fileStream = File.OpenRead(cacheFilename);
-            // The stream is closed only after a successful read. A deserialization exception
+            ProjectFileCache cache;
+            // The stream is closed after the read, and also when a deserialization exception
             // propagates to the caller.
-            var cache = (ProjectFileCache)serializer.ReadObject(fileStream);
-            fileStream.Close();
+            using (FileStream fileStream = File.OpenRead(cacheFilename))
+            {
+                cache = (ProjectFileCache)serializer.ReadObject(fileStream);
+            }
             m_guid = cache.Guid;
             // Replaces the per-pair dictionaries entirely, so anything collected earlier is
             // discarded.
@@ -1183,9 +1185,12 @@ namespace Garvotia.MelraVia.BuildControl
             // this rewrite changed anything.
             if (File.Exists(FileName))
             {
-                var pc = new ProjectCollection();
-                m_msproject = new Project(FileName, null, null, pc);
-                m_originalXml = m_msproject.Xml.RawXml;
+                // As in ReadProjectFile, the project stays usable after its collection is disposed.
+                using (var pc = new ProjectCollection())
+                {
+                    m_msproject = new Project(FileName, null, null, pc);
+                    m_originalXml = m_msproject.Xml.RawXml;
+                }
             }
             else
             {
@@ -1255,9 +1260,11 @@ namespace Garvotia.MelraVia.BuildControl
 
                 // Same load-or-create sequence as the install project. Only the Exec command
                 // differs below.
-                var pc = new ProjectCollection();
-                m_msproject = new Project(FileName, null, null, pc);
-                m_originalXml = m_msproject.Xml.RawXml;
+                using (var pc = new ProjectCollection())
+                {
+                    m_msproject = new Project(FileName, null, null, pc);
+                    m_originalXml = m_msproject.Xml.RawXml;
+                }
             }
             else
             {

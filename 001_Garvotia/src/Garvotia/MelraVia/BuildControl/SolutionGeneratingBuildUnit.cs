@@ -43,13 +43,15 @@ namespace Garvotia.MelraVia.BuildControl
                 progressReporter?.Reset("Loading projects", components.Sum((ComponentFile c) => c.Projects.Count));
                 int progress = 0;
                 // The event stops the progress polling task, which posts the shared counter every
-                // 100 ms. It is set in finally so the poller ends even on failure or cancellation.
+                // 100 ms. It is set in finally so the poller ends even on failure or cancellation,
+                // and released there once the poller has ended.
                 ManualResetEvent loadingDoneEvent = new ManualResetEvent(false);
                 var projects = components.SelectMany(c => c.Projects).ToList();
 
+                Task poller = null;
                 if(progressReporter != null)
                 {
-                    Task.Run(() => 
+                    poller = Task.Run(() => 
                     {
                         while(!loadingDoneEvent.WaitOne(100)) 
                         {
@@ -93,6 +95,8 @@ namespace Garvotia.MelraVia.BuildControl
                 finally 
                 {
                     loadingDoneEvent.Set();
+                    poller?.Wait();
+                    loadingDoneEvent.Dispose();
                 }
 
                 //read/pair dependencies only if all succesfully read. If we are cancelled earlier exception will be thrown

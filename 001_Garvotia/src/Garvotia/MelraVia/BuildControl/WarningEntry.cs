@@ -132,12 +132,12 @@ namespace Garvotia.MelraVia.BuildControl
                 if (string.IsNullOrWhiteSpace(warningCode))
                 {
                     int codePos = message.IndexOf(":", StringComparison.Ordinal);
-                    // "CA1000: text" becomes code "CA1000" and message "text". The +2 skips the
-                    // colon and one following character.
+                    // "CA1000: text" becomes code "CA1000" and message "text": the message is what
+                    // follows the colon, trimmed.
                     if (codePos > 0 && message.StartsWith("CA"))
                     {
                         warningCode = message.Substring(0, codePos).Trim();
-                        message = message.Substring(codePos + 2).Trim();
+                        message = message.Substring(codePos + 1).Trim();
                     }
                 }
             }
@@ -180,7 +180,8 @@ namespace Garvotia.MelraVia.BuildControl
                 s_warnCodeRegex = new Regex(@"([AC]{2}[0-9]{1,4})\s*\:\s*(.*)", RegexOptions.Compiled);
             }
 
-            var match = s_warnCodeRegex.Match(message);
+            // A null message has no code.
+            var match = s_warnCodeRegex.Match(message ?? string.Empty);
             if (!match.Success)
                 return false;
 
@@ -243,6 +244,9 @@ namespace Garvotia.MelraVia.BuildControl
         /// </summary>
         string Escape(string s)
         {
+            if (s == null)
+                return string.Empty;
+
             var sb = new StringBuilder(s.Length);
             foreach (var c in s)
             {

@@ -119,6 +119,10 @@ namespace Garvotia.MelraVia.BuildControl.Utils
             {
                 return null;
             }
+            finally
+            {
+                rkSoftware.Dispose();
+            }
         }
 
         public bool WriteRegkey(string subKey, string keyVar, object Value)
@@ -128,8 +132,10 @@ namespace Garvotia.MelraVia.BuildControl.Utils
                 //key LocalMachine
                 RegistryKey rkLocalMachine = Registry.LocalMachine;
                 //CreateSubKey
-                RegistryKey rkSoftware = rkLocalMachine.CreateSubKey(subKey);
-                rkSoftware.SetValue(keyVar, Value);
+                using (RegistryKey rkSoftware = rkLocalMachine.CreateSubKey(subKey))
+                {
+                    rkSoftware.SetValue(keyVar, Value);
+                }
                 return true;
             }
             catch
@@ -148,7 +154,11 @@ namespace Garvotia.MelraVia.BuildControl.Utils
 
             var refDir = ReadAssemblyReference();
             // Dependencies are loaded from the registry's reference assembly folder as <name>.dll.
-            var refAss = System.Reflection.Assembly.LoadFrom(refDir + "\\" + attrb[0] + ".dll");
+            // Without the registry value or the file, null leaves the name unresolved here.
+            var refPath = refDir + "\\" + attrb[0] + ".dll";
+            if (refDir == null || !File.Exists(refPath))
+                return null;
+            var refAss = System.Reflection.Assembly.LoadFrom(refPath);
 
             return refAss;
         }
