@@ -67,7 +67,7 @@ namespace Garvotia.Tests
         [Theory]
         [InlineData("Build.abc", "FileType: Root", "FileType: Component", "Expected file type 'Root', got Component")]
         [InlineData("Build.abc", "Project: Core/Libs/CompA/CompA/CompA.csproj\n", "", "Invalid Project entry because")]
-        [InlineData("Build.abc", "'Core'", "'Core'\nOwner: me", "Failed to read FunctionalSubsystem list because")]
+        [InlineData("Build.abc", "'Core'", "'Core'\nOwner: me", "Parser did not reach the end of the root file.")]
         [InlineData("Core/Libs/Build.abc", "VersionId: 1.0\n", "", "Invalid VersionId field")]
         [InlineData("Core/Libs/CompA/Build.abc", "Files:", "Owner: me", "No file instructions could be found because: Expected \"Files\"")]
         public void MalformedFileIsRefused(string file, string text, string replacement, string reason)
@@ -90,14 +90,14 @@ namespace Garvotia.Tests
                 foreach (var file in Directory.GetFiles(tree.Src, "Build.abc", SearchOption.AllDirectories).Concat(Directory.GetFiles(tree.Src, "*.sln", SearchOption.AllDirectories)))
                 {
                     var text = Regex.Replace(File.ReadAllText(file), "^'(.*)'$", "$1", RegexOptions.Multiline);
-                    File.WriteAllText(file, text.Replace('/', '\\').Replace("FunctionalSubsystems:", "\nFunctionalSubsystems:").Replace("\n", "\r\n"));
+                    File.WriteAllText(file, text.Replace('/', '\\').Replace("FunctionalSubsystems:", "\nFunctionalSubsystems:").Replace("Files:", "Files:\nC:\\Tools\\tool.dll Ao bin").Replace("\n", "\r\n"));
                 }
 
                 var root = tree.Read();
 
                 Assert.True(root.LoadedCorrectly, root.ErrorReason + string.Join("\n", tree.Reporter.Errors));
                 Assert.Equal(new[] { "CompA", "CompB" }, root.GetComponents().Select(c => c.Name));
-                Assert.Equal(new[] { 2, 1 }, root.GetComponents().Select(c => c.FileInstructions.Count(f => f.IsValid)));
+                Assert.Equal(new[] { 3, 2 }, root.GetComponents().Select(c => c.FileInstructions.Count(f => f.IsValid)));
             }
         }
     }

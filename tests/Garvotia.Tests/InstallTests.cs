@@ -27,7 +27,7 @@ namespace Garvotia.Tests
                 tree.Write("Core/Libs/CompA/CompA/bin/Release/CompA.dll", "dll");
                 tree.Write("Core/Libs/CompA/CompA/bin/Release/CompA.xml", "xml");
                 tree.Write("Core/Libs/CompA/notes.txt", "notes");
-                tree.Write("Core/Libs/CompA/inventory.lst", "Files:\r\nnotes.txt A\r\nCompA/bin/$TARGET/CompA.xml A docs/a.xml\r\n");
+                tree.Write("Core/Libs/CompA/inventory.lst", "Files:\r\nnotes.txt\r\nCompA/bin/$TARGET/CompA.xml A docs/a.xml\r\n");
                 var root = tree.Read();
                 var compA = root.GetComponents().First();
 
@@ -82,7 +82,7 @@ namespace Garvotia.Tests
                 var args = new BuildControlArguments { UpdateFlareInputFiles = true, FlareContentPath = root.FlareContentPath, IsVerbose = true };
 
                 Assert.True(compA.ProcessUnit(ProcessCommands.Install, root.ProductPath, "Release", args, tree.Reporter), string.Join("\n", tree.Reporter.Errors));
-                var page = File.ReadAllText(Path.Combine(flare, "page.htm-test"));
+                var page = File.ReadAllText(Path.Combine(flare, "page.htm"));
                 Assert.StartsWith("<html>", page);
                 Assert.Contains("Some text.", page);
                 Assert.Contains("GarvotiaMdChecksumStart", page);
@@ -91,7 +91,7 @@ namespace Garvotia.Tests
                 Assert.True(compA.ProcessUnit(ProcessCommands.Install, root.ProductPath, "Release", args, tree.Reporter));
                 Assert.Contains(tree.Reporter.Messages, m => m.Contains("Flare content already up-to-date"));
 
-                File.WriteAllText(Path.Combine(flare, "page.htm-test"), page.Replace("Some text.", "Edited."));
+                File.WriteAllText(Path.Combine(flare, "page.htm"), page.Replace("Some text.", "Edited."));
                 Assert.True(compA.ProcessUnit(ProcessCommands.Install, root.ProductPath, "Release", args, tree.Reporter));
                 Assert.Contains(tree.Reporter.Warnings, w => w.Contains("checksum doesn't match"));
             }
@@ -111,6 +111,11 @@ namespace Garvotia.Tests
                 var run = CommandLineProgramProcess.RunProgram(msbuild, Path.GetDirectoryName(project), "install.proj", TimeSpan.FromMinutes(2));
                 Assert.True(run.ExitCode == 0, run.StandardOutput + run.StandardError);
                 Assert.Equal("dll", File.ReadAllText(Kit(tree, "Foo/bin/CompA.dll")));
+
+                // Outside a product's src folder there is no component to install.
+                File.Copy(project, Kit(tree, "install.proj"));
+                run = CommandLineProgramProcess.RunProgram(msbuild, tree.Kits, "install.proj", TimeSpan.FromMinutes(2));
+                Assert.Contains("Cannot locate the src folder", run.StandardOutput);
             }
         }
 

@@ -36,7 +36,7 @@ namespace Garvotia.Tests
             {
                 var compA = Path.Combine(tree.Src, "Core", "Libs", "CompA", "Build.abc");
                 File.AppendAllText(compA, "ShortCuts:\n'CompA Tool' '[ProgramMenuFolder]\\DRAVEVIO' CompA.dll ? ?\n" +
-                    "RegistryKeys:\nInstalled 'Software\\DRAVEVIO\\Foo' HKEY_LOCAL_MACHINE 1 integer\n");
+                    "RegistryKeys:\nInstalled 'Software\\DRAVEVIO\\Foo' HKEY_LOCAL_MACHINE 1 integer\nEdition 'Software\\DRAVEVIO\\Foo' HKEY_LOCAL_MACHINE string  \n");
                 // What Install puts into the product folder.
                 var installed = new[] { "Foo/bin/CompA.dll", "Foo/bin/CompA.pdb", "Foo/bin/CompB.dll" };
                 Directory.CreateDirectory(Path.Combine(tree.Kits, "Foo", "bin"));
@@ -55,6 +55,7 @@ namespace Garvotia.Tests
                 var fragment = Fragment(tree, "CompA");
                 Assert.Equal("CompA Tool", fragment.Descendants(Wix + "Shortcut").Single().Attribute("Name").Value);
                 Assert.Contains(fragment.Descendants(Wix + "RegistryValue"), r => r.Attribute("Key").Value == @"Software\DRAVEVIO\Foo" && r.Attribute("Name").Value == "Installed");
+                Assert.Contains(fragment.Descendants(Wix + "RegistryValue"), r => r.Attribute("Name").Value == "Edition" && r.Attribute("Type").Value == "string");
 
                 File.Delete(Path.Combine(tree.Kits, "Foo", "bin", "CompB.dll"));
                 Assert.False(root.BuildInstallationKit(new BuildControlArguments(), tree.Reporter, Wsx(tree)));

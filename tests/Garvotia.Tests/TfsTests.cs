@@ -59,5 +59,22 @@ namespace Garvotia.Tests
                 Assert.All(generated.Concat(new[] { cacheA }), f => Assert.True(Pending(tree, f) == "delete" && !File.Exists(f), f));
             }
         }
+
+        [Fact]
+        public void SolutionThatCannotBeCheckedOutFailsTheParallelRun()
+        {
+            using (var tree = new SampleTree())
+            {
+                Map(tree.Kits);
+                var root = tree.Read();
+                // A read-only solution that is not in the workspace: checking it out fails.
+                File.Copy(Path.Combine(tree.Src, "Core", "Libs", "CompA", "CompA.sln"), root.SolutionFile);
+                File.SetAttributes(root.SolutionFile, FileAttributes.ReadOnly);
+                var args = new BuildControlArguments { Target = "Release", WriteSolutionInTFS = true, ParallelProcessing = true };
+
+                Assert.False(root.ProcessUnit(ProcessCommands.WriteSingleSolution, root.ProductPath, "Release", args, tree.Reporter, null));
+                Assert.Contains(tree.Reporter.Errors, e => e.StartsWith("Unable to modify solution"));
+            }
+        }
     }
 }

@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Garvotia.MelraVia.BuildControl;
 using Xunit;
 
@@ -31,6 +33,10 @@ namespace Garvotia.Tests
                 var log = ErrorStats.LoadFromFile(new FileInfo(Path.Combine(tree.Kits, "BarSDK", "src", "Checks", "Units", "CompT", "AutoBuildWarningLog.csv")));
                 Assert.Single(log.GetWarnings(), e => e.Stage == ErrorEntryStage.UnitTest);
                 Assert.DoesNotContain(tree.Reporter.Messages, m => m.Contains("Excluded"));
+
+                // A cancelled run is no failure.
+                Assert.True(new UnitTestRunner(args, tree.Reporter).Run(compT.Name, new List<string>(), compT.ErrorStatistics, new CancellationToken(true)));
+                Assert.DoesNotContain(compT.ErrorStatistics.GetWarnings(), e => e.Code == "ExecuteError");
             }
         }
     }

@@ -20,7 +20,7 @@ namespace Garvotia.MelraVia.BuildControl
         private readonly string m_testCaseFilter;
         private TaskCompletionSource<bool> m_taskCompletionSource;
         private int m_caseCount;
-        private int m_resultCount;
+        private HashSet<Guid> m_resultCases;
         private CancellationToken m_cancellationToken;
 
         public event Action<TestCase> OnTestCase;
@@ -48,7 +48,7 @@ namespace Garvotia.MelraVia.BuildControl
 
             var assemblyList = assemblies.ToList();
             m_caseCount = 0;
-            m_resultCount = 0;
+            m_resultCases = new HashSet<Guid>();
             m_taskCompletionSource = new TaskCompletionSource<bool>();
             m_cancellationToken = cancellationToken;
 
@@ -123,11 +123,12 @@ namespace Garvotia.MelraVia.BuildControl
 
             foreach (var testResult in testRunChangedArgs.NewTestResults)
             {
-                // Completes early once every discovered case has a result.
-                m_resultCount++;
+                // Completes early once every discovered case has a result; a case with several
+                // results (data rows) counts once.
+                m_resultCases.Add(testResult.TestCase.Id);
                 OnTestRestult?.Invoke(testResult);
 
-                if (m_caseCount == m_resultCount)
+                if (m_caseCount == m_resultCases.Count)
                     m_taskCompletionSource?.TrySetResult(true);
             }
         }

@@ -11,6 +11,9 @@ namespace CompT
         [TestMethod]
         public void Fails() => Assert.AreEqual(3, 1 + 1, "one and one");
 
+        [TestMethod, Ignore]
+        public void Ignored() => Assert.Fail("ignored test ran");
+
         [TestMethod, TestCategory("ExcludeCI")]
         public void Excluded() => Assert.Fail("excluded test ran");
     }
