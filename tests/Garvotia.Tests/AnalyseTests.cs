@@ -59,7 +59,7 @@ namespace Garvotia.Tests
                 var root = tree.Read();
                 var args = new BuildControlArguments { Target = "Release", AllowOutOfOrderBuildDependencies = allow };
 
-                Assert.True(allow == root.ReadAndAnalyzeDepenencies(null, args, tree.Reporter, null), string.Join("\n", tree.Reporter.Errors));
+                Assert.True(allow == root.ReadAndAnalyzeDependencies(null, args, tree.Reporter, null), string.Join("\n", tree.Reporter.Errors));
                 Assert.Contains(allow ? tree.Reporter.Warnings : tree.Reporter.Errors, m => m.StartsWith("Dependency violates tree order [Core/Libs/CompB]"));
             }
         }

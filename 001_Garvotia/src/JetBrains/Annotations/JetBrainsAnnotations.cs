@@ -16,7 +16,7 @@ namespace JetBrains.Annotations
         /// Default combines Access, Assign and InstantiatedWithFixedConstructorSignature but leaves
         /// out InstantiatedNoFixedConstructorSignature.
         /// </summary>
-        Default = 1 | 2 | 4,
+        Default = Access | Assign | InstantiatedWithFixedConstructorSignature,
 
         ///Only entity marked with attribute considered used
         Access = 1,

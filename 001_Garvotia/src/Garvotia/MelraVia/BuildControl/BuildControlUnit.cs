@@ -81,7 +81,7 @@ namespace Garvotia.MelraVia.BuildControl
         /// <summary>
         /// Gives each component below this unit its index in the build order.
         /// </summary>
-        public virtual void SetComponentIndexes(ref int runnigIndex)
+        public virtual void SetComponentIndexes(ref int runningIndex)
         {
         }
     }

@@ -173,10 +173,8 @@ namespace Garvotia.MelraVia.BuildControl
             float execTimeSec = (float)processTimeSpan.TotalSeconds;
             // Cancelled is taken from the token, so a run that ended normally just before cancel
             // reports cancelled.
-            CommandLineProgramProcessResult result = new CommandLineProgramProcessResult(execTimeSec, outputBuffer.StandardOutput.Trim(),
+            return new CommandLineProgramProcessResult(execTimeSec, outputBuffer.StandardOutput.Trim(),
                 outputBuffer.StandardError.Trim(), process.ExitCode, hasTimedOut, cancellationToken.IsCancellationRequested, encoding);
-
-            return result;
         }
 
 

@@ -60,10 +60,10 @@ namespace Garvotia.MelraVia.BuildControl
         /// Each component takes the next index and advances the shared counter by one, which makes
         /// IndexInBuild its position in the enumeration order.
         /// </summary>
-        public override void SetComponentIndexes(ref int runnigIndex)
+        public override void SetComponentIndexes(ref int runningIndex)
         {
-            IndexInBuild = runnigIndex;
-            runnigIndex += 1;
+            IndexInBuild = runningIndex;
+            runningIndex += 1;
         }
 
         private FileInfo GetWarningLogFile()
@@ -145,7 +145,7 @@ namespace Garvotia.MelraVia.BuildControl
 
         public IList<ProjectFile> Projects => m_projects;
 
-        public IEnumerable<ProjectFile> ProjectsWithInstallAndPrebuid()
+        public IEnumerable<ProjectFile> ProjectsWithInstallAndPrebuild()
         {
             foreach (var proj in Projects)
                 yield return proj;
@@ -467,7 +467,7 @@ namespace Garvotia.MelraVia.BuildControl
                 if (!fi.Target.StartsWith("UnitTest", StringComparison.CurrentCultureIgnoreCase))
                     continue;
 
-                var file = fi.CopyInstuctions[0].GetSourceFullPath(args, basePath);
+                var file = fi.CopyInstructions[0].GetSourceFullPath(args, basePath);
                 if (File.Exists(file))
                     testFiles.Add(file);
             }
@@ -535,19 +535,19 @@ namespace Garvotia.MelraVia.BuildControl
                 {
                     // Each executable gets its manifest embedded only once, even when several file
                     // instructions point at the same source path.
-                    var delayEmbededManefest = new List<string>();
+                    var delayEmbeddedManifest = new List<string>();
                     // En los ejecutables hay que embeber el manifiesto
                     var ExecutablesInstructions = FileInstructions.Where(f => f.Source.EndsWith(".exe", StringComparison.InvariantCultureIgnoreCase) && f.IsValid);
                     foreach (var fi in ExecutablesInstructions)
                     {
-                        string exeFile = fi.CopyInstuctions[0].GetSourceFullPath(args, basePath);
-                        if (!delayEmbededManefest.Contains(exeFile))
+                        string exeFile = fi.CopyInstructions[0].GetSourceFullPath(args, basePath);
+                        if (!delayEmbeddedManifest.Contains(exeFile))
                         {
                             EmbedManifest(exeFile, Description, args, reporter);
-                            delayEmbededManefest.Add(exeFile);
+                            delayEmbeddedManifest.Add(exeFile);
                         }
                     }
-                    delayEmbededManefest.Clear(); // por si habia que relanzar
+                    delayEmbeddedManifest.Clear(); // por si habia que relanzar
                 }
             }
 
@@ -568,13 +568,13 @@ namespace Garvotia.MelraVia.BuildControl
                         // Each pre- or post-install step below works on exactly one source or
                         // target file. Instructions with any other number of copy instructions
                         // fail the stage.
-                        if (fi.CopyInstuctions.Count != 1)
+                        if (fi.CopyInstructions.Count != 1)
                         {
-                            reporter.ReportError("Cannot create interop assembly when number of copy instructions is {0}", fi.CopyInstuctions.Count);
+                            reporter.ReportError("Cannot create interop assembly when number of copy instructions is {0}", fi.CopyInstructions.Count);
                             res = false;
                             continue;
                         }
-                        string dllFile = fi.CopyInstuctions[0].GetSourceFullPath(args, basePath);
+                        string dllFile = fi.CopyInstructions[0].GetSourceFullPath(args, basePath);
                         if (!CreateInteropAssembly(dllFile, fi.DelaySignInteropAssembly, fi.MakeInteropAssemblyPrimary, args, reporter))
                         {
                             reporter.ReportError("Failed to create interop assembly for {0}", dllFile);
@@ -590,13 +590,13 @@ namespace Garvotia.MelraVia.BuildControl
                     {
                         args.CancellationToken.ThrowIfCancellationRequested();
 
-                        if (fi.CopyInstuctions.Count != 1)
+                        if (fi.CopyInstructions.Count != 1)
                         {
-                            reporter.ReportError("Export of type library not supported when number of copy instructions is {0}", fi.CopyInstuctions.Count);
+                            reporter.ReportError("Export of type library not supported when number of copy instructions is {0}", fi.CopyInstructions.Count);
                             res = false;
                             continue;
                         }
-                        string dllFile = fi.CopyInstuctions[0].GetSourceFullPath(args, basePath);
+                        string dllFile = fi.CopyInstructions[0].GetSourceFullPath(args, basePath);
                         // A failed type library export is only reported and never changes the
                         // result, because some assemblies expose no type library.
                         if (!ExportTypeLibrary(dllFile, args, reporter))
@@ -615,13 +615,13 @@ namespace Garvotia.MelraVia.BuildControl
                     {
                         args.CancellationToken.ThrowIfCancellationRequested();
 
-                        if (fi.CopyInstuctions.Count != 1)
+                        if (fi.CopyInstructions.Count != 1)
                         {
-                            reporter.ReportError("Cannot create WinForms wrapper when number of copy instructions is {0}", fi.CopyInstuctions.Count);
+                            reporter.ReportError("Cannot create WinForms wrapper when number of copy instructions is {0}", fi.CopyInstructions.Count);
                             res = false;
                             continue;
                         }
-                        string dllFile = fi.CopyInstuctions[0].GetSourceFullPath(args, basePath);
+                        string dllFile = fi.CopyInstructions[0].GetSourceFullPath(args, basePath);
                         if (!CreateWinFormsWrapper(dllFile, args, reporter))
                         {
                             reporter.ReportError("Failed to create WinForms wrapper for {0}", dllFile);
@@ -637,21 +637,21 @@ namespace Garvotia.MelraVia.BuildControl
                     {
                         args.CancellationToken.ThrowIfCancellationRequested();
 
-                        if (fi.CopyInstuctions.Count != 1)
+                        if (fi.CopyInstructions.Count != 1)
                         {
-                            reporter.ReportError("GACing of assemblies not supported when number of copy instructions is {0}", fi.CopyInstuctions.Count);
+                            reporter.ReportError("GACing of assemblies not supported when number of copy instructions is {0}", fi.CopyInstructions.Count);
                             res = false;
                             continue;
                         }
                         // This skips the policy assemblies that Read() added as extra
                         // instructions, so no policy is generated for a policy.
-                        if (fi.CopyInstuctions[0].SourcePath.Contains("policy.") &&
-                           fi.CopyInstuctions[0].TargetPath.Contains(@"\bin\Policy"))
+                        if (fi.CopyInstructions[0].SourcePath.Contains("policy.") &&
+                           fi.CopyInstructions[0].TargetPath.Contains(@"\bin\Policy"))
                             continue;
 
-                        if (!CreatePublisherPolicyFile(fi.CopyInstuctions[0].GetSourceFullPath(args, basePath), args, reporter))
+                        if (!CreatePublisherPolicyFile(fi.CopyInstructions[0].GetSourceFullPath(args, basePath), args, reporter))
                         {
-                            reporter.ReportError("Failed to create publisher policy file for {0}", fi.CopyInstuctions[0].GetSourceFullPath(args, basePath));
+                            reporter.ReportError("Failed to create publisher policy file for {0}", fi.CopyInstructions[0].GetSourceFullPath(args, basePath));
                             res = false;
                         }
                    }
@@ -686,13 +686,13 @@ namespace Garvotia.MelraVia.BuildControl
                     {
                         args.CancellationToken.ThrowIfCancellationRequested();
 
-                        if (fi.CopyInstuctions.Count != 1)
+                        if (fi.CopyInstructions.Count != 1)
                         {
-                            reporter.ReportError("Registration of ActiveX not supported when number of copy instructions is {0}", fi.CopyInstuctions.Count);
+                            reporter.ReportError("Registration of ActiveX not supported when number of copy instructions is {0}", fi.CopyInstructions.Count);
                             res = false;
                             continue;
                         }
-                        string dllFile = fi.CopyInstuctions[0].GetTargetFullPath(args, targetDir);
+                        string dllFile = fi.CopyInstructions[0].GetTargetFullPath(args, targetDir);
                         if (!RegisterActiveX(dllFile, args, reporter))
                         {
                             reporter.ReportError("Failed to register {0}", dllFile);
@@ -710,13 +710,13 @@ namespace Garvotia.MelraVia.BuildControl
                     {
                         args.CancellationToken.ThrowIfCancellationRequested();
 
-                        if (fi.CopyInstuctions.Count != 1)
+                        if (fi.CopyInstructions.Count != 1)
                         {
-                            reporter.ReportError("Registration of COM Assemblies not supported when number of copy instructions is {0}", fi.CopyInstuctions.Count);
+                            reporter.ReportError("Registration of COM Assemblies not supported when number of copy instructions is {0}", fi.CopyInstructions.Count);
                             res = false;
                             continue;
                         }
-                        string dllFile = fi.CopyInstuctions[0].GetTargetFullPath(args, targetDir);
+                        string dllFile = fi.CopyInstructions[0].GetTargetFullPath(args, targetDir);
                         // Assemblies headed for the GAC are registered without /codebase, because
                         // they are later resolved from the GAC instead of from their install path.
                         if (!RegisterAssemblyCom(dllFile, fi.RegisterGacAfterInstall, args, reporter))
@@ -735,13 +735,13 @@ namespace Garvotia.MelraVia.BuildControl
                     {
                         args.CancellationToken.ThrowIfCancellationRequested();
 
-                        if (fi.CopyInstuctions.Count != 1)
+                        if (fi.CopyInstructions.Count != 1)
                         {
-                            reporter.ReportError("GACing of assemblies not supported when number of copy instructions is {0}", fi.CopyInstuctions.Count);
+                            reporter.ReportError("GACing of assemblies not supported when number of copy instructions is {0}", fi.CopyInstructions.Count);
                             res = false;
                             continue;
                         }
-                        string dllFile = fi.CopyInstuctions[0].GetTargetFullPath(args, targetDir);
+                        string dllFile = fi.CopyInstructions[0].GetTargetFullPath(args, targetDir);
                         // This assembly is excluded from the GAC in the same way it is excluded
                         // from policy creation in Read() and CreatePublisherPolicyFile.
                         if (dllFile.Contains("ASTStrongNameUtils.dll"))
@@ -846,7 +846,7 @@ namespace Garvotia.MelraVia.BuildControl
         {
             // File associations are not turned into installer content. A warning is issued when
             // there are any.
-            gn(FileAssociations, "FileAssociations", reporter);
+            WarnIfNotSupported(FileAssociations, "FileAssociations", reporter);
 
             KitFragment fragment = new KitFragment(this);
 
@@ -860,7 +860,7 @@ namespace Garvotia.MelraVia.BuildControl
                 if (fileInstr.IsIndirect)
                     fileInstr.ProcessIndirect(this, reporter);
 
-                foreach (var copyInstr in fileInstr.CopyInstuctions)
+                foreach (var copyInstr in fileInstr.CopyInstructions)
                 {
                     // Optional files that are missing are skipped instead of reaching AddFile.
                     if (fileInstr.OptionalFile && !File.Exists(copyInstr.GetSourceFullPath(args, Path.Combine(BasePath, LocalPath))))
@@ -1106,7 +1106,7 @@ namespace Garvotia.MelraVia.BuildControl
 
         bool ProcessBuild(string msbuildArgs, BuildControlArguments args, IBuildControlReporter reporter)
         {
-            var msbuildPath = MSDevTooUtils.GetMSBuildExe(args);
+            var msbuildPath = MSDevToolUtils.GetMSBuildExe(args);
 
             Debug.Assert(File.Exists(msbuildPath));
 
@@ -1143,7 +1143,7 @@ namespace Garvotia.MelraVia.BuildControl
                 reporter.Report("[{0}] Registering .NET assembly for COM interop '{1}'\n", LocalPath, filename);
             }
 
-            var regasmPath = MSDevTooUtils.GetRegasmExe(buildControlArguments);
+            var regasmPath = MSDevToolUtils.GetRegasmExe(buildControlArguments);
 
             Debug.Assert(File.Exists(regasmPath));
 
@@ -1161,7 +1161,7 @@ namespace Garvotia.MelraVia.BuildControl
             if (CreateManifestFile(filename, description, manifestFilename, buildControlArguments, reporter))
             {
                 // mt.exe -manifest Example.exe.manifest -outputresource:Example.exe;1
-                var toolsPath = MSDevTooUtils.GetManifestToolExe(buildControlArguments);
+                var toolsPath = MSDevToolUtils.GetManifestToolExe(buildControlArguments);
                 Debug.Assert(File.Exists(toolsPath), "Manifest tool '" + toolsPath + "' not found!!!");
                 var sb = new StringBuilder("");
                 sb.AppendFormat("-manifest \"{0}\" -outputresource:\"{1}\";1", manifestFilename, filename);
@@ -1277,7 +1277,7 @@ namespace Garvotia.MelraVia.BuildControl
                 reporter.Report("[{0}] Registering .NET assembly for COM interop '{1}'\n", LocalPath, filename);
             }
 
-            var regasmPath = MSDevTooUtils.GetRegasmExe(buildControlArguments);
+            var regasmPath = MSDevToolUtils.GetRegasmExe(buildControlArguments);
 
             Debug.Assert(File.Exists(regasmPath));
 
@@ -1300,7 +1300,7 @@ namespace Garvotia.MelraVia.BuildControl
                 reporter.Report("[{0}] Registering .NET assembly in GAC '{1}'\n", LocalPath, filename);
             }
 
-            var gacUtilPath = MSDevTooUtils.GetGacUtilExe(buildControlArguments);
+            var gacUtilPath = MSDevToolUtils.GetGacUtilExe(buildControlArguments);
 
             var arguments = string.Format("-i \"{0}\"", filename);
             return RunProcess(gacUtilPath, arguments, buildControlArguments, reporter);
@@ -1313,7 +1313,7 @@ namespace Garvotia.MelraVia.BuildControl
                 reporter.Report("[{0}] Unregistering .NET assembly from GAC '{1}'\n", LocalPath, filename);
             }
 
-            var gacUtilPath = MSDevTooUtils.GetGacUtilExe(buildControlArguments);
+            var gacUtilPath = MSDevToolUtils.GetGacUtilExe(buildControlArguments);
 
             var justTheFilename = Path.GetFileName(filename);
 
@@ -1553,7 +1553,7 @@ namespace Garvotia.MelraVia.BuildControl
                     File.Delete(fileName);
                 }
 
-                var toolsPath = MSDevTooUtils.GetAssemblyLinkerExe(buildControlArguments);
+                var toolsPath = MSDevToolUtils.GetAssemblyLinkerExe(buildControlArguments);
                 if (RunProcess(toolsPath, sb.ToString(), buildControlArguments, reporter))
                 {
                     return fileName;
@@ -1576,7 +1576,7 @@ namespace Garvotia.MelraVia.BuildControl
                 reporter.Report("[{0}] Creating .NET interrop assembly from COM object '{1}'\n", LocalPath, dllFile);
             }
 
-            string toolsPath = MSDevTooUtils.GetTlbImpExe(buildControlArguments);
+            string toolsPath = MSDevToolUtils.GetTlbImpExe(buildControlArguments);
             if (string.IsNullOrEmpty(toolsPath))
             {
                 reporter.ReportError("[{0}] tlbimp.exe couldn't be found. Cannot create interrop assembly", LocalPath);
@@ -1615,13 +1615,13 @@ namespace Garvotia.MelraVia.BuildControl
             // without delaySign produces an ordinary interop assembly.
             if (delaySign)
             {
-                string pubicKeyFile = Path.Combine(SDKPath, "public.snk");
-                if (!File.Exists(pubicKeyFile))
+                string publicKeyFile = Path.Combine(SDKPath, "public.snk");
+                if (!File.Exists(publicKeyFile))
                 {
-                    reporter.ReportError("[{0}] Cannot sign .NET assembly {1}, because keyfile {2} doesn't exist", LocalPath, dllFile, pubicKeyFile);
+                    reporter.ReportError("[{0}] Cannot sign .NET assembly {1}, because keyfile {2} doesn't exist", LocalPath, dllFile, publicKeyFile);
                     return false;
                 }
-                sb.AppendFormat(" /delaysign /publickey:\"{0}\"", pubicKeyFile);
+                sb.AppendFormat(" /delaysign /publickey:\"{0}\"", publicKeyFile);
                 if (primary)
                 {
                     sb.Append(" /primary");
@@ -1659,7 +1659,7 @@ namespace Garvotia.MelraVia.BuildControl
                 reporter.Report("[{0}] Removing strong name verification for DLL '{1}'\n", LocalPath, dllFile);
             }
 
-            var toolsPath = MSDevTooUtils.GetStrongNameUtilExe(buildControlArguments);
+            var toolsPath = MSDevToolUtils.GetStrongNameUtilExe(buildControlArguments);
             if (string.IsNullOrEmpty(toolsPath))
             {
                 reporter.ReportError("[{0}] sn.exe couldn't be found. Cannot remove strong name verification", LocalPath);
@@ -1678,7 +1678,7 @@ namespace Garvotia.MelraVia.BuildControl
                 reporter.Report("[{0}] Creating Winforms wrapper for ActiveX control '{1}'\n", LocalPath, dllFile);
             }
 
-            string toolsPath = MSDevTooUtils.GetAximpExe(buildControlArguments);
+            string toolsPath = MSDevToolUtils.GetAximpExe(buildControlArguments);
             if (string.IsNullOrEmpty(toolsPath))
             {
                 reporter.ReportError("[{0}] aximp.exe couldn't be found. Cannot create WinForms wrapper", LocalPath);
@@ -1706,17 +1706,17 @@ namespace Garvotia.MelraVia.BuildControl
                 sb.AppendFormat(" /out:\"{0}\"", outPath);
             }
 
-            string pubicKeyFile = Path.Combine(SDKPath, "public.snk");
+            string publicKeyFile = Path.Combine(SDKPath, "public.snk");
             // Unlike interop creation, a missing key file is only a warning here, and the wrapper
             // is built unsigned.
-            if (!File.Exists(pubicKeyFile))
+            if (!File.Exists(publicKeyFile))
             {
-                reporter.ReportWarning("[{0}] Cannot delay sign WinForms Wrapper for {1}, because keyfile {2} doesn't exist", LocalPath, dllFile, pubicKeyFile);
+                reporter.ReportWarning("[{0}] Cannot delay sign WinForms Wrapper for {1}, because keyfile {2} doesn't exist", LocalPath, dllFile, publicKeyFile);
             }
             else
             {
 
-                sb.AppendFormat(" /delaysign /publickey:\"{0}\"", pubicKeyFile);
+                sb.AppendFormat(" /delaysign /publickey:\"{0}\"", publicKeyFile);
             }
 
             return RunProcess(toolsPath, sb.ToString(), buildControlArguments, reporter);
@@ -1764,7 +1764,7 @@ namespace Garvotia.MelraVia.BuildControl
             StringBuilder stdout = new StringBuilder();
             StringBuilder stderr = new StringBuilder();
 
-            MSDevTooUtils.CheckToolsPath(buildControlArguments);
+            MSDevToolUtils.CheckToolsPath(buildControlArguments);
 
             buildControlArguments.CancellationToken.ThrowIfCancellationRequested();
             Process proc = null;
@@ -1932,7 +1932,7 @@ namespace Garvotia.MelraVia.BuildControl
             PrebuildProject = new ProjectFile(
                 BasePath,
                 new SolutionProject(
-                    "{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}", Path.GetFileNameWithoutExtension(prebuildProj),
+                    SolutionProject.CSharpTypeGuid, Path.GetFileNameWithoutExtension(prebuildProj),
                     prebuildFileName, prebuildLocalPath.StringToGUID(), null
                 )
                 {
@@ -1969,7 +1969,7 @@ namespace Garvotia.MelraVia.BuildControl
             InstallProject = new ProjectFile(
                 BasePath,
                 new SolutionProject(
-                    "{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}", Path.GetFileNameWithoutExtension(installProj),
+                    SolutionProject.CSharpTypeGuid, Path.GetFileNameWithoutExtension(installProj),
                     installFileName, installLocalPath.StringToGUID(), null
                 ),
                 this);
@@ -2011,12 +2011,12 @@ namespace Garvotia.MelraVia.BuildControl
         {
             // Manual component dependencies from build.abc are attached to all solution projects
             // and to the install project, but not to the prebuild project.
-            var componentDepencencies = ManualDependencies.Select(depGuid => new Dependency {Value = depGuid.ToString(), Type = DependencyType.ComponentManual}).ToList();
+            var componentDependencies = ManualDependencies.Select(depGuid => new Dependency {Value = depGuid.ToString(), Type = DependencyType.ComponentManual}).ToList();
 
             // External dependencies set in the abc file
             foreach (var p in Projects.Union(new[] { InstallProject }))
             {
-                p.AddExternalDependencyRange(componentDepencencies);
+                p.AddExternalDependencyRange(componentDependencies);
             }
 
             // Solution dependencies
@@ -2087,9 +2087,7 @@ namespace Garvotia.MelraVia.BuildControl
 
             // All() stops at the first project that fails to write, so the projects after it are
             // not written.
-            bool ok = Projects.All(p => p.WriteBuildProject(this, tfs, args, reporter));
-
-            return ok;
+            return Projects.All(p => p.WriteBuildProject(this, tfs, args, reporter));
         }
 
         public void RemoveSingleSolution(TfsWorkspace tfs, IBuildControlReporter reporter)
@@ -2141,7 +2139,7 @@ namespace Garvotia.MelraVia.BuildControl
         /// <summary>
         /// Warns when a non-empty list holds content the installer generation ignores.
         /// </summary>
-        private void gn<T>(IList<T> list, string name, IBuildControlReporter reporter)
+        private void WarnIfNotSupported<T>(IList<T> list, string name, IBuildControlReporter reporter)
         {
             if (list != null && list.Count > 0)
             {

@@ -102,7 +102,7 @@ namespace Garvotia.MelraVia.BuildControl
 				var allPossibleFilenames =
 				(
 					from fileInstruction in component.FileInstructions.Where(fileInstruction => relevantBuildTargets.Contains(fileInstruction.BuildTarget))
-					from copyInstruction in fileInstruction.CopyInstuctions
+					from copyInstruction in fileInstruction.CopyInstructions
 					from fileName in copyInstruction.GetPossibleTargetNames()
 					select fileName
 				);
@@ -216,7 +216,7 @@ namespace Garvotia.MelraVia.BuildControl
 				var totalDeps =
 				(
 					from component in components
-					from project in component.ProjectsWithInstallAndPrebuid()
+					from project in component.ProjectsWithInstallAndPrebuild()
 					from dep in project.Dependencies
 					where dep.Resolution == null
 					select dep
@@ -264,7 +264,7 @@ namespace Garvotia.MelraVia.BuildControl
 				{
 					args.CancellationToken.ThrowIfCancellationRequested();
 
-					foreach (var project in component.ProjectsWithInstallAndPrebuid())
+					foreach (var project in component.ProjectsWithInstallAndPrebuild())
 					{
 						var sb = new StringBuilder();
 						sb.AppendLine("Component [" + project.LocalPath + "] dependencies:");
@@ -301,21 +301,21 @@ namespace Garvotia.MelraVia.BuildControl
 
 								case DependencyType.File:
 								case DependencyType.Library:
-									var possibleNames2 = new List<string> {Path.GetFileName(dep.Value)};
+									var possibleNameList = new List<string> {Path.GetFileName(dep.Value)};
 
-									var validResolutionTypes2 = new List<DependencyResolutionType> {DependencyResolutionType.InstallFile, DependencyResolutionType.Output};
+									var validResolutionTypeList = new List<DependencyResolutionType> {DependencyResolutionType.InstallFile, DependencyResolutionType.Output};
 
 
 									if (dep.IsFromNugetPackage)
 									{
-										possibleNames2.Add(dep.SourceNugetPackage);
+										possibleNameList.Add(dep.SourceNugetPackage);
 
-										validResolutionTypes2.Add(DependencyResolutionType.Nuget);
+										validResolutionTypeList.Add(DependencyResolutionType.Nuget);
 									}
 
 
-									possibleNames = possibleNames2;
-									validResolutionTypes = validResolutionTypes2;
+									possibleNames = possibleNameList;
+									validResolutionTypes = validResolutionTypeList;
 
 									break;
 
@@ -710,7 +710,7 @@ namespace Garvotia.MelraVia.BuildControl
 		/// declared list order is kept even without real dependencies. The first component gets no
 		/// dependency.
 		/// </summary>
-		public static void ForceOryginalDepedencyOrder(List<ComponentFile> components, IBuildControlReporter reporter)
+		public static void ForceOriginalDependencyOrder(List<ComponentFile> components, IBuildControlReporter reporter)
 		{
 			ComponentFile previousComponent = null;
 

@@ -15,7 +15,7 @@ namespace Garvotia.MelraVia.BuildControl
 		/// <summary>
 		/// A set Component wins over Project. If both are null this throws on Project.
 		/// </summary>
-		public Guid GetDepenedcyGuid()
+		public Guid GetDependencyGuid()
 		{
 			if(Component != null)
 				return Component.InstallProject.Guid;

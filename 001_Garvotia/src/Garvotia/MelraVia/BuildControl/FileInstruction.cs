@@ -74,17 +74,17 @@ namespace Garvotia.MelraVia.BuildControl
 
 		public void AddCopyInstruction(string sourcePath, string targetPath)
 		{
-			if (CopyInstuctions == null)
+			if (CopyInstructions == null)
 			{
-				CopyInstuctions = new List<CopyInstuction>();
+				CopyInstructions = new List<CopyInstruction>();
 			}
 
-			CopyInstuctions.Add(new CopyInstuction {SourcePath = sourcePath, TargetPath = targetPath, FileInstruction = this});
+			CopyInstructions.Add(new CopyInstruction {SourcePath = sourcePath, TargetPath = targetPath, FileInstruction = this});
 		}
 
 
 		[DebuggerDisplay("Copy {SourcePath} => {TargetPath}")]
-		public class CopyInstuction
+		public class CopyInstruction
 		{
 			public FileInstruction FileInstruction { get; set; }
 			public string SourcePath { get; set; }
@@ -109,7 +109,7 @@ namespace Garvotia.MelraVia.BuildControl
 
 			public string GetSourceFullPath(BuildControlArguments args, string sourceDir)
 			{
-				string sourceEval = EvaulateSourcePath(args);
+				string sourceEval = EvaluateSourcePath(args);
 				string sourceCombined = Path.Combine(sourceDir, sourceEval);
 				return Path.GetFullPath(sourceCombined);
 			}
@@ -121,7 +121,7 @@ namespace Garvotia.MelraVia.BuildControl
 				return Path.GetFullPath(targetCombined);
 			}
 
-			private string EvaulateSourcePath(BuildControlArguments args) => HandleTARGET(SourcePath, args);
+			private string EvaluateSourcePath(BuildControlArguments args) => HandleTARGET(SourcePath, args);
 
 			public string GetTargetRelativePath(BuildControlArguments args)
 			{
@@ -154,7 +154,7 @@ namespace Garvotia.MelraVia.BuildControl
 			}
 		}
 
-		public IList<CopyInstuction> CopyInstuctions { get; set; }
+		public IList<CopyInstruction> CopyInstructions { get; set; }
 
 		/// <summary>
 		/// Consumes the flag letters one by one; anything left over makes the instruction invalid.
@@ -162,7 +162,7 @@ namespace Garvotia.MelraVia.BuildControl
 		public bool Read(ComponentFile cf, IBuildControlReporter reporter)
 		{
 			string s = Instruction;
-			CopyInstuctions = new List<CopyInstuction>();
+			CopyInstructions = new List<CopyInstruction>();
 
 			if (String.IsNullOrWhiteSpace(s))
 			{
@@ -299,17 +299,17 @@ namespace Garvotia.MelraVia.BuildControl
 			}
 			else if (IsOnlineHelp)
 			{
-				CopyInstuctions.Clear();
+				CopyInstructions.Clear();
                 success = OnlineHelpProcessor.GenerateCopyInstructions(this, compDir);
 
 				if (!success)
 					return false;
 			}
 
-			if (CopyInstuctions == null)
+			if (CopyInstructions == null)
 				return false;
 
-			foreach (CopyInstuction c in CopyInstuctions)
+			foreach (CopyInstruction c in CopyInstructions)
 			{
 				string fileTarget = c.GetTargetFullPath(args, targetDir);
 				string fileSource = c.GetSourceFullPath(args, compDir);
@@ -323,7 +323,7 @@ namespace Garvotia.MelraVia.BuildControl
 				}
 
 				string sourceReport = c.SourcePath;
-				success &= CompareAndCopy(cf, CopyInstuction.HandleTARGET(sourceReport, args), fileSource, fileTarget, args, reporter);
+				success &= CompareAndCopy(cf, CopyInstruction.HandleTARGET(sourceReport, args), fileSource, fileTarget, args, reporter);
 
 				// Cancellation is checked after each file, so a copy already started always
 				// finishes.
@@ -357,7 +357,7 @@ namespace Garvotia.MelraVia.BuildControl
 				return false;
 			}
 
-			CopyInstuctions.Clear();
+			CopyInstructions.Clear();
 			bool succeeded = true;
 			foreach (FileInstruction fi in ii)
 			{
@@ -386,12 +386,12 @@ namespace Garvotia.MelraVia.BuildControl
 			string fileTarget = Path.Combine(targetDir, realTarget, string.IsNullOrWhiteSpace(source.Target) ? source.Source : source.Target);
 
 
-			if (CopyInstuctions == null)
+			if (CopyInstructions == null)
 			{
-				CopyInstuctions = new List<CopyInstuction>();
+				CopyInstructions = new List<CopyInstruction>();
 			}
 
-			CopyInstuctions.Add(new CopyInstuction
+			CopyInstructions.Add(new CopyInstruction
 			{
 				SourcePath = source.Source,
 				TargetPath = fileTarget,
@@ -450,13 +450,13 @@ namespace Garvotia.MelraVia.BuildControl
 				}
 			}
 
-			if (CopyInstuctions == null)
+			if (CopyInstructions == null)
 			{
-				CopyInstuctions = new List<CopyInstuction>();
+				CopyInstructions = new List<CopyInstruction>();
 			}
 
 			Debug.Assert(!IsOnlineHelp && !IsIndirect, "Should not be here");
-			CopyInstuctions.Add(new CopyInstuction
+			CopyInstructions.Add(new CopyInstruction
 			{
 				SourcePath = source,
 				TargetPath = fileTarget,
@@ -478,14 +478,14 @@ namespace Garvotia.MelraVia.BuildControl
 
 				foreach (string s in idlRenderedFiles)
 				{
-					CopyInstuction idlCopy = new CopyInstuction
+					CopyInstruction idlCopy = new CopyInstruction
 					{
 						SourcePath = s,
 						TargetPath = Path.Combine(idlTarget, s),
 						FileInstruction = this
 					};
 
-					CopyInstuctions.Add(idlCopy);
+					CopyInstructions.Add(idlCopy);
 				}
 			}
 

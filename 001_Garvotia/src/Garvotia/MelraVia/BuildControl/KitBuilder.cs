@@ -86,7 +86,7 @@ namespace Garvotia.MelraVia.BuildControl
                 document.Save(paths.WsxWorkPath);
 
                 string kitObj = Path.ChangeExtension(paths.WsxWorkPath, ".wixobj");
-                if (!RunWixTool(paths.WixExectutable, WixConstants.GetCandleArguments(paths.WsxWorkPath, kitObj, paths.DefinitionFilesPath), paths, args, reporter))
+                if (!RunWixTool(paths.WixExecutable, WixConstants.GetCandleArguments(paths.WsxWorkPath, kitObj, paths.DefinitionFilesPath), paths, args, reporter))
                     return false;
                 objects.Add(kitObj);
                 progressReporter?.SetProgress(++progress);

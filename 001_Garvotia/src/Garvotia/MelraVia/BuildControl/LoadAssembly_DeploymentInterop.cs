@@ -33,8 +33,7 @@ namespace Garvotia.MelraVia.BuildControl
             s_resolving = true;
             try
             {
-                Assembly objAssembly = Assembly.Load(args.Name);
-                return objAssembly;
+                return Assembly.Load(args.Name);
             }
             finally
             {

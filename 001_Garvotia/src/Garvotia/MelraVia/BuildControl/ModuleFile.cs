@@ -203,12 +203,12 @@ namespace Garvotia.MelraVia.BuildControl
 			return Components;
 		}
 
-		public override void SetComponentIndexes(ref int runnigIndex)
+		public override void SetComponentIndexes(ref int runningIndex)
 		{
 			// The same counter runs through all components, so indexes keep rising across them in
 			// list order.
 			foreach (var component in Components)
-				component.SetComponentIndexes(ref runnigIndex);
+				component.SetComponentIndexes(ref runningIndex);
 		}
 
 		/// <summary>

@@ -318,7 +318,7 @@ namespace Garvotia.MelraVia.BuildControl
             return File.Exists(FileName);
         }
         //! Checks if the dependency will be generated as part of the project build
-        private static bool DependencyIsProjectGenereated(Dependency d)
+        private static bool DependencyIsProjectGenerated(Dependency d)
         {
             // Only these dependency kinds are produced by building another project. All other
             // types give false.
@@ -659,20 +659,20 @@ namespace Garvotia.MelraVia.BuildControl
             // itself is searched last.
             libDirs.Add(""); //  The project directory is in the library path by default
             
-            var configs = new List<string>();
+            var additionalLibs = new List<string>();
             // Depends on whether we are compiling a library or an executable
             string outputType = m_msproject.GetPropertyValue("OutputType").ToLower();
             // Static libraries take their inputs from Lib. Everything else takes them from Link.
             if (outputType == "staticlibrary")
             {
-                configs.AddRange((m_msproject.ItemDefinitions["Lib"].GetMetadataValue("AdditionalDependencies") ?? "").Split(';').Where(path => path != ""));
+                additionalLibs.AddRange((m_msproject.ItemDefinitions["Lib"].GetMetadataValue("AdditionalDependencies") ?? "").Split(';').Where(path => path != ""));
             }
             else
             {
-                configs.AddRange((m_msproject.ItemDefinitions["Link"].GetMetadataValue("AdditionalDependencies") ?? "").Split(';').Where(path => path != ""));
+                additionalLibs.AddRange((m_msproject.ItemDefinitions["Link"].GetMetadataValue("AdditionalDependencies") ?? "").Split(';').Where(path => path != ""));
             }
             // For all entries in the additional libs
-            foreach (var dep in configs)
+            foreach (var dep in additionalLibs)
             {
                 // For all lookup directories
                 var found =
@@ -685,8 +685,8 @@ namespace Garvotia.MelraVia.BuildControl
                         where File.Exists(path)
                         select path);
                 // Check if the result is not for an sdk directory and we are under source control
-                var add = false;
-                // add becomes true only when some found path fails ShouldAddDependency, and that
+                var skip = false;
+                // skip becomes true only when some found path fails ShouldAddDependency, and that
                 // library is then skipped. firstFound holds the last path examined, or null when
                 // no file was found. A library that was not found is still recorded, with a null
                 // path.
@@ -696,11 +696,11 @@ namespace Garvotia.MelraVia.BuildControl
                     firstFound = f;
                     if(!ShouldAddDependency(f, tfs))
                     {
-                        add = true;
+                        skip = true;
                         break;
                     }
                 }
-                if (!add)
+                if (!skip)
                 {
                     var filename = Path.GetFileName(dep);
 
@@ -968,7 +968,7 @@ namespace Garvotia.MelraVia.BuildControl
                         break;
 
                     case "Shadow":
-                        var name2 = Path.GetFileNameWithoutExtension(item.EvaluatedInclude);
+                        var shadowName = Path.GetFileNameWithoutExtension(item.EvaluatedInclude);
                         break;
                     // Install items written by this tool are not treated as dependencies.
                     case GarvotiaItemType:
@@ -1138,7 +1138,7 @@ namespace Garvotia.MelraVia.BuildControl
                 // Project -> Solution dependcies
                 solutionProject.DependenciesGuids = Dependencies
                     .Where(dp => dp.Resolution != null)
-                    .Select(dp => dp.Resolution.GetDepenedcyGuid())
+                    .Select(dp => dp.Resolution.GetDependencyGuid())
                     .Distinct().ToList();
             }
             yield return solutionProject;
@@ -1174,7 +1174,7 @@ namespace Garvotia.MelraVia.BuildControl
         {
             // Replaces $(SolutionDir) references before saving, so the project builds from the
             // component folder.
-            FixSoulutionOutDir(component);
+            FixSolutionOutDir(component);
             return SaveChanges(tfs, reporter);
         }
 
@@ -1316,7 +1316,7 @@ namespace Garvotia.MelraVia.BuildControl
         }
 
         //! FixSolutionOutDir"
-        private void FixSoulutionOutDir(ComponentFile component)
+        private void FixSolutionOutDir(ComponentFile component)
         {
              if (m_msproject == null) return;
             // calculate relative path from the SDK

@@ -255,7 +255,7 @@ namespace Garvotia.MelraVia.BuildControl
             // Commands is a flag set, so several steps can run in one call, in this fixed order.
             if ((commands & ProcessCommands.AnalyseDependencies) != 0)
             {
-                success = ReadAndAnalyzeDepenencies(GetTfs(reporter),
+                success = ReadAndAnalyzeDependencies(GetTfs(reporter),
                                                 args, reporter, null);
             }
             if (success && (commands & ProcessCommands.WriteSingleSolution) != 0)
@@ -371,7 +371,7 @@ namespace Garvotia.MelraVia.BuildControl
         public bool WriteSingleSolution(BuildControlArguments args, IBuildControlReporter reporter)
         {
             var tfs = GetTfs(reporter);
-            bool success = ReadAndAnalyzeDepenencies(tfs, args, reporter, null);
+            bool success = ReadAndAnalyzeDependencies(tfs, args, reporter, null);
             if (!success)
                 return false;
 
@@ -414,13 +414,13 @@ namespace Garvotia.MelraVia.BuildControl
         /// <summary>
         /// Set a component index that is unique for all components.
         /// </summary>
-        /// <param name="runnigIndex"></param>
-        public override void SetComponentIndexes(ref int runnigIndex)
+        /// <param name="runningIndex"></param>
+        public override void SetComponentIndexes(ref int runningIndex)
         {
             // The same counter runs through every subsystem in order, so each component gets an
             // index unique across the product.
-            foreach (var Subsystem in Subsystems)
-                Subsystem.SetComponentIndexes(ref runnigIndex);
+            foreach (var subsystem in Subsystems)
+                subsystem.SetComponentIndexes(ref runningIndex);
         }
 
         /// <summary>

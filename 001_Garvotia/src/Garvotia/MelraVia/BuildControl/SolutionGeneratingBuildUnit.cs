@@ -21,7 +21,7 @@ namespace Garvotia.MelraVia.BuildControl
         /// Example: C:\x\App.sln becomes C:\x\App.buildable.sln.
         /// </summary>
         public string BuildableSolutionFile { get { return Path.Combine(Path.GetDirectoryName(SolutionFile), Path.GetFileNameWithoutExtension(SolutionFile) + ".buildable" + Path.GetExtension(SolutionFile)); } }
-        public bool ReadAndAnalyzeDepenencies(TfsWorkspace tfs, BuildControlArguments args, IBuildControlReporter reporter, IProgressReporter progressReporter)
+        public bool ReadAndAnalyzeDependencies(TfsWorkspace tfs, BuildControlArguments args, IBuildControlReporter reporter, IProgressReporter progressReporter)
         {
             // Indexes are assigned before anything else, starting at zero.
             int idx = 0;
@@ -31,12 +31,12 @@ namespace Garvotia.MelraVia.BuildControl
 
             //then dependencies
             Dictionary<Guid, ProjectFile> ids = new Dictionary<Guid, ProjectFile>();
-            bool readSuccesful;
+            bool readSuccessful;
 
             if(args.ForceOriginalBuildOrder)
             {
-                DependencyFinder.ForceOryginalDepedencyOrder(components, reporter);
-                readSuccesful = true;
+                DependencyFinder.ForceOriginalDependencyOrder(components, reporter);
+                readSuccessful = true;
             }
             else 
             {
@@ -63,7 +63,7 @@ namespace Garvotia.MelraVia.BuildControl
                 try
                 {
                     //read all projects, exit if failed or cancelled
-                    readSuccesful = projects.AsParallel().All(p =>
+                    readSuccessful = projects.AsParallel().All(p =>
                     {
                         try
                         {
@@ -90,7 +90,7 @@ namespace Garvotia.MelraVia.BuildControl
                     var cancelex = aex.InnerExceptions.OfType<OperationCanceledException>().FirstOrDefault();
                     if(cancelex != null) throw cancelex;
                     reporter.ReportError("Failed to read and process project files: {0} exceptions thrown.\n{1}", aex.InnerExceptions.Count, aex.InnerException);
-                    readSuccesful = false;
+                    readSuccessful = false;
                 }
                 finally 
                 {
@@ -100,7 +100,7 @@ namespace Garvotia.MelraVia.BuildControl
                 }
 
                 //read/pair dependencies only if all succesfully read. If we are cancelled earlier exception will be thrown
-                if(!readSuccesful) return false;
+                if(!readSuccessful) return false;
 
                 //now set current configuration 
                 foreach(var p in projects)
@@ -114,7 +114,7 @@ namespace Garvotia.MelraVia.BuildControl
                 return DependencyFinder.FindDependencies(components, args, reporter, progressReporter);
             }
 
-            return readSuccesful;
+            return readSuccessful;
         }
         public virtual bool WriteSolutionFile(TfsWorkspace tfs, BuildControlArguments args, IBuildControlReporter reporter)
         {
@@ -124,7 +124,7 @@ namespace Garvotia.MelraVia.BuildControl
             {
                 // Buildable solutions need dependencies analyzed first, because project changes
                 // and ordering depend on them.
-                bool cs = ReadAndAnalyzeDepenencies(tfs, args, reporter, null);
+                bool cs = ReadAndAnalyzeDependencies(tfs, args, reporter, null);
                 if(!cs) return false;
 
                 //now dependencies can be written, and the generated projects exist before they are listed
@@ -149,11 +149,11 @@ namespace Garvotia.MelraVia.BuildControl
                     {
                         SolutionProject dp;
                         if(map.TryGetValue(pId, out dp))
-                            p.DepeneciesProjects.Add(dp);
+                            p.DependenciesProjects.Add(dp);
                     }
                 }
 
-                DependencyGraphUtils.CalsPathLengths(projects);
+                DependencyGraphUtils.CalcPathLengths(projects);
 
                 // Sorts by descending longest chain of dependants, so projects that unblock the
                 // most work come first in the written solution.
@@ -173,14 +173,13 @@ namespace Garvotia.MelraVia.BuildControl
 
             var cgroups = components.Select(c => 
             {
-                var cf = new ComponentClaster()
+                return new ComponentCluster()
                 {
                     Id = c.Id,
                     Ids = new Guid [] {c.Id}.ToList(),
                     Names = c.Name,
-                    Dependendants = new List<ComponentClaster>()
+                    Dependants = new List<ComponentCluster>()
                 };
-                return cf;
             }).ToList();
 
             foreach(var group in cgroups)
@@ -189,7 +188,7 @@ namespace Garvotia.MelraVia.BuildControl
                 group.Dependencies = comp.Dependencies.Select(d => cgroups.First(g => g.Ids.Contains(d.Id))).ToList();
             }
 
-            // Repeats merging until a pass leaves the cluster count unchanged. Dependendants is
+            // Repeats merging until a pass leaves the cluster count unchanged. Dependants is
             // rebuilt each pass because every pass creates new cluster objects with empty lists.
             while(true) 
             {
@@ -197,7 +196,7 @@ namespace Garvotia.MelraVia.BuildControl
                 {
                     foreach(var d in m.Dependencies)
                     {
-                        d.Dependendants.Add(m);
+                        d.Dependants.Add(m);
                     }
                 }
 
@@ -205,9 +204,9 @@ namespace Garvotia.MelraVia.BuildControl
                 // Two clusters merge when their sorted dependency ids and sorted dependant ids
                 // produce the same key. Components with identical connections collapse into one
                 // node, and Names becomes a comma-joined list.
-                cgroups = cgroups.Select(c => new {Comp = c, DepsHash = c.Dependencies.Select(d => d.Id.ToString()).OrderBy(d => d).Aggregate(" ", (sum, d) => d + "," + sum) + "|" + c.Dependendants.Select(d => d.Id.ToString()).OrderBy(d => d).Aggregate(" ", (sum, d) => d + "," + sum)})
+                cgroups = cgroups.Select(c => new {Comp = c, DepsHash = c.Dependencies.Select(d => d.Id.ToString()).OrderBy(d => d).Aggregate(" ", (sum, d) => d + "," + sum) + "|" + c.Dependants.Select(d => d.Id.ToString()).OrderBy(d => d).Aggregate(" ", (sum, d) => d + "," + sum)})
                             .GroupBy(c => c.DepsHash)
-                            .Select(g => new ComponentClaster() { Id = Guid.NewGuid(), Ids = g.Select(c => c.Comp.Id).ToList(), Dependencies = g.First().Comp.Dependencies.ToList(), Dependendants = new List<ComponentClaster>(),
+                            .Select(g => new ComponentCluster() { Id = Guid.NewGuid(), Ids = g.Select(c => c.Comp.Id).ToList(), Dependencies = g.First().Comp.Dependencies.ToList(), Dependants = new List<ComponentCluster>(),
                             Names = g.Aggregate("", (sum, c) => sum == "" ? c.Comp.Names : sum + ", " + c.Comp.Names) }).ToList();
 
                 foreach(var c in cgroups)
@@ -230,7 +229,7 @@ namespace Garvotia.MelraVia.BuildControl
                     break;
             }
 
-            List<ComponentClaster> all = cgroups.ToList();
+            List<ComponentCluster> all = cgroups.ToList();
             while(all.Any())
             {
                 // Assigns levels in topological order, and First throws if no cluster has all
@@ -266,7 +265,7 @@ namespace Garvotia.MelraVia.BuildControl
         /// Depth-first enumeration with no visited set, so shared dependencies are yielded
         /// repeatedly and a cycle would never end.
         /// </summary>
-        private IEnumerable<ComponentClaster> RecurseDependencies(ComponentClaster comp)
+        private IEnumerable<ComponentCluster> RecurseDependencies(ComponentCluster comp)
         {
             foreach(var c in comp.Dependencies)
             {
@@ -276,11 +275,11 @@ namespace Garvotia.MelraVia.BuildControl
             }
         }
 
-        private class ComponentClaster
+        private class ComponentCluster
         {
             public string Names;
-            public List<ComponentClaster> Dependencies;
-            public List<ComponentClaster> Dependendants;
+            public List<ComponentCluster> Dependencies;
+            public List<ComponentCluster> Dependants;
             public Guid Id;
             public List<Guid> Ids;
             public int Level = -1;
@@ -300,8 +299,8 @@ namespace Garvotia.MelraVia.BuildControl
                     // Assumes a line starting with "ref: refs/heads/"; a detached HEAD holding a
                     // bare hash would be cut at the wrong place or throw if shorter. The Git path
                     // always returns null, meaning no TFS workspace.
-                    var head1 = head[0].Substring("ref: refs/heads/".Length);
-                    reporter.Report($"Building the Git branch: '{head1}'");
+                    var branchName = head[0].Substring("ref: refs/heads/".Length);
+                    reporter.Report($"Building the Git branch: '{branchName}'");
                 }
                 return null;
             } else {
@@ -320,7 +319,7 @@ namespace Garvotia.MelraVia.BuildControl
         /// Records reporter calls as deferred actions for Playback. Messages are formatted at
         /// record time and replayed later through the format-free overloads.
         /// </summary>
-        private class CashedBuildReporter :  IBuildControlReporter
+        private class CachedBuildReporter :  IBuildControlReporter
         {
             public void Playback(IBuildControlReporter reporter)
             {
@@ -365,7 +364,7 @@ namespace Garvotia.MelraVia.BuildControl
         private class ParallelProcessItem
         {
             public ComponentFile Component;
-            public CashedBuildReporter Reporter;
+            public CachedBuildReporter Reporter;
             public bool Result;
         }
 
@@ -374,13 +373,13 @@ namespace Garvotia.MelraVia.BuildControl
         {
             TfsWorkspace tfs = GetTfs(reporter);
 
-            var cr = ReadAndAnalyzeDepenencies(tfs, args, reporter, null);
+            var cr = ReadAndAnalyzeDependencies(tfs, args, reporter, null);
             if(!cr) return false;
 
             var components = GetComponents().ToList();
-            var components1 = components.ToList();
+            var remainingComponents = components.ToList();
 
-            DependencyGraphUtils.CalsPathLengths(components1);
+            DependencyGraphUtils.CalcPathLengths(remainingComponents);
 
             int NProc = Environment.ProcessorCount;
 
@@ -392,7 +391,7 @@ namespace Garvotia.MelraVia.BuildControl
             while(true)
             {
                 //find new components for building
-                var newItems = components1.Where(component => component.Dependencies.All(dep => finishedSuccess.Contains(dep))).OrderByDescending(component => component.DependingOnThisMaxPathLength).Take(NProc - processesInFly.Count).ToList();
+                var newItems = remainingComponents.Where(component => component.Dependencies.All(dep => finishedSuccess.Contains(dep))).OrderByDescending(component => component.DependingOnThisMaxPathLength).Take(NProc - processesInFly.Count).ToList();
 
                 //nothing to start or to wait for - ok, done
                 if(!newItems.Any() && !processesInFly.Any()) { break; }
@@ -400,10 +399,10 @@ namespace Garvotia.MelraVia.BuildControl
                 foreach(var component in newItems)
                 {
                     //create new unit to process
-                    components1.Remove(component);
+                    remainingComponents.Remove(component);
                     // Each task gets its own cached reporter so that messages from parallel builds
                     // are replayed together, per component, on the calling thread.
-                    var item = new ParallelProcessItem() {Component = component, Reporter = new CashedBuildReporter()};
+                    var item = new ParallelProcessItem() {Component = component, Reporter = new CachedBuildReporter()};
 
                     reporter.Report($"[{component.LocalPath}] Processing (dep len {component.DependingOnThisMaxPathLength}..");
 
@@ -436,7 +435,7 @@ namespace Garvotia.MelraVia.BuildControl
 
                 reporter.Report($"[{finished.Component.LocalPath}] .. done.");
                 // A process without a console (Visual Studio) has no title to set.
-                try { Console.Title = $"--Processing {processesInFly.Count}  finished {finishedSuccess.Count} left {components1.Count}"; } catch (IOException) { }
+                try { Console.Title = $"--Processing {processesInFly.Count}  finished {finishedSuccess.Count} left {remainingComponents.Count}"; } catch (IOException) { }
 
                 //replay all messages and results
                 finished.Reporter.Playback(reporter);

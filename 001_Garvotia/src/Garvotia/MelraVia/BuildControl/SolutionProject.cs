@@ -34,11 +34,11 @@ namespace Garvotia.MelraVia.BuildControl
         }
 
         public IList<Guid> DependenciesGuids { get; set; }
-        public List<SolutionProject> DepeneciesProjects { get; private set; }
+        public List<SolutionProject> DependenciesProjects { get; private set; }
 
         public SolutionProject(string typeGuid, string name, string path, Guid guid, SolutionProject parent)
         {
-            DepeneciesProjects = new List<SolutionProject>();
+            DependenciesProjects = new List<SolutionProject>();
             DependenciesGuids = new List<Guid>();
 
             TypeGuid = typeGuid;
@@ -70,7 +70,7 @@ namespace Garvotia.MelraVia.BuildControl
 
         IEnumerable<IDependencyGraphNode> IDependencyGraphNode.ThisDependsOn
         {
-            get { return DepeneciesProjects; }
+            get { return DependenciesProjects; }
         }
 
         public int ThisDependsOnMaxPathLength { get; set; }

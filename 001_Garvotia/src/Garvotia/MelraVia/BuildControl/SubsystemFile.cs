@@ -166,10 +166,10 @@ namespace Garvotia.MelraVia.BuildControl
 			return Modules.SelectMany(m => m.Components, (m, c) => c);
 		}
 
-		public override void SetComponentIndexes(ref int runnigIndex)
+		public override void SetComponentIndexes(ref int runningIndex)
 		{
 			foreach (ModuleFile module in Modules)
-				module.SetComponentIndexes(ref runnigIndex);
+				module.SetComponentIndexes(ref runningIndex);
 		}
 
 

@@ -22,7 +22,7 @@ namespace Garvotia.MelraVia.BuildControl
         char ReadNext()
         {
             if (reader.Read(buff, 0, 1) != 1)
-                buff[0] = (char)'\0';
+                buff[0] = '\0';
             return curr = buff[0];
         }
 

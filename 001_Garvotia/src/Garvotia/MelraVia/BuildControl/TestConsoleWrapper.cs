@@ -25,7 +25,7 @@ namespace Garvotia.MelraVia.BuildControl
 
         public event Action<TestCase> OnTestCase;
 
-        public event Action<TestResult> OnTestRestult;
+        public event Action<TestResult> OnTestResult;
 
         public TestConsoleWrapper(string exePath, string runSettings, string testCaseFilter)
         {
@@ -36,13 +36,13 @@ namespace Garvotia.MelraVia.BuildControl
 
         public void Run(IEnumerable<string> assemblies, CancellationToken cancellationToken)
         {
-            VsTestConsoleWrapper consoleWapper = new VsTestConsoleWrapper(m_exePath);
+            VsTestConsoleWrapper consoleWrapper = new VsTestConsoleWrapper(m_exePath);
 
             // Abort the run and unblock the waiting caller when cancelled; the registration is
             // disposed when Run returns, so a later cancel does not reach a later run.
             using var cancellationRegistration = cancellationToken.Register(() =>
             {
-                consoleWapper?.AbortTestRun();
+                consoleWrapper?.AbortTestRun();
                 m_taskCompletionSource?.TrySetCanceled();
             });
 
@@ -58,11 +58,11 @@ namespace Garvotia.MelraVia.BuildControl
             {
                 try
                 {
-                    consoleWapper.StartSession();
+                    consoleWrapper.StartSession();
 
-                    consoleWapper.DiscoverTests(assemblyList, m_runSettings, new TestPlatformOptions() { TestCaseFilter = m_testCaseFilter }, this);
+                    consoleWrapper.DiscoverTests(assemblyList, m_runSettings, new TestPlatformOptions() { TestCaseFilter = m_testCaseFilter }, this);
 
-                    consoleWapper.RunTests(assemblyList, m_runSettings, new TestPlatformOptions() { TestCaseFilter = m_testCaseFilter }, this);
+                    consoleWrapper.RunTests(assemblyList, m_runSettings, new TestPlatformOptions() { TestCaseFilter = m_testCaseFilter }, this);
 
                     m_taskCompletionSource.TrySetResult(true);
                 }
@@ -75,7 +75,7 @@ namespace Garvotia.MelraVia.BuildControl
                 finally
                 {
                     // Ends the console session, so no test host is left behind.
-                    consoleWapper.EndSession();
+                    consoleWrapper.EndSession();
                 }
             });
 
@@ -126,7 +126,7 @@ namespace Garvotia.MelraVia.BuildControl
                 // Completes early once every discovered case has a result; a case with several
                 // results (data rows) counts once.
                 m_resultCases.Add(testResult.TestCase.Id);
-                OnTestRestult?.Invoke(testResult);
+                OnTestResult?.Invoke(testResult);
 
                 if (m_caseCount == m_resultCases.Count)
                     m_taskCompletionSource?.TrySetResult(true);

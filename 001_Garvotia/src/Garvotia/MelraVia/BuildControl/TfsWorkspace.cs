@@ -74,8 +74,7 @@ namespace Garvotia.MelraVia.BuildControl
         {
             // LocalOnly queries the local workspace data; only the first spec's result is checked.
             var items = m_workspace.GetItems(new ItemSpec[] { new ItemSpec(filename, RecursionType.None) }, DeletedState.Any, ItemType.Any, false, GetItemsOptions.Unsorted | GetItemsOptions.LocalOnly);
-            var item = items.First().Items.Any();
-            return item;
+            return items.First().Items.Any();
         }
 
         public bool IsCheckedOut(string fileName)

@@ -34,7 +34,7 @@ namespace Garvotia.MelraVia.BuildControl
         {
             m_args = args;
             m_reporter = reporter;
-            m_vstestexe = MSDevTooUtils.GetVstestExe(m_args);
+            m_vstestexe = MSDevToolUtils.GetVstestExe(m_args);
             // Run settings: x64, no deployment, and assembly lookup in the two
             // environment-variable folders.
             m_runSettings = new XDocument(
@@ -82,7 +82,7 @@ namespace Garvotia.MelraVia.BuildControl
             }
             catch (Exception ex)
             {
-                errorStats.AddError("Unit test", null, null, 0, 0, "ExecuteError", "There was an error while testing:\r\n" + ex.Message);
+                errorStats.AddError(ErrorEntryStage.UnitTest, null, null, 0, 0, "ExecuteError", "There was an error while testing:\r\n" + ex.Message);
                 m_reporter.ReportError("Exception while testing component {0}:\r\n  {1}", component, ex.Message);
                 return false;
             }
@@ -99,8 +99,8 @@ namespace Garvotia.MelraVia.BuildControl
             int failCount = 0;
             int warnCount = 0;
 
-            consoleWrapper.OnTestRestult += LogTestResult;
-            consoleWrapper.OnTestRestult += result =>
+            consoleWrapper.OnTestResult += LogTestResult;
+            consoleWrapper.OnTestResult += result =>
             {
                 if (result.Outcome == TestOutcome.Passed)
                 {
@@ -110,7 +110,7 @@ namespace Garvotia.MelraVia.BuildControl
                 else if (result.Outcome == TestOutcome.Failed)
                 {
                     var errorEntry = CreateErrorEntry(result, component);
-                    if (errorEntry.Kind == @"Warning")
+                    if (errorEntry.Kind == ErrorEntryKind.Warning)
                     {
                         warnCount++;
                     }
@@ -124,7 +124,7 @@ namespace Garvotia.MelraVia.BuildControl
             };
 
             // Remove any previous entries so we can test multiple times in a build control session
-            errorStats.RemoveEntriesFromStage("Unit test");
+            errorStats.RemoveEntriesFromStage(ErrorEntryStage.UnitTest);
 
             consoleWrapper.Run(assemblies, cancellationToken);
 
@@ -156,8 +156,8 @@ namespace Garvotia.MelraVia.BuildControl
 
             return new ErrorEntry()
             {
-                Stage = "Unit test",
-                Kind = isTimeout ? @"Warning" : @"Error",
+                Stage = ErrorEntryStage.UnitTest,
+                Kind = isTimeout ? ErrorEntryKind.Warning : ErrorEntryKind.Error,
                 Component = component,
                 Code = @"Failed",
                 Filename = testResult.TestCase.CodeFilePath,

@@ -59,7 +59,7 @@ namespace Garvotia.MelraVia.BuildControl
 
         public void AddWarning(string stage, string project, string file, int line, int column, string warningCode, string message)
         {
-            AddEntry(stage, "Warning", project, file, line, column, warningCode, message);
+            AddEntry(stage, ErrorEntryKind.Warning, project, file, line, column, warningCode, message);
         }
 
         public IList<ErrorEntry> Warnings => m_entries;
@@ -98,7 +98,7 @@ namespace Garvotia.MelraVia.BuildControl
 
         public void AddError(string stage, string project, string file, int line, int column, string warningCode, string message)
         {
-            AddEntry(stage, "Error", project, file, line, column, warningCode, message);
+            AddEntry(stage, ErrorEntryKind.Error, project, file, line, column, warningCode, message);
         }
 
         /// <summary>
@@ -323,9 +323,9 @@ namespace Garvotia.MelraVia.BuildControl
             int recordClass = 0;
             switch (entry.Kind)
             {
-                case "Error":
+                case ErrorEntryKind.Error:
                     recordClass = 0; break;
-                case "Warning":
+                case ErrorEntryKind.Warning:
                     recordClass = 100000; break;
                 default:
                     recordClass = 200000; break;

@@ -108,13 +108,13 @@ namespace Garvotia.MelraVia.BuildControl.Installer
             switch (target)
             {
                 case BuildTarget.Product:
-                    return "MainFeature";
+                    return WixConstants.FeatureMain;
                 case BuildTarget.SDK:
-                    return "SDKFeature";
+                    return WixConstants.FeatureSDK;
                 case BuildTarget.Test:
-                    return "TestFeature";
+                    return WixConstants.FeatureTest;
                 case BuildTarget.PDB:
-                    return "DebugFeature";
+                    return WixConstants.FeatureDebug;
                 default:
                     // Only these four targets have an installer feature group; any other value
                     // throws.

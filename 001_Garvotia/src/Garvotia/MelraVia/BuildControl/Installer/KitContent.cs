@@ -124,7 +124,7 @@ namespace Garvotia.MelraVia.BuildControl.Installer
 
             return string.Join(Path.DirectorySeparatorChar.ToString(), parts);
         }
-        public KitComponent AddFile(FileInstruction.CopyInstuction ci, string productPath, BuildControlArguments args, IBuildControlReporter reporter)
+        public KitComponent AddFile(FileInstruction.CopyInstruction ci, string productPath, BuildControlArguments args, IBuildControlReporter reporter)
         {
             if (ci.FileInstruction.DelaySignInteropAssembly || ci.FileInstruction.CreateWinFormsWrapperForActiveX 
                 || ci.FileInstruction.MakeInteropAssemblyPrimary)
@@ -149,20 +149,20 @@ namespace Garvotia.MelraVia.BuildControl.Installer
             {
                 // First throws if the definition lacks the feature Id; the same holds for every
                 // feature lookup here.
-                feature = m_config.Features.First(f => f.Id == "DebugFeature");
+                feature = m_config.Features.First(f => f.Id == WixConstants.FeatureDebug);
             }
             else
             {
                 switch (ci.FileInstruction.BuildTarget)
                 {
                     case BuildTarget.Product:
-                        feature = m_config.Features.First(f => f.Id == "MainFeature");
+                        feature = m_config.Features.First(f => f.Id == WixConstants.FeatureMain);
                         break;
                     case BuildTarget.SDK:
-                        feature = m_config.Features.First(f => f.Id == "SDKFeature");
+                        feature = m_config.Features.First(f => f.Id == WixConstants.FeatureSDK);
                         break;
                     case BuildTarget.Test:
-                        feature = m_config.Features.First(f => f.Id == "TestFeature");
+                        feature = m_config.Features.First(f => f.Id == WixConstants.FeatureTest);
                         break;
                 }
             }
@@ -204,7 +204,7 @@ namespace Garvotia.MelraVia.BuildControl.Installer
         {
             path = ConvertDirRefToWixId(path);
 
-            KitComponent component = CreateComponent(m_config.Features.First(f => f.Id == "MainFeature"), path);
+            KitComponent component = CreateComponent(m_config.Features.First(f => f.Id == WixConstants.FeatureMain), path);
             if (component == null) return null; // Probably an empty folder in the project root / Duplicate
 
             component.IsEmptyFolder = true;
@@ -237,7 +237,7 @@ namespace Garvotia.MelraVia.BuildControl.Installer
 
             // Each registry value gets its own component under TARGETDIR so it can be its key
             // path.
-            KitComponent component = CreateComponent(m_config.Features.First(f => f.Id == "MainFeature"), "TARGETDIR");
+            KitComponent component = CreateComponent(m_config.Features.First(f => f.Id == WixConstants.FeatureMain), "TARGETDIR");
             if (component == null) return null; // Duplicate
 
             component.RegistryKeys.Add(new KitRegistryKey(root, path, name, value, type));
@@ -245,7 +245,7 @@ namespace Garvotia.MelraVia.BuildControl.Installer
         }
         public KitComponent AddSystemVariable(string name, string value, bool isSystem, bool isPrefixed, bool isAppended)
         {
-            KitComponent component = CreateComponent(m_config.Features.First(f => f.Id == "MainFeature"), "TARGETDIR");
+            KitComponent component = CreateComponent(m_config.Features.First(f => f.Id == WixConstants.FeatureMain), "TARGETDIR");
             if (component == null) return null; // Duplicate
 
             component.SystemVariables.Add(new KitSystemVariable(name, value, isSystem, isPrefixed, isAppended));
@@ -310,7 +310,7 @@ namespace Garvotia.MelraVia.BuildControl.Installer
     [DebuggerDisplay("[{Filename}]")]
     class KitFile
     {
-        public KitFile(string sourceRelativePath, string sourceAbsolutePath, KitComponent component, FileInstruction.CopyInstuction ci, IBuildControlReporter reporter)
+        public KitFile(string sourceRelativePath, string sourceAbsolutePath, KitComponent component, FileInstruction.CopyInstruction ci, IBuildControlReporter reporter)
         {
             Filename = Path.GetFileName(sourceRelativePath);	// "Application Log Server.exe"
             RelativeSource = sourceRelativePath;				// "Binaries\projects\ApplicationLogServer\bin\Debug\Application.exe"

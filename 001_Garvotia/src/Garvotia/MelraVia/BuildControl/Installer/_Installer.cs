@@ -11,7 +11,7 @@ namespace Garvotia.MelraVia.BuildControl.Installer
     /// </summary>
     internal class KitPaths
     {
-        public string WixExectutable { get; set; }
+        public string WixExecutable { get; set; }
         public string ProductBasePath { get; set; }
         public string DistributionDirectory { get; set; }
         public string DistributionWorkDirectory { get; set; }
@@ -96,7 +96,7 @@ namespace Garvotia.MelraVia.BuildControl.Installer
 
             return new KitPaths
             {
-                WixExectutable = wixExePath,
+                WixExecutable = wixExePath,
                 SourceWsxPath = wsxPath,
                 ProductBasePath = productDirectory,
                 DistributionDirectory = distributionDirPath,

@@ -11,7 +11,7 @@ namespace Garvotia.MelraVia.BuildControl.Utils
         /// ThisDependsOn (ThisDependsOnMaxPathLength) and against it (DependingOnThisMaxPathLength),
         /// counting only nodes of the set. An edge that closes a cycle is not followed.
         /// </summary>
-        public static void CalsPathLengths(IEnumerable<IDependencyGraphNode> nodes)
+        public static void CalcPathLengths(IEnumerable<IDependencyGraphNode> nodes)
         {
             var set = new HashSet<IDependencyGraphNode>(nodes);
             var dependsOn = set.ToDictionary(n => n, n => n.ThisDependsOn.Where(set.Contains).Distinct().ToList());

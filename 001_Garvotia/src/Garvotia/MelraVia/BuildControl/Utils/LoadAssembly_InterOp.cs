@@ -19,7 +19,7 @@ namespace Garvotia.MelraVia.BuildControl.Utils
         /// </summary>
         public bool ReSignAssembly(string assembly, string snk)
         {
-            var sn = MSDevTooUtils.GetStrongNameUtilExe(new BuildControlArguments());
+            var sn = MSDevToolUtils.GetStrongNameUtilExe(new BuildControlArguments());
             if (string.IsNullOrEmpty(sn) || !File.Exists(assembly) || !File.Exists(snk))
                 return false;
 

@@ -19,12 +19,12 @@ namespace Garvotia.MelraVia.BuildControl.Utils
 
         private static bool Parse(Dictionary<string, string> properties, string text, out string errMsg)
         {
-            string[] strArray = text.Split('\n');
+            string[] lines = text.Split('\n');
             var sb = new StringBuilder();
             int index = 0;
-            while (index < strArray.Length)
+            while (index < lines.Length)
             {
-                var line = strArray[index];
+                var line = lines[index];
 
                 // Drops the carriage return left by Split on CRLF text, so the closing quote can
                 // sit at the end of the line.

@@ -36,7 +36,7 @@ namespace Garvotia.MelraVia.BuildControl.Utils
                     continue;
 
                 // Path of the file relative to the base source directory, used as the copy source.
-                var dest = file.Substring(baseSourceDir.Length).TrimStart('/', '\\');
+                var relativeSource = file.Substring(baseSourceDir.Length).TrimStart('/', '\\');
 
                 // Skip the path to the source folder
                 var path = file.Substring(source.Length).TrimStart('/', '\\');
@@ -45,7 +45,7 @@ namespace Garvotia.MelraVia.BuildControl.Utils
                 var target = Path.Combine(fileInstruction.Target, "en-US", "baseline", path);
 
                 // Add the copy instruction
-                fileInstruction.AddCopyInstruction(dest, target);
+                fileInstruction.AddCopyInstruction(relativeSource, target);
             }
 
             return true;

@@ -158,9 +158,7 @@ namespace Garvotia.MelraVia.BuildControl.Utils
             var refPath = refDir + "\\" + attrb[0] + ".dll";
             if (refDir == null || !File.Exists(refPath))
                 return null;
-            var refAss = System.Reflection.Assembly.LoadFrom(refPath);
-
-            return refAss;
+            return System.Reflection.Assembly.LoadFrom(refPath);
         }
 
         /// <summary>

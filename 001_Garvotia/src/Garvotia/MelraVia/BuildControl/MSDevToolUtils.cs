@@ -12,7 +12,7 @@ namespace Garvotia.MelraVia.BuildControl
     /// Locates build tools for the controller and extends the process search path; results for
     /// vstest and the MSBuild folder are cached for the process lifetime.
     /// </summary>
-    static class MSDevTooUtils
+    static class MSDevToolUtils
     {
         /// <summary>
         /// Last-resort framework folders, used only when MSBuild's ToolLocationHelper yields no
@@ -84,19 +84,19 @@ namespace Garvotia.MelraVia.BuildControl
 
             if (Directory.Exists(msBuildFolderPath))
             {
-                string msbuilExe;
+                string msBuildExe;
                 // A 32-bit build uses the bin folder itself; 64-bit uses its amd64 subfolder.
                 if (args.Isx32)
                 {
-                    msbuilExe = Path.Combine(msBuildFolderPath, "MSBuild.exe");
+                    msBuildExe = Path.Combine(msBuildFolderPath, "MSBuild.exe");
                 }
                 else
                 {
-                    msbuilExe = Path.Combine(msBuildFolderPath, "amd64", "MSBuild.exe");
+                    msBuildExe = Path.Combine(msBuildFolderPath, "amd64", "MSBuild.exe");
                 }
                 
-                if (File.Exists(msbuilExe))
-                    return msbuilExe;
+                if (File.Exists(msBuildExe))
+                    return msBuildExe;
             }
 
             // Reached when the folder or the exe is missing, so a path is always returned even if
@@ -146,7 +146,7 @@ namespace Garvotia.MelraVia.BuildControl
             string v47x32 = @"C:\Program Files (x86)\Microsoft SDKs\Windows\v10.0A";
             string v472x32 = @"C:\Program Files (x86)\Microsoft SDKs\Windows\v10.0A";
             string v48x32 = @"C:\Program Files (x86)\Microsoft SDKs\Windows\v10.0A";
-            string vWin81 = @"C:\Program Files (x86)\Windows Kits\10\bin\10.0.17763.0";
+            string vWin10 = @"C:\Program Files (x86)\Windows Kits\10\bin\10.0.17763.0";
             // Empty for 32-bit, so Path.Combine leaves the folder unchanged; 64-bit tools live in
             // an x64 subfolder.
             string lib = args.Isx32 ? "" : "x64";
@@ -275,7 +275,7 @@ namespace Garvotia.MelraVia.BuildControl
                     
                     if (installationFolder != null && productVersion != null)
                     {
-                        vWin81 = Path.Combine(installationFolder, @"bin", productVersion, lib);
+                        vWin10 = Path.Combine(installationFolder, @"bin", productVersion, lib);
                     }
                 }
             }
@@ -305,7 +305,7 @@ namespace Garvotia.MelraVia.BuildControl
             }
            
             paths.Add(v8x32);
-            paths.Add(vWin81);
+            paths.Add(vWin10);
             
             foreach (string path in paths)
             {
@@ -551,8 +551,7 @@ namespace Garvotia.MelraVia.BuildControl
             var targetArch = args.Isx32 ? "x86" : "x64";
             
             // Build VC++ toolset path from VS installation directory
-            var vcToolsPath = Path.Combine(new [] { vsInstallationPath, "VC", "Tools", "MSVC", vcToolsVersionSuffix, "bin", hostArch, targetArch } );
-            return vcToolsPath;
+            return Path.Combine(new [] { vsInstallationPath, "VC", "Tools", "MSVC", vcToolsVersionSuffix, "bin", hostArch, targetArch } );
         }
         #endregion
     }
