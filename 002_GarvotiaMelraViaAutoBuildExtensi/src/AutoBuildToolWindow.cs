@@ -13,7 +13,7 @@ using Garvotia.MelraVia.BuildControl;
 
 namespace Garvotia.MelraVia.AutoBuildExtension
 {
-	[Guid("5B2B066A-0127-4EB1-9FBE-B2EB17E5A492")]
+	[Guid(GuidList.guidToolWindowPersistanceString)]
 	public class AutoBuildToolWindow : ToolWindowPane
 	{
 		private ToolWindowVM m_vm;
@@ -23,7 +23,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
 			Caption = Resources.ToolWindowTitle;
 			BitmapResourceID = 301;
 			BitmapIndex = 1;
-			ToolBar = new CommandID(GuidList.guidBrineRexCmdSet, 4096);
+			ToolBar = new CommandID(GuidList.guidBrineRexCmdSet, PkgCmdIDList.ToolbarID);
 			ToolBarLocation = (int)VSTWT_LOCATION.VSTWT_TOP;
 			Content = new ToolWindowView();
 			Instance = this;
@@ -41,45 +41,45 @@ namespace Garvotia.MelraVia.AutoBuildExtension
 			var commandSvc = GetService(typeof(IMenuCommandService)) as OleMenuCommandService;
 			if (null != commandSvc)
 			{
-				var commandID = new CommandID(GuidList.guidBrineRexCmdSet, 306);
+				var commandID = new CommandID(GuidList.guidBrineRexCmdSet, PkgCmdIDList.cmdidConfigAutoBuild);
 				var menuItem = new MenuCommand(ShowConfigWindow, commandID);
 				commandSvc.AddCommand(menuItem);
 
-				commandID = new CommandID(GuidList.guidBrineRexCmdSet, 321);
+				commandID = new CommandID(GuidList.guidBrineRexCmdSet, PkgCmdIDList.cmdidAutoBuildHelp);
 				menuItem = new MenuCommand(ShowHelpWindow, commandID);
 				commandSvc.AddCommand(menuItem);
 
-				commandID = new CommandID(GuidList.guidBrineRexCmdSet, 307);
+				commandID = new CommandID(GuidList.guidBrineRexCmdSet, PkgCmdIDList.cmdidBuildInstallSelected);
 				var buildCommand = new OleMenuCommand(BuildSelected, commandID);
 				buildCommand.BeforeQueryStatus += buildCommand_BeforeQueryStatus;
 				commandSvc.AddCommand(buildCommand);
 
-				commandID = new CommandID(GuidList.guidBrineRexCmdSet, 313);
+				commandID = new CommandID(GuidList.guidBrineRexCmdSet, PkgCmdIDList.cmdidResumeBuild);
 				buildCommand = new OleMenuCommand(ResumeBuild, commandID);
 				buildCommand.BeforeQueryStatus += resumeBuildCommand_BeforeQueryStatus;
 				commandSvc.AddCommand(buildCommand);
 
-				commandID = new CommandID(GuidList.guidBrineRexCmdSet, 308);
+				commandID = new CommandID(GuidList.guidBrineRexCmdSet, PkgCmdIDList.cmdidInstallSelected);
 				buildCommand = new OleMenuCommand(InstallSelected, commandID);
 				buildCommand.BeforeQueryStatus += buildCommand_BeforeQueryStatus;
 				commandSvc.AddCommand(buildCommand);
 
-				commandID = new CommandID(GuidList.guidBrineRexCmdSet, 309);
+				commandID = new CommandID(GuidList.guidBrineRexCmdSet, PkgCmdIDList.cmdidCancelBuild);
 				var cancelCommand = new OleMenuCommand(CancelBuild, commandID);
 				cancelCommand.BeforeQueryStatus += cancelCommand_BeforeQueryStatus;
 				commandSvc.AddCommand(cancelCommand);
 
-				commandID = new CommandID(GuidList.guidBrineRexCmdSet, 311);
+				commandID = new CommandID(GuidList.guidBrineRexCmdSet, PkgCmdIDList.cmdidBuildCurrentSolution);
 				var buildCurrentSolutionCmd = new OleMenuCommand(BuildCurrentSolution, commandID);
 				buildCurrentSolutionCmd.BeforeQueryStatus += buildCurrentSolution_BeforeQueryStatus;
 				commandSvc.AddCommand(buildCurrentSolutionCmd);
 
-				commandID = new CommandID(GuidList.guidBrineRexCmdSet, 320);
+				commandID = new CommandID(GuidList.guidBrineRexCmdSet, PkgCmdIDList.cmdidBuildActiveComponent);
 				var buildCurrentComponentCmd = new OleMenuCommand(BuildCurrentComponent, commandID);
 				buildCurrentComponentCmd.BeforeQueryStatus += buildCurrentComponent_BeforeQueryStatus;
 				commandSvc.AddCommand(buildCurrentComponentCmd);
 
-				commandID = new CommandID(GuidList.guidBrineRexCmdSet, 310);
+				commandID = new CommandID(GuidList.guidBrineRexCmdSet, PkgCmdIDList.cmdidSelectActiveComponent);
 				var navigateToCurrentComponentCmd = new OleMenuCommand(NavigateToCurrentComponent, commandID);
 				navigateToCurrentComponentCmd.BeforeQueryStatus += navigateToCurrentComponent_BeforeQueryStatus;
 				commandSvc.AddCommand(navigateToCurrentComponentCmd);
@@ -348,11 +348,11 @@ namespace Garvotia.MelraVia.AutoBuildExtension
 			foreach (EnvDTE.Project item in solution.Projects)
 			{
 				// Projects of this kind are skipped entirely.
-				if (item.Kind == "{66A2671D-8FB5-11D2-AA7E-00C04F688DDE}")
+				if (item.Kind == EnvDTE.Constants.vsProjectKindMisc)
 					continue;
 				// Projects of this kind are containers; only their direct sub-projects are
 				// returned, so deeper nesting is not visited.
-				if (item.Kind == "{66A26720-8FB5-11D2-AA7E-00C04F688DDE}")
+				if (item.Kind == EnvDTE80.ProjectKinds.vsProjectKindSolutionFolder)
 				{
 					foreach (ProjectItem child in item.ProjectItems)
 					{
@@ -380,7 +380,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
 
 			BuildItemVM solMatch = null;
 			BuildItemVM projMatch = null;
-			BuildItemVM path1Match = null;
+			BuildItemVM dirMatch = null;
 			// Later matches overwrite earlier ones, so with several hits the last component in
 			// depth-first order wins.
 			foreach (ComponentVM comp in m_vm.Root.DepthFirst().OfType<ComponentVM>())
@@ -405,14 +405,14 @@ namespace Garvotia.MelraVia.AutoBuildExtension
 						// match files under C:\ab.
 						if (file.StartsWith(dir + Path.DirectorySeparatorChar, StringComparison.CurrentCultureIgnoreCase))
 						{
-							path1Match = comp;
+							dirMatch = comp;
 						}
 					}
 				}
 			}
 			// Priority: the active document's project solution first, then its directory, then the
 			// open solution.
-			return projMatch ?? path1Match ?? solMatch;
+			return projMatch ?? dirMatch ?? solMatch;
 		}
 
 		private void ShowConfigWindow(object sender, EventArgs e)

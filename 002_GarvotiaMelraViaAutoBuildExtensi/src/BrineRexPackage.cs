@@ -39,7 +39,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
     // This attribute is used to register the information needed to show the tool window in Visual Studio's Tools/Other windows menu.
     [ProvideToolWindow(typeof(AutoBuildToolWindow))]
 
-    [Guid("0D759080-8F65-4E1A-B86C-31E51E7CDDD3")]
+    [Guid(GuidList.guidBrineRexPkgString)]
 
     [ProvideAutoLoad("{F1536EF8-92EC-443C-9ED7-FDADF150DA82}", PackageAutoLoadFlags.BackgroundLoad)]
     [ProvideBindingPath] // Definition dll needed by VSIP.Used to load native resources like .bpl, .dll
@@ -120,7 +120,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
                 m_configWindow = new ConfigWindow();
                 var vm = new ConfigWindowVM(AutoBuildSettings.Settings , UserRegistryRoot, this);
                 m_configWindow.DataContext = vm;
-                m_configWindow.Closed += CC_ConfigWindow_Closed;
+                m_configWindow.Closed += ConfigWindow_Closed;
                 m_configWindow.Show();
             }
             m_configWindow.Activate();
@@ -193,37 +193,37 @@ namespace Garvotia.MelraVia.AutoBuildExtension
             // Add the command handler when menu item is clicked.
             if (await GetServiceAsync(typeof(IMenuCommandService)) is OleMenuCommandService mcs)
             {
-                var cmdId = new CommandID(GuidList.guidBrineRexCmdSet, 257);
+                var cmdId = new CommandID(GuidList.guidBrineRexCmdSet, PkgCmdIDList.cmdidAutoBuildToolWindow);
                 var menuItem = new MenuCommand(ShowToolWindow_MenuItemSelected, cmdId);
                 mcs.AddCommand(menuItem);
 
-                cmdId = new CommandID(GuidList.guidBrineRexCmdSet, 306);
+                cmdId = new CommandID(GuidList.guidBrineRexCmdSet, PkgCmdIDList.cmdidConfigAutoBuild);
                 menuItem = new MenuCommand(ShowConfigWindow_MenuItemSelected, cmdId);
                 mcs.AddCommand(menuItem);
 
-                cmdId = new CommandID(GuidList.guidBrineRexCmdSet, 321);
+                cmdId = new CommandID(GuidList.guidBrineRexCmdSet, PkgCmdIDList.cmdidAutoBuildHelp);
                 menuItem = new MenuCommand(ShowHelpWindow_MenuItemSelected, cmdId);
                 mcs.AddCommand(menuItem);
 
-                cmdId = new CommandID(GuidList.guidBrineRexCmdSet, 312);
+                cmdId = new CommandID(GuidList.guidBrineRexCmdSet, PkgCmdIDList.cmdidBuildToEnd);
                 menuItem = new MenuCommand(BuildToEnd_MenuItemSelected, cmdId);
                 mcs.AddCommand(menuItem);
 
-                cmdId = new CommandID(GuidList.guidBrineRexCmdSet, 311);
+                cmdId = new CommandID(GuidList.guidBrineRexCmdSet, PkgCmdIDList.cmdidBuildCurrentSolution);
                 OleMenuCommand oleMenuItem = new OleMenuCommand(BuildCurrentSolution_MenuItemSelected, cmdId);
                 // The enabled state is worked out again at every status query.
                 // RequeryCommandStatus forces this refresh after a solution opens or closes.
-                oleMenuItem.BeforeQueryStatus += (s, e) => ((MenuCommand)(OleMenuCommand)s).Enabled = HasSolutionLoaded;
+                oleMenuItem.BeforeQueryStatus += (s, e) => ((OleMenuCommand)s).Enabled = HasSolutionLoaded;
                 mcs.AddCommand(oleMenuItem);
 
-                cmdId = new CommandID(GuidList.guidBrineRexCmdSet, 320);
+                cmdId = new CommandID(GuidList.guidBrineRexCmdSet, PkgCmdIDList.cmdidBuildActiveComponent);
                 oleMenuItem = new OleMenuCommand(BuildActiveComponent_MenuItemSelected, cmdId);
-                oleMenuItem.BeforeQueryStatus += (s, e) => ((MenuCommand)(OleMenuCommand)s).Enabled = HasSolutionLoaded;
+                oleMenuItem.BeforeQueryStatus += (s, e) => ((OleMenuCommand)s).Enabled = HasSolutionLoaded;
                 mcs.AddCommand(oleMenuItem);
 
-                cmdId = new CommandID(GuidList.guidBrineRexCmdSet, 310);
+                cmdId = new CommandID(GuidList.guidBrineRexCmdSet, PkgCmdIDList.cmdidSelectActiveComponent);
                 oleMenuItem = new OleMenuCommand(SelectActiveComponent_MenuItemSelected, cmdId);
-                oleMenuItem.BeforeQueryStatus += (s, e) => ((MenuCommand)(OleMenuCommand)s).Enabled = HasSolutionLoaded;
+                oleMenuItem.BeforeQueryStatus += (s, e) => ((OleMenuCommand)s).Enabled = HasSolutionLoaded;
                 mcs.AddCommand(oleMenuItem);
             }
 
@@ -604,9 +604,9 @@ namespace Garvotia.MelraVia.AutoBuildExtension
             }
         }
 
-        private void CC_ConfigWindow_Closed(object? s, EventArgs e)
+        private void ConfigWindow_Closed(object? s, EventArgs e)
         {
-            m_configWindow.Closed -= CC_ConfigWindow_Closed;
+            m_configWindow.Closed -= ConfigWindow_Closed;
             m_configWindow = null!;
         }
 

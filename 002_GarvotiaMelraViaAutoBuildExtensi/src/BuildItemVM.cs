@@ -318,8 +318,8 @@ namespace Garvotia.MelraVia.AutoBuildExtension {
         /// <summary>
         /// Kinds are matched by exact, case-sensitive string.
         /// </summary>
-        public int ErrorCount => ErrorCounts.Where(ec => ec.Key.Kind == "Error").Sum(x => x.Value);
-        public int WarnCount => ErrorCounts.Where(ec => ec.Key.Kind == "Warning").Sum(x => x.Value);
+        public int ErrorCount => ErrorCounts.Where(ec => ec.Key.Kind == ErrorEntryKind.Error).Sum(x => x.Value);
+        public int WarnCount => ErrorCounts.Where(ec => ec.Key.Kind == ErrorEntryKind.Warning).Sum(x => x.Value);
         public virtual bool HasErrors => ErrorCount > 0 || WarnCount > 0;
         public virtual IEnumerable<ErrorEntry> ErrorsLocal => Enumerable.Empty<ErrorEntry>();
         /// <summary>
@@ -476,7 +476,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension {
                 return;
 
 
-            solution.OpenSolutionFile(1, SolutionFile);
+            solution.OpenSolutionFile((uint)__VSSLNOPENOPTIONS.SLNOPENOPT_Silent, SolutionFile);
             DTE dte = m_tool.GetVsService<SDTE, DTE>();
 
             var configs = dte.Solution.SolutionBuild.SolutionConfigurations.

@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Windows.Data;
 using System.Windows.Media;
+using Garvotia.MelraVia.BuildControl;
 
 namespace Garvotia.MelraVia.AutoBuildExtension
 {
@@ -23,9 +24,9 @@ namespace Garvotia.MelraVia.AutoBuildExtension
             var kind = value as string;
             switch (kind)
             {
-                case "Warning":
+                case ErrorEntryKind.Warning:
                     return m_warningIcon.Value;
-                case "Error":
+                case ErrorEntryKind.Error:
                     return m_errorIcon.Value;
                 default:
                     return null;

@@ -237,8 +237,8 @@ namespace Garvotia.MelraVia.AutoBuildExtension
 		{
 			var gitFolder = Path.Combine(rootFile.BasePath, ".git");
 			// An index.lock file is taken as a sign that a repository operation is under way.
-			var lock1 = Path.Combine(gitFolder, "index.lock");
-			if (File.Exists(lock1))
+			var indexLock = Path.Combine(gitFolder, "index.lock");
+			if (File.Exists(indexLock))
 				return true;
 			return false;
 		}
@@ -246,8 +246,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
 		{
 			var gitFolder = Path.Combine(unit.BasePath, ".git");
 
-			var rv = new GitWatcher(gitFolder);
-			return rv;
+			return new GitWatcher(gitFolder);
 		}
 
 		[DebuggerDisplay("{" + nameof(Name) + "}")]

@@ -371,7 +371,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension.OutputWindow
       /// </summary>
       void OnThemeChanged(ThemeChangedEventArgs e)
       {
-         AsyncExtensions.Watch(UpdateColorsThreadSafe(), "OnThemeChanged", 315);
+         UpdateColorsThreadSafe().Watch();
       }
 
       public FontColor GetColor(string category)
@@ -527,8 +527,8 @@ namespace Garvotia.MelraVia.AutoBuildExtension.OutputWindow
          }
          else if (IsWarning(text))
          {
-            var error = m_registry.GetClassificationType(OutputClassDefinitions.WarningMessage);
-            spans.Add(new ClassificationSpan(span, error));
+            var warning = m_registry.GetClassificationType(OutputClassDefinitions.WarningMessage);
+            spans.Add(new ClassificationSpan(span, warning));
          }
          else if (s_buildingComponentRegex.Match(text) is System.Text.RegularExpressions.Match m && m.Success)
          {
@@ -541,8 +541,8 @@ namespace Garvotia.MelraVia.AutoBuildExtension.OutputWindow
          }
          else
          {
-            var header = m_registry.GetClassificationType(OutputClassDefinitions.InfoMessage);
-            spans.Add(new ClassificationSpan(span, header));
+            var info = m_registry.GetClassificationType(OutputClassDefinitions.InfoMessage);
+            spans.Add(new ClassificationSpan(span, info));
          }
 
          return spans;
@@ -581,9 +581,9 @@ namespace Garvotia.MelraVia.AutoBuildExtension.OutputWindow
          }
 
          // local func to avoid capturing
-         void AddClassificationToLine(in int start, in int length, in string defintion)
+         void AddClassificationToLine(in int start, in int length, in string definition)
          {
-            var classificationType = m_registry.GetClassificationType(defintion);
+            var classificationType = m_registry.GetClassificationType(definition);
             var classificationSpan = new ClassificationSpan(new SnapshotSpan(span.Start.Add(start), length), classificationType);
             spans.Add(classificationSpan);
          }
